@@ -1,0 +1,57 @@
+using UnityEngine;
+namespace Aldemex
+{
+    public enum NodeKind { Branch, Keystone, Capstone, Pillar }
+    /// <summary>
+    /// Members number from 0 in order, so inserting one shifts every later value wherever a stat is
+    /// kept as a number.
+    /// </summary>
+    public enum TreeStat
+    {
+        TimeBonus,
+        Dmg,
+        Speed,
+        Range,
+        AtkSpeed,
+        PersistRoom, BankFraction,
+        OpeningBurst,
+        LastPush,
+        BattleBank,
+        BossFruit,
+        PetalStorm,
+        HotSpark,
+        Geyser,
+        HungryFire,
+        Flint,
+        BossForge,
+        JarFortune,
+        GoldenPetal,
+        EnsignWind,
+        FlameCourt,
+        PyreEcho,
+        BloomWind,
+        WindsEmbrace,
+        WildfireFruit,
+        RewardFruit,
+        BlossomHoard,
+        HarvestMark,
+    }
+    public sealed class SkillNode
+    {
+        public int Id;
+        public int Cost;
+        public NodeKind Kind;
+        public string Name;
+        public string Desc;
+        public TreeStat Stat;
+        public float Value;
+        /// <summary>
+        /// Parent, Branch and Keystone each hold a node id or -1. Check for -1 before using one as
+        /// an index.
+        /// </summary>
+        public int Parent = -1;        // -1 for none
+        public int Branch = -1;         // -1 for none
+        public int Keystone = -1;       // -1 for none
+        public Vector2 Pos;
+    }
+}
