@@ -1,41 +1,6 @@
 using UnityEngine;
 namespace Aldemex
 {
-    public enum NodeKind { Branch, Keystone, Capstone, Pillar }
-    /// <summary>
-    /// Members number from 0 in order, so inserting one shifts every later value wherever a stat is
-    /// kept as a number.
-    /// </summary>
-    public enum TreeStat
-    {
-        TimeBonus,
-        Dmg,
-        Speed,
-        Range,
-        AtkSpeed,
-        PersistRoom, BankFraction,
-        OpeningBurst,
-        LastPush,
-        BattleBank,
-        BossFruit,
-        PetalStorm,
-        HotSpark,
-        Geyser,
-        HungryFire,
-        Flint,
-        BossForge,
-        JarFortune,
-        GoldenPetal,
-        EnsignWind,
-        FlameCourt,
-        PyreEcho,
-        BloomWind,
-        WindsEmbrace,
-        WildfireFruit,
-        RewardFruit,
-        BlossomHoard,
-        HarvestMark,
-    }
     public sealed class SkillNode
     {
         public int Id;

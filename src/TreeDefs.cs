@@ -1,6 +1,6 @@
 namespace Aldemex
 {
-    public enum NodeKind { Root, Minor, Notable, Keystone }
+    public enum NodeKind { Start, Minor, Notable, Keystone }
     /// <summary>
     /// None comes first, so an unset TreeStat reads as None.
     /// </summary>
