@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Aldemex.Tests
+{
+    public class SkillTreeTests
+    {
+        public SkillTreeTests()
+        {
+            Host.Reset();
+        }
+
+        static List<SkillNode> BranchNodes(int b)
+        {
+            return SkillTree.Nodes.Where(n => n.Branch == b).ToList();
+        }
+
+        [Fact]
+        public void EachSkillIsLearnedAfterTheOneBeforeItOnceActOneIsDone()
+        {
+            var s = new SaveData();
+            List<SkillNode> branch = BranchNodes(1);
+            int first = branch[0].Id, second = branch[1].Id;
+            Assert.False(SkillTree.CanLearn(s, first));
+
+            s.act1Complete = true;
+            Assert.True(SkillTree.Owned(s, 0));
+            Assert.False(SkillTree.CanLearn(s, 0));
+            Assert.True(SkillTree.CanLearn(s, first));
+            Assert.False(SkillTree.CanLearn(s, second));
+
+            s.skills.Add(first);
+            Assert.True(SkillTree.Owned(s, first));
+            Assert.False(SkillTree.CanLearn(s, first));
+            Assert.True(SkillTree.CanLearn(s, second));
+            Assert.False(SkillTree.Owned(s, second));
+        }
+
+        [Fact]
+        public void ApplyAddsLearnedStatNodesToStats()
+        {
+            SkillNode rope = SkillTree.Nodes.First(n => n.Stat == TreeStat.RopePct);
+            SkillNode hp = SkillTree.Nodes.First(n => n.Stat == TreeStat.MaxHp);
+            SkillNode burn = SkillTree.Nodes.First(n => n.Stat == TreeStat.BurnSlowerPct);
+            SkillNode notable = SkillTree.Nodes.First(n => n.Kind == NodeKind.Notable);
+            var s = new Stats();
+            SkillTree.Apply(new List<int> { rope.Id, hp.Id, burn.Id, notable.Id }, s);
+
+            var fresh = new Stats();
+            Assert.Equal(1f + rope.Value / 100f, s.WeaponMult[Items.Rope], 4);
+            Assert.Equal(fresh.WeaponMult[Items.Sling], s.WeaponMult[Items.Sling]);
+            Assert.Equal(fresh.MaxHp + hp.Value, s.MaxHp, 4);
+            Assert.Equal(fresh.Burn * (1f - burn.Value / 100f), s.Burn, 4);
+            Assert.Equal(fresh.Speed, s.Speed);
+        }
+
+        [Fact]
+        public void KeystonesYieldTheSkillsOfLearnedNodes()
+        {
+            List<SkillNode> branch = BranchNodes(0);
+            SkillNode minor = branch.First(n => n.Kind == NodeKind.Minor);
+            SkillNode notable = branch.First(n => n.Kind == NodeKind.Notable);
+            SkillNode keystone = branch.First(n => n.Kind == NodeKind.Keystone);
+
+            var skills = SkillTree.Keystones(new List<int> { minor.Id, notable.Id, keystone.Id }).ToList();
+
+            Assert.Equal(new List<int> { notable.Keystone, keystone.Keystone }, skills);
+            Assert.All(skills, k => Assert.InRange(k, 0, Skills.Count - 1));
+        }
+
+        [Fact]
+        public void LoadDropsLearnedIdsTheTableDoesNotHold()
+        {
+            Host.PersistentDataPath = Path.Combine(Path.GetTempPath(), "aldemex-skilltree-tests");
+            int kept = BranchNodes(2)[0].Id;
+            SaveStore.Write(new SaveData { treeVersion = 1,
+                skills = new List<int> { 0, kept, SkillTree.Nodes.Count, -2 } });
+
+            SaveData loaded = SaveStore.Load();
+
+            Assert.Equal(new List<int> { kept }, loaded.skills);
+        }
+    }
+}
