@@ -227,7 +227,7 @@ namespace Aldemex
                 // The second loop rises from 0.08 at empty fuel to 0.5 at 100. The third plays
                 // only below 20 fuel and rises from 0.2 to 1 as fuel drops: at 10 fuel it is 0.6.
                 Sfx.SetLoops(0.5f, 0.08f + 0.42f * fuel01, fuel01 < 0.2f ? (1f - fuel01 / 0.2f) * 0.8f + 0.2f : 0f);
-                Music.Play(Game.Room != null && Game.Room.Boss ? Track.Boss : Track.Cave, Game.Room != null && Game.Room.Boss ? 1f : 0.8f);
+                Music.Play(Game.Room != null && Game.Room.Boss ? Track.Boss : Track.Crypt, Game.Room != null && Game.Room.Boss ? 1f : 0.8f);
             }
             // The drip timer stops during cutscenes because of the return above. A drip plays
             // every 3 to 9 s, and only on the title or in a room.
