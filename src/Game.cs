@@ -177,7 +177,7 @@ namespace Aldemex
             playerShadow = Px.Spr(player.transform, "Shadow", Px.Disc, 50, new Color(0f, 0f, 0f, 0.4f));
             playerShadow.transform.localScale = new Vector3(18f / T, 6f / T, 1f);
             playerShadow.transform.localPosition = Px.ToLocal(0f, 12f);
-            playerSr = WorldColor.Apply(Px.Spr(player.transform, "Body", Art.Keeper, 100));
+            playerSr = WorldColor.Apply(Px.Spr(player.transform, "Body", Art.Keeper, 100, Color.white));
             staminaBg = Px.Spr(player.transform, "StaminaBg", Px.White, 1010, new Color(0.03f, 0.02f, 0.06f, 0.85f));
             staminaBg.transform.localScale = new Vector3(24f / T, 5f / T, 1f);
             staminaBg.transform.localPosition = Px.ToLocal(0f, 19f);
