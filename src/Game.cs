@@ -980,7 +980,7 @@ namespace Aldemex
             s.Magnet += 50 * Mathf.Min(lvWisp, 2);
             s.WispFuel += 3 * Mathf.Min(lvWisp, 2);
             if (lvWisp >= 3) s.Heal += 0.5f;
-            s.DmgMult = 1f + 0.2f * lvDmg;
+            s.DmgMult += 0.2f * lvDmg;
             if (Has(6)) s.MaxFuel = 125f;
             s.Hp = Mathf.Min(hp, s.MaxHp);
             s.Fuel = Mathf.Min(fuel, s.MaxFuel);
