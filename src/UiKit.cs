@@ -243,6 +243,198 @@ namespace Aldemex
         // -1 means no node is featured.
         public sealed class SkillGuide { public string Text, Step; public Action Next;
             public string ButtonLabel = "Next"; public int Highlight = -1; }
+
+        // Building blocks. Every position and size is in the 1280x720 reference space; an anchor
+        // is also the pivot, so pos measures from that corner or edge of the parent.
+
+        RectTransform Rect(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax)
+        {
+            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rt.SetParent(parent, false);
+            rt.anchorMin = anchorMin; rt.anchorMax = anchorMax;
+            rt.offsetMin = offsetMin; rt.offsetMax = offsetMax;
+            return rt;
+        }
+
+        RectTransform Stretch(Transform parent, string name) => Rect(parent, name, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+
+        void Place(RectTransform rt, Vector2 anchor, Vector2 pos, Vector2 size)
+        {
+            rt.anchorMin = rt.anchorMax = rt.pivot = anchor;
+            rt.anchoredPosition = pos;
+            rt.sizeDelta = size;
+        }
+
+        Image Img(RectTransform target, Color color)
+        {
+            var img = target.gameObject.AddComponent<Image>();
+            img.color = color;
+            return img;
+        }
+
+        Image Icon(Transform parent, Sprite sprite, Vector2 anchor, Vector2 pos, Vector2 size)
+        {
+            var rt = Rect(parent, "Icon", anchor, anchor, Vector2.zero, Vector2.zero);
+            Place(rt, anchor, pos, size);
+            var img = Img(rt, Color.white);
+            img.sprite = sprite;
+            return img;
+        }
+
+        // Large text (headings, 40 and up) is set in the display face.
+        Text Label(Transform parent, string text, int fontSize, Color color, TextAnchor align, FontStyle style, Vector2 anchor, Vector2 pos, Vector2 size)
+        {
+            var rt = Rect(parent, "Label", anchor, anchor, Vector2.zero, Vector2.zero);
+            Place(rt, anchor, pos, size);
+            var t = rt.gameObject.AddComponent<Text>();
+            t.font = fontSize >= 40 ? display : font;
+            t.fontSize = fontSize;
+            t.fontStyle = style;
+            t.alignment = align;
+            t.color = color;
+            t.text = text;
+            return t;
+        }
+
+        void Shadow(Text t)
+        {
+            var s = t.gameObject.AddComponent<UnityEngine.UI.Shadow>();
+            s.effectColor = new Color(0, 0, 0, .6f);
+            s.effectDistance = new Vector2(2, -2);
+        }
+
+        RectTransform Box(Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, Color fill, Color border)
+        {
+            var rt = Rect(parent, "Box", anchor, anchor, Vector2.zero, Vector2.zero);
+            Place(rt, anchor, pos, size);
+            Img(rt, fill);
+            var o = rt.gameObject.AddComponent<Outline>();
+            o.effectColor = border;
+            o.effectDistance = new Vector2(2, -2);
+            return rt;
+        }
+
+        // A small tag: tinted fill, edge and text in one colour.
+        void Chip(Transform parent, string text, Color color, Vector2 anchor, Vector2 pos, float width)
+        {
+            var box = Box(parent, anchor, pos, new Vector2(width, 22), new Color(color.r, color.g, color.b, .16f), new Color(color.r, color.g, color.b, .7f));
+            box.GetComponent<Outline>().effectDistance = new Vector2(1, -1);
+            Label(box, text, 11, color, TextAnchor.MiddleCenter, FontStyle.Bold, Center, Vector2.zero, new Vector2(width, 22));
+        }
+
+        // A framed track whose fill is returned; SetFill sizes it.
+        RectTransform Bar(Transform parent, Vector2 pos, int width, Color color)
+        {
+            var track = Box(parent, TL, pos, new Vector2(width, 14), CardDark, Line);
+            var fill = Stretch(track, "Fill");
+            Img(fill, color);
+            return fill;
+        }
+
+        void SetFill(RectTransform fill, float fraction) => fill.anchorMax = new Vector2(Mathf.Clamp01(fraction), fill.anchorMax.y);
+
+        // Level pips left to right: the first `level` lit. highlight rings one pip in gold; -1
+        // rings none.
+        void Pips(RectTransform parent, int max, int level, int highlight, Color color, Vector2 anchor, Vector2 pos, int size)
+        {
+            for (int i = 0; i < max; i++)
+                Box(parent, anchor, pos + new Vector2(i * (size + 6), 0), new Vector2(size, size),
+                    i < level ? color : CardDark, i == highlight ? Gold : i < level ? color : Line);
+        }
+
+        // A label on a tinted face with an edge. The delay holds its entrance (UiFx).
+        Button MakeButton(Transform parent, string label, int fontSize, Action onClick, Vector2 anchor, Vector2 pos, Vector2 size, float delay = 0f)
+        {
+            var go = new GameObject("Button", typeof(RectTransform), typeof(Image), typeof(Button));
+            go.transform.SetParent(parent, false);
+            Place((RectTransform)go.transform, anchor, pos, size);
+            go.GetComponent<Image>().color = Color.white;
+            var b = go.GetComponent<Button>();
+            var c = b.colors;
+            c.normalColor = Card;
+            c.highlightedColor = MenuPanelHover;
+            c.selectedColor = MenuPanelSelected;
+            c.pressedColor = Color.Lerp(Card, Gold, .25f);
+            c.disabledColor = CardDark;
+            b.colors = c;
+            if (onClick != null) b.onClick.AddListener(() => { Sfx.Play(Sfx.Click, 0.7f, 0.8f); onClick(); });
+            var o = go.AddComponent<Outline>();
+            o.effectColor = Line;
+            o.effectDistance = new Vector2(2, -2);
+            // The label fills the button, so callers can inset it with offsets.
+            var text = Label(go.transform, label, fontSize, Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Center, Vector2.zero, Vector2.zero).rectTransform;
+            text.anchorMin = Vector2.zero; text.anchorMax = Vector2.one;
+            go.AddComponent<UiFx>().Delay = delay;
+            return b;
+        }
+
+        // A 0..1 slider anchored at its parent's left middle. onChange runs on changes after
+        // the start value is set.
+        Slider MakeSlider(Transform parent, float value, Action<float> onChange, Vector2 pos, Vector2 size)
+        {
+            var go = new GameObject("Slider", typeof(RectTransform), typeof(Slider));
+            go.transform.SetParent(parent, false);
+            var rt = (RectTransform)go.transform;
+            Place(rt, new Vector2(0, .5f), pos, size);
+            var track = Rect(rt, "Track", new Vector2(0, .5f), new Vector2(1, .5f), new Vector2(0, -4), new Vector2(0, 4));
+            Img(track, Line);
+            var fill = Stretch(track, "Fill");
+            Img(fill, Amber);
+            var handle = Rect(rt, "Handle", Vector2.zero, Vector2.up, new Vector2(-7, 0), new Vector2(7, 0));
+            var s = go.GetComponent<Slider>();
+            s.fillRect = fill;
+            s.handleRect = handle;
+            s.targetGraphic = Img(handle, Ink);
+            s.value = value;
+            s.onValueChanged.AddListener(v => onChange(v));
+            return s;
+        }
+
+        // The title logo: Brand.Title in the hand-lettered face, width by LogoHeight. Until the
+        // art can be drawn, the same words stand as a label.
+        void Logo(RectTransform parent, Vector2 pos, float width)
+        {
+            var art = LogoSprite();
+            if (art != null) { Icon(parent, art, TL, pos, new Vector2(width, LogoHeight)).preserveAspect = true; return; }
+            var t = Label(parent, Brand.Title, 72, HdB1, TextAnchor.MiddleCenter, FontStyle.Normal, TL, pos, new Vector2(width, LogoHeight));
+            t.font = titleFont;
+            Shadow(t);
+        }
+
+        // Drawn once, on first use, in the heading ramp (foot dark, top light) over the text's
+        // coverage and cropped to its ink. Null when nothing was drawn.
+        Sprite LogoSprite()
+        {
+            if (logoTried) return logoArt;
+            logoTried = true;
+            const int P = 96;
+            int W = P * Brand.Title.Length + 60, H = P * 2 + 20;
+            var alpha32 = RenderText(Brand.Title, titleFont, P, W, H);
+            int gx0 = W, gx1 = -1, gy0 = H, gy1 = -1;
+            for (int y = 0; y < H; y++)
+                for (int x = 0; x < W; x++)
+                    if (alpha32[y * W + x].a > 0) { gx0 = Mathf.Min(gx0, x); gx1 = Mathf.Max(gx1, x); gy0 = Mathf.Min(gy0, y); gy1 = Mathf.Max(gy1, y); }
+            if (gx1 < 0) return null;
+            int w = gx1 - gx0 + 1, h = gy1 - gy0 + 1;
+            var o = new Color32[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    var c = Color32.Lerp(HdFoot, HdTop, (float)y / Mathf.Max(1, h - 1));
+                    c.a = alpha32[(y + gy0) * W + x + gx0].a;
+                    o[y * w + x] = c;
+                }
+            var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            tex.wrapMode = TextureWrapMode.Clamp;
+            tex.SetPixels32(o); tex.Apply();
+            return logoArt = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(.5f, .5f), 100f);
+        }
+
+        // Hands keyboard and pad focus to go; null clears it.
+        void Select(GameObject go)
+        {
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(go);
+        }
     }
 
     // Subtle title hover: eases in when created, pops a little when selected.
