@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using Aldemex;
@@ -186,6 +187,7 @@ namespace Aldemex
             caption = Label(this.canvas, "", 28, Ink, TextAnchor.MiddleCenter, FontStyle.Normal, new Vector2(.5f, 0), new Vector2(0, 70), new Vector2(1160, 80));
             Shadow(caption);
             title = Label(this.canvas, "", 88, Color.white, TextAnchor.MiddleCenter, FontStyle.Bold, Center, new Vector2(0, 60), new Vector2(1280, 120));
+            title.font = displayBlack;
             subtitle = Label(this.canvas, "", 26, Ink, TextAnchor.MiddleCenter, FontStyle.Normal, Center, new Vector2(0, -20), new Vector2(1280, 40));
             Shadow(subtitle);
             // The hint starts disabled; the reference stays so it can be shown again.
@@ -203,6 +205,25 @@ namespace Aldemex
         }
 
         public bool HudVisible { set => hud.SetActive(value); }
+
+        public void Title(string big, string small, float alpha)
+        {
+            title.text = big;
+            subtitle.text = small;
+            title.color = new Color(1, 1, 1, alpha);
+            subtitle.color = new Color(Ink.r, Ink.g, Ink.b, alpha);
+        }
+
+        public void Caption(string text, float alpha)
+        {
+            caption.text = text;
+            caption.color = new Color(Ink.r, Ink.g, Ink.b, alpha);
+            caption.enabled = !CleanFeed || KeepStoryText;
+        }
+
+        public bool SkipHint { set => skipHint.enabled = value && !CleanFeed; }
+
+        public float FadeAlpha { set => fade.color = new Color(0, 0, 0, value); }
 
         Image vignette, fade;
 
@@ -296,6 +317,75 @@ namespace Aldemex
                 : Px.Hex("#9b5fd0");
         }
 
+        // Hearts and lantern: a health bar with its damage shadow and a tick per heart, the fuel
+        // bar, and the stamina row under them.
+        void BuildVitals()
+        {
+            vitalsPanel = Box(hud.transform, TL, new Vector2(16, -10), new Vector2(266, 58), PlateFill, PlateEdge);
+            heartIcon = Icon(vitalsPanel, Art.HudHeart, TL, new Vector2(10, -5), new Vector2(26, 24));
+            // The damage shadow is the bar's own fill; the health fill lies over it, so the shadow
+            // shows only where health was just lost.
+            hpLag = Bar(vitalsPanel, new Vector2(44, -10), (int)GaugeW, Px.Hex("#ffd0a0"));
+            hpFill = Stretch(hpLag.parent, "Health");
+            Img(hpFill, Px.Hex("#e0443c"));
+            hpTicks = Stretch(hpLag.parent, "Ticks");
+            hpValue = Label(vitalsPanel, "", 14, Ink, TextAnchor.MiddleRight, FontStyle.Bold, TL, new Vector2(214, -7), new Vector2(44, 20));
+            lanternIcon = Icon(vitalsPanel, Art.LanternGauge(GaugeFlame, GaugeOil, 0), TL, new Vector2(12, -30), new Vector2(22, 28));
+            fuelFill = Bar(vitalsPanel, new Vector2(44, -37), (int)GaugeW, Amber);
+            fuelValue = Label(vitalsPanel, "", 14, Ink, TextAnchor.MiddleRight, FontStyle.Bold, TL, new Vector2(214, -34), new Vector2(44, 20));
+            var row = Rect(vitalsPanel, "Stamina", TL, new Vector2(1, 1), new Vector2(0, -80), new Vector2(0, -58));
+            staminaRow = row.gameObject;
+            Label(row, "DASH", 10, Muted, TextAnchor.MiddleLeft, FontStyle.Bold, TL, new Vector2(8, -3), new Vector2(36, 16));
+            staminaFill = Bar(row, new Vector2(44, -3), (int)GaugeW, StaminaReady);
+            staminaTick = Img(Rect(staminaFill.parent, "Tick", BL, TL, new Vector2(-1, -2), new Vector2(1, 2)), Ink);
+            StaminaVisible = false;
+        }
+
+        void SetVitals(Stats s, float fuelHit)
+        {
+            float hp = Mathf.Clamp01(s.Hp / s.MaxHp), fuel = Mathf.Clamp01(s.Fuel / s.MaxFuel);
+            // A fresh loss holds the shadow a moment before it drains.
+            if (hp < hpTarget) hpLagHold = .45f;
+            hpTarget = hp;
+            SetFill(hpFill, hp);
+            hpValue.text = Mathf.CeilToInt(s.Hp) + "/" + Mathf.RoundToInt(s.MaxHp);
+            int hearts = Mathf.RoundToInt(s.MaxHp);
+            if (hearts != hpTickMax)
+            {
+                hpTickMax = hearts;
+                foreach (Transform t in hpTicks) UnityEngine.Object.Destroy(t.gameObject);
+                for (int i = 1; i < hearts; i++)
+                {
+                    float x = i / (float)hearts;
+                    Img(Rect(hpTicks, "Tick", new Vector2(x, 0), new Vector2(x, 1), Vector2.zero, new Vector2(1, 0)), new Color(0, 0, 0, .45f));
+                }
+            }
+            SetFill(fuelFill, fuel);
+            fuelValue.text = Mathf.CeilToInt(fuel * 100f) + "%";
+            // Flame and oil step down with the fuel: full shows 5 and 7, any fuel at all at least
+            // 1 and 1.
+            GaugeFlame = Mathf.CeilToInt(fuel * Art.GaugeFlameMax);
+            GaugeOil = Mathf.CeilToInt(fuel * Art.GaugeOilMax);
+            bool low = hp < .3f, lowF = fuel < .25f;
+            if ((low && !lowHp) || (lowF && !lowFuel)) Sfx.Play(Sfx.Blip, .5f, .7f);
+            lowHp = low; lowFuel = lowF;
+            hpValue.color = low ? StaminaRefused : Ink;
+            fuelValue.color = lowF ? StaminaRefused : Ink;
+            // A hit that costs fuel flashes the bar white.
+            fuelFill.GetComponent<Image>().color = Color.Lerp(lowF ? StaminaRefused : Amber, Color.white, fuelHit);
+        }
+
+        void UpdateVitals()
+        {
+            float dt = Time.unscaledDeltaTime;
+            hpLagHold -= dt;
+            // Healing lifts the shadow at once; a loss drains it after the hold.
+            if (hpLagFrac < hpTarget || hpLagHold <= 0f) hpLagFrac = Mathf.Max(hpTarget, hpLagFrac - dt * .8f);
+            SetFill(hpLag, hpLagFrac);
+            heartIcon.rectTransform.localScale = Vector3.one * (lowHp ? 1f + .15f * Mathf.Abs(Mathf.Sin(Time.unscaledTime * 6f)) : 1f);
+            lanternIcon.sprite = Art.LanternGauge(GaugeFlame, GaugeOil, Mathf.FloorToInt(Time.unscaledTime * 5f));
+        }
+
         public void SetSlots(IList<Held> weapons, int weaponOpen, IList<Held> tools, int toolOpen, IList<Held> spells, int spellOpen)
         {
             // Destroy takes effect at the end of the frame, so the old slots vanish while the new
@@ -339,12 +429,91 @@ namespace Aldemex
                 Icon(box, Art.Lock, Center, Vector2.zero, new Vector2(size * .55f, size * .55f)).color = new Color(1, 1, 1, .35f);
         }
 
+        // The gift between rooms: one card per offer. A click answers pick with the card's index;
+        // the keys 1 to 3 are read by the caller.
+        public void GiftCards(List<Offer> offers, Func<int, int> level, Func<ItemKind, int> freeSlots, Action<int> pick)
+        {
+            var content = OpenScreen(0.82f);
+            Shadow(Label(content, "A freed light offers a gift", 44, Gold, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0, -50), new Vector2(1000, 56)));
+            Label(content, "Choose one: click a card, or press 1, 2 or 3.", 17, Muted, TextAnchor.MiddleCenter, FontStyle.Italic, Top, new Vector2(0, -112), new Vector2(900, 24));
+            for (int i = 0; i < offers.Count; i++)
+            {
+                int k = i;
+                Offer o = offers[i];
+                ItemDef d = o.IsSupply ? null : Items.Get(o.Id);
+                int s = o.IsSupply ? Supplies.Index(o.Id) : 0;
+                Color c = d == null ? SupplyColor : o.ToLevel == d.Max ? Gold : KindColor(d.Kind);
+                // Cards sit 330 apart around the centre; the button's own label is the key, at the foot.
+                var b = MakeButton(content, (i + 1).ToString(), 20, () => pick(k), Center, new Vector2((i - (offers.Count - 1) / 2f) * 330f, -40), new Vector2(300, 420), 0.1f + i * 0.05f);
+                b.GetComponent<Outline>().effectColor = c;
+                b.GetComponentInChildren<Text>().rectTransform.offsetMax = new Vector2(0, -380);
+                var card = (RectTransform)b.transform;
+                Icon(card, Px.Disc, Top, new Vector2(0, -20), new Vector2(110, 110)).color = new Color(c.r, c.g, c.b, .18f);
+                Icon(card, d == null ? Art.SupplyIcon[s] : d.Icon, Top, new Vector2(0, -30), new Vector2(90, 90));
+                Label(card, d == null ? Supplies.Name[s] : d.Name, 24, Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0, -136), new Vector2(280, 32));
+                Chip(card, d == null ? "SUPPLY" : d.Kind.ToString().ToUpperInvariant(), c, Top, new Vector2(0, -174), 120f);
+                string step = d == null ? "" : o.ToLevel == 1 ? "New" : o.ToLevel == d.Max ? "Mastery: " + d.Mastery : "Level " + o.ToLevel;
+                Label(card, step, 18, c, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0, -206), new Vector2(280, 24));
+                // The level line the gift goes to; the mastery's prefix is already said above.
+                Label(card, d == null ? Supplies.Text[s] : d.Levels[o.ToLevel - 1].Replace("MASTERY  ", ""), 17, Ink, TextAnchor.UpperCenter, FontStyle.Normal, Top, new Vector2(0, -240), new Vector2(264, 90));
+                if (i == 0) Select(b.gameObject);
+                if (d == null) continue;
+                // Pips: the levels held, with the one this gift brings ringed in gold.
+                Pips(card, d.Max, level(o.Id), o.ToLevel - 1, c, Top, new Vector2(-(d.Max - 1) * 10f, -336), 14);
+                if (o.ToLevel == 1)
+                    Label(card, "Takes a free slot  ·  " + freeSlots(d.Kind) + " open", 13, Muted, TextAnchor.MiddleCenter, FontStyle.Italic, Top, new Vector2(0, -358), new Vector2(280, 18));
+            }
+        }
+
         public void SetLocation(string chapterName, string roomName)
         {
             // Invariant upper-casing keeps the letters the same whatever the culture, and the
             // separator is widened. chapterName must not be null.
             chapter.text = chapterName.ToUpperInvariant().Replace(" · ", "  ·  ");
             room.text = roomName;
+            FitPlaque();
+        }
+
+        // The location plaque, top right: the chapter over a rule with a diamond, the room's
+        // name, and the lights carried.
+        void BuildPlaque()
+        {
+            plaque = Box(hud.transform, TR, new Vector2(-16, -10), new Vector2(300, 78), PlateFill, PlateEdge);
+            chapter = Label(plaque, "", 12, Amber, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0, -6), new Vector2(280, 16));
+            chapter.font = display;
+            plaqueRule = Rect(plaque, "Rule", Top, Top, new Vector2(-60, -27), new Vector2(60, -26));
+            Img(plaqueRule, new Color(Gold.r, Gold.g, Gold.b, .5f));
+            plaqueDiamond = Rect(plaque, "Diamond", Top, Top, new Vector2(-3, -30), new Vector2(3, -24));
+            plaqueDiamond.localRotation = Quaternion.Euler(0, 0, 45);
+            Img(plaqueDiamond, Gold);
+            room = Label(plaque, "", 20, Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0, -30), new Vector2(280, 26));
+            room.font = display; Shadow(room);
+            lightsIcon = Icon(plaque, Art.Wisp, Top, new Vector2(0, -57), new Vector2(16, 16));
+            lights = Label(plaque, "", 13, Px.Hex("#ffd36a"), TextAnchor.MiddleLeft, FontStyle.Bold, Top, new Vector2(0, -56), new Vector2(140, 18));
+        }
+
+        // Sizes the plaque to its longest line, estimated from the character counts as the
+        // objective is, within 220..560.
+        void FitPlaque()
+        {
+            float w = Mathf.Clamp(Mathf.Max(chapter.text.Length * 8.2f, room.text.Length * 12f) + 40f, 220f, 560f);
+            plaque.sizeDelta = new Vector2(w, plaque.sizeDelta.y);
+            chapter.rectTransform.sizeDelta = new Vector2(w - 20, 16);
+            room.rectTransform.sizeDelta = new Vector2(w - 20, 26);
+            plaqueRule.offsetMin = new Vector2(-w * .3f, -27);
+            plaqueRule.offsetMax = new Vector2(w * .3f, -26);
+            // The icon and the count are centred as one pair, 22 for the icon and ~8 a character.
+            float run = 22f + plaqueLights.Length * 8f;
+            lightsIcon.rectTransform.anchoredPosition = new Vector2(-run / 2f + 8f, -57);
+            lights.rectTransform.anchoredPosition = new Vector2(-run / 2f + 22f + 70f, -56);
+        }
+
+        void SetLightsCarried(int lightsFreed)
+        {
+            string text = lightsFreed == 1 ? "1 light" : lightsFreed + " lights";
+            // Rebuilt only when the count changes, since this runs every frame.
+            if (text == plaqueLights) return;
+            plaqueLights = lights.text = text;
             FitPlaque();
         }
 
@@ -490,5 +659,49 @@ namespace Aldemex
         // Play-state gauges.
         public int GaugeFlame { get; private set; } = 5;
         public int GaugeOil { get; private set; } = 7;
+
+        // The heading's and the logo's textures as PNG files; false when nothing was drawn to write.
+        public bool ExportHeading(string text, int px, bool rule, string pngPath) => WritePng(HeadingSprite(text, px, rule, out _), pngPath);
+
+        public bool ExportLogo(string pngPath) => WritePng(LogoSprite(), pngPath);
+
+        static bool WritePng(Sprite sprite, string pngPath)
+        {
+            if (sprite == null) return false;
+            File.WriteAllBytes(pngPath, sprite.texture.EncodeToPNG());
+            return true;
+        }
+
+        // The text's coverage, w×h from the bottom row up: a Text on its own camera, drawn into a
+        // texture that is read back.
+        Color32[] RenderText(string text, Font font, int px, int w, int h)
+        {
+            var target = new RenderTexture(w, h, 0);
+            var cam = new GameObject("TextCamera").AddComponent<Camera>();
+            cam.orthographic = true;
+            cam.clearFlags = CameraClearFlags.SolidColor;
+            cam.backgroundColor = Color.clear;
+            cam.targetTexture = target;
+            var canvas = new GameObject("TextCanvas", typeof(Canvas)).GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.worldCamera = cam;
+            var t = Label(canvas.transform, text, px, Color.white, TextAnchor.MiddleCenter, FontStyle.Normal, Center, Vector2.zero, new Vector2(w, h));
+            t.font = font;
+            t.horizontalOverflow = HorizontalWrapMode.Overflow;
+            Canvas.ForceUpdateCanvases();
+            cam.Render();
+            var was = RenderTexture.active;
+            RenderTexture.active = target;
+            var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+            RenderTexture.active = was;
+            cam.targetTexture = null;
+            UnityEngine.Object.Destroy(cam.gameObject);
+            UnityEngine.Object.Destroy(canvas.gameObject);
+            UnityEngine.Object.Destroy(target);
+            var alpha = tex.GetPixels32();
+            UnityEngine.Object.Destroy(tex);
+            return alpha;
+        }
     }
 }
