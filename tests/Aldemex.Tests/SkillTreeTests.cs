@@ -6,13 +6,8 @@ using Xunit;
 
 namespace Aldemex.Tests
 {
-    public class SkillTreeTests
+    public class SkillTreeTests : EngineTests
     {
-        public SkillTreeTests()
-        {
-            Host.Reset();
-        }
-
         static List<SkillNode> BranchNodes(int b)
         {
             return SkillTree.Nodes.Where(n => n.Branch == b).ToList();
@@ -74,7 +69,6 @@ namespace Aldemex.Tests
         [Fact]
         public void LoadDropsLearnedIdsTheTableDoesNotHold()
         {
-            Host.PersistentDataPath = Path.Combine(Path.GetTempPath(), "aldemex-skilltree-tests");
             int kept = BranchNodes(2)[0].Id;
             SaveStore.Write(new SaveData { treeVersion = 1,
                 skills = new List<int> { 0, kept, SkillTree.Nodes.Count, -2 } });
