@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace Aldemex
@@ -9,7 +8,6 @@ namespace Aldemex
     /// </summary>
     public static class Music
     {
-        const int Rate = 44100;
         const float Tau = Mathf.PI * 2f;
 
         /// <summary> Indexed by Track. </summary>
@@ -23,17 +21,17 @@ namespace Aldemex
             float[] menu = { 220f, 261.63f, 329.63f, 261.63f, 220f, 261.63f, 392f, 329.63f,
                 349.23f, 293.66f, 261.63f, 246.94f, 220f, 0f, 329.63f, 0f };
             // A soft A minor drone under a slow arpeggio, two notes a second.
-            sources[(int)Track.Menu] = Loop(go, MakeLoop("music_menu", 8f, t =>
+            sources[(int)Track.Menu] = Sfx.Loop(go, Sfx.MakeLoop("music_menu", 8f, t =>
                 (Mathf.Sin(Tau * 110f * t) * 0.12f + Mathf.Sin(Tau * 164.81f * t) * 0.06f) * (0.8f + 0.2f * Mathf.Sin(Tau * 0.25f * t))
                 + Notes(t, 0.5f, menu, 0.35f) * 0.2f));
             float[] bells = { 293.66f, 0f, 349.23f, 0f, 440f, 0f, 277.18f, 0f };
             // A low D drone that breathes, and a far bell every 3 s.
-            sources[(int)Track.Crypt] = Loop(go, MakeLoop("music_crypt", 12f, t =>
+            sources[(int)Track.Crypt] = Sfx.Loop(go, Sfx.MakeLoop("music_crypt", 12f, t =>
                 (Mathf.Sin(Tau * 73.42f * t) * 0.2f + Mathf.Sin(Tau * 110f * t) * 0.08f) * (0.7f + 0.3f * Mathf.Sin(Tau * t / 6f))
                 + Notes(t, 1.5f, bells, 0.8f) * 0.15f));
             float[] riff = { 82.41f, 82.41f, 164.81f, 82.41f, 87.31f, 82.41f, 164.81f, 98f };
             // An overdriven E ostinato on eighths over a thump on every beat.
-            sources[(int)Track.Boss] = Loop(go, MakeLoop("music_boss", 8f, t => {
+            sources[(int)Track.Boss] = Sfx.Loop(go, Sfx.MakeLoop("music_boss", 8f, t => {
                 float u = t % 0.5f;
                 float thump = Mathf.Sin(Tau * (45f + 40f * Mathf.Exp(-u / 0.02f)) * u) * Mathf.Exp(-u / 0.08f);
                 return Mathf.Clamp(Notes(t, 0.25f, riff, 0.12f) * 4f, -1f, 1f) * 0.15f + thump * 0.35f
@@ -65,29 +63,6 @@ namespace Aldemex
             int i = (int)(t / step);
             float u = t - i * step, f = freqs[i % freqs.Length];
             return f > 0f ? Mathf.Sin(Tau * f * u) * Mathf.Min(u / 0.01f, 1f) * Mathf.Exp(-u / decay) : 0f;
-        }
-
-        static AudioSource Loop(GameObject go, AudioClip clip)
-        {
-            var s = go.AddComponent<AudioSource>();
-            // Starts silent; only Tick changes the volume.
-            s.clip = clip; s.loop = true; s.volume = 0f; s.playOnAwake = false; s.Play();
-            return s;
-        }
-
-        // Seamless loop, as Sfx makes its loops: the tail is blended into the head.
-        static AudioClip MakeLoop(string name, float seconds, Func<float, float> f)
-        {
-            int n = (int)(seconds * Rate);
-            int xfade = Rate / 5;
-            var raw = new float[n + xfade];
-            for (int i = 0; i < raw.Length; i++) raw[i] = f(i / (float)Rate);
-            var d = new float[n];
-            for (int i = 0; i < n; i++)
-                d[i] = Mathf.Clamp(i < xfade ? Mathf.Lerp(raw[n + i], raw[i], i / (float)xfade) : raw[i], -1f, 1f);
-            var clip = AudioClip.Create(name, n, 1, Rate, false);
-            clip.SetData(d, 0);
-            return clip;
         }
     }
 }

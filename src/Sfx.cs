@@ -90,7 +90,7 @@ namespace Aldemex
             Debug.Log("[LB] Audio ready: 33 one-shots, 3 loops, 3 music tracks (placeholder synth)");
         }
 
-        static AudioSource Loop(GameObject go, AudioClip clip)
+        internal static AudioSource Loop(GameObject go, AudioClip clip)
         {
             var s = go.AddComponent<AudioSource>();
             // Loops always run and start silent; only SetLoops changes their volume.
@@ -154,7 +154,7 @@ namespace Aldemex
 
         // Seamless loop: the last `xfade` samples are blended into
         // the head so the wrap point has no discontinuity.
-        static AudioClip MakeLoop(string name, float seconds, Func<float, float> f)
+        internal static AudioClip MakeLoop(string name, float seconds, Func<float, float> f)
         {
             int n = (int)(seconds * Rate);
             // 8820 samples, a fifth of a second.
