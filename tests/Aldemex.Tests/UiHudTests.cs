@@ -6,25 +6,8 @@ using Xunit;
 
 namespace Aldemex.Tests
 {
-    public class UiHudTests
+    public class UiHudTests : UiFixture
     {
-        readonly Transform root;
-        readonly Ui ui;
-
-        public UiHudTests()
-        {
-            Host.Reset();
-            Art.Load();
-            root = new GameObject("Aldemex").transform;
-            ui = new Ui(root);
-        }
-
-        static IEnumerable<T> All<T>(Transform t)
-        {
-            foreach (T c in t.GetComponents<T>()) yield return c;
-            foreach (Transform child in t)
-                foreach (T c in All<T>(child)) yield return c;
-        }
 
         [Fact]
         public void LowerFuelNeverRaisesTheLanternGauge()

@@ -7,27 +7,30 @@ using Xunit;
 
 namespace Aldemex.Tests
 {
-    public class UiKitTests
+    /// <summary> A Ui as GameRoot.Awake builds it, on a fresh engine. </summary>
+    public abstract class UiFixture
     {
-        readonly Transform root;
-        readonly Ui ui;
+        protected readonly Transform root;
+        protected readonly Ui ui;
 
-        public UiKitTests()
+        protected UiFixture()
         {
             Host.Reset();
-            // As GameRoot.Awake builds it.
             Art.Load();
             root = new GameObject("Aldemex").transform;
             ui = new Ui(root);
         }
 
-        static IEnumerable<T> All<T>(Transform t)
+        protected static IEnumerable<T> All<T>(Transform t)
         {
             foreach (T c in t.GetComponents<T>()) yield return c;
             foreach (Transform child in t)
                 foreach (T c in All<T>(child)) yield return c;
         }
+    }
 
+    public class UiKitTests : UiFixture
+    {
         List<Button> Buttons() => All<Button>(root).Where(b => b.gameObject.activeInHierarchy).ToList();
 
         [Fact]
