@@ -65,15 +65,15 @@ namespace Player
             return lines;
         }
 
-        /// <summary>The shown, interactable button whose label is that text, or null.</summary>
+        /// <summary>The shown, interactable button with that label, else the first with that text in it, or null.</summary>
         public static Button Find(string label)
         {
-            var found = new List<Button>();
+            var found = new List<(Button button, string text)>();
             foreach (GameObject go in Host.Roots) Walk(go.transform, 1f, null, found);
-            return found.Find(b => Label(b) == label);
+            return found.Find(f => f.text == label && Label(f.button) == label).button ?? found.Find(f => f.text == label).button;
         }
 
-        static void Walk(Transform t, float alpha, List<string> lines, List<Button> buttons, Text label = null)
+        static void Walk(Transform t, float alpha, List<string> lines, List<(Button, string)> texts, Button owner = null, Text label = null)
         {
             if (!t.gameObject.activeSelf) return;
             var group = t.GetComponent<CanvasGroup>();
@@ -82,13 +82,16 @@ namespace Player
             var button = t.GetComponent<Button>();
             if (button != null && button.enabled && (label = button.GetComponentInChildren<Text>()) != null)
             {
+                owner = button.interactable ? button : null;
                 lines?.Add("[" + label.text + "]" + (button.interactable ? "" : " (not interactable)"));
-                if (button.interactable) buttons?.Add(button);
             }
             var text = t.GetComponent<Text>();
-            if (text != null && text != label && text.enabled && text.color.a * alpha > 0f && !string.IsNullOrWhiteSpace(text.text))
-                lines?.Add(text.text.Replace('\n', ' '));
-            foreach (Transform child in t) Walk(child, alpha, lines, buttons, label);
+            if (text != null && text.enabled && text.color.a * alpha > 0f && !string.IsNullOrWhiteSpace(text.text))
+            {
+                if (owner != null) texts?.Add((owner, text.text));
+                if (text != label) lines?.Add(text.text.Replace('\n', ' '));
+            }
+            foreach (Transform child in t) Walk(child, alpha, lines, texts, owner, label);
         }
 
         static string Label(Button b) => b.GetComponentInChildren<Text>()?.text;
