@@ -105,7 +105,7 @@ namespace Aldemex.Tests
             Shows("Paused");
             Do("click Leave (resume at the checkpoint)", "wait 0.3", "click Leave", "wait 0.3");
             Assert.Equal(Mode.Title, Root.Mode);
-            Shows("LUMAHEART", "[Continue]");
+            Shows(Brand.Title, "[Continue]");
             SaveData saved = SaveStore.Load();
             Assert.True(saved.runActive);
             Assert.Equal(0, saved.runRoom);
@@ -131,7 +131,7 @@ namespace Aldemex.Tests
             Do("press Escape");
             for (int i = 0; i < 40 && Root.Mode != Mode.Title; i++) Do("wait 0.1");
             Do("wait 0.3");
-            Shows("LUMAHEART", "[Continue]");
+            Shows(Brand.Title, "[Continue]");
 
             Do("click Continue", "wait 0.2");
             Assert.Equal(2, Root.RoomIndex);

@@ -340,7 +340,7 @@ namespace Aldemex.Tests
             Boot();
             Do("wait 0.5");
             // The journey screen, at the Hall of Names, with the old tree refunded (120 embers).
-            Assert.Contains("LUMAHEART", Screen);
+            Assert.Contains(Brand.Title, Screen);
             Assert.Contains("Act I · Stage 2 · The First Dash Checkpoint: Hall of Names 125 embers", Screen);
             Assert.Contains("[Edda's Hearth]", Screen);
             Assert.Contains("[Replay the opening]", Screen);
