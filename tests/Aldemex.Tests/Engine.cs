@@ -31,7 +31,7 @@ namespace Aldemex.Tests
         /// <summary>Boots the game as the Player does.</summary>
         protected static void Boot() => Driver.Boot();
 
-        /// <summary>Runs Player commands: wait, press, hold, click, click LABEL.</summary>
+        /// <summary>Runs Player commands: wait, press, hold, click, click LABEL, drag NAME VALUE.</summary>
         protected void Do(params string[] commands)
         {
             foreach (string c in commands) Driver.Do(c, Out);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Player;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Aldemex.Tests
@@ -51,22 +50,8 @@ namespace Aldemex.Tests
 
         static bool ShowsText(string part) => Screen.Any(l => l.Contains(part));
 
-        static IEnumerable<T> Shown<T>(Transform t) where T : Component
-        {
-            if (!t.gameObject.activeSelf) yield break;
-            foreach (T c in t.GetComponents<T>()) yield return c;
-            foreach (Transform child in t)
-                foreach (T c in Shown<T>(child)) yield return c;
-        }
-
-        static IEnumerable<T> Shown<T>() where T : Component => Host.Roots.SelectMany(go => Shown<T>(go.transform));
-
-        /// <summary>Clicks a skill tree node, which shows an icon and no label: nodes are built in table order.</summary>
-        void ClickNode(int id)
-        {
-            Shown<Button>().Where(b => b.name == "Skill").ElementAt(id).onClick.Invoke();
-            Host.Frame();
-        }
+        /// <summary>Clicks a skill tree node, which shows an icon and no label: nodes are built in table order, from [Skill 1].</summary>
+        void ClickNode(int id) => Do("click Skill " + (id + 1));
 
         [Fact]
         public void EscPausesPlayAndLeavingReturnsToTheJourneyScreen()
@@ -257,7 +242,7 @@ namespace Aldemex.Tests
             Do("wait 0.3", "click Skill Tree", "wait 0.3");
             Assert.True(ShowsText("The skill tree opens after you complete Act I."));
             Assert.True(ShowsText("You have 3 skill points waiting."));
-            Assert.DoesNotContain(Shown<Button>(), b => b.name == "Skill");
+            Assert.DoesNotContain("[Skill 1]", Screen);
             Do("click Back", "wait 0.3");
             Shows("[STORY MODE]");
         }
@@ -348,8 +333,7 @@ namespace Aldemex.Tests
             Shows("Settings", "Music", "Sound effects", "Lantern fire", "Ambience", "[Display:  Fullscreen   (click to switch)]");
 
             // Dragging the first slider, the music volume.
-            Shown<Slider>().First().value = 0.35f;
-            Do("wait 0.1");
+            Do("drag Slider 1 0.35", "wait 0.1");
             Shows("35%");
             Assert.Equal(0.35f, Sfx.MusicVol);
 
