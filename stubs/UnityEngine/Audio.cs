@@ -101,8 +101,8 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Samples per channel in one 1/60 s frame while capturing.</summary>
-        public static int GetSampleCountForCaptureFrame() => started ? AudioSettings.outputSampleRate / 60 : 0;
+        /// <summary>Samples per channel in one frame while capturing: 1/captureFramerate s, or 1/60 s when that is not set.</summary>
+        public static int GetSampleCountForCaptureFrame() => started ? AudioSettings.outputSampleRate / (Time.captureFramerate > 0 ? Time.captureFramerate : 60) : 0;
 
         public static bool Render(NativeArray<float> buffer)
         {
