@@ -980,7 +980,7 @@ namespace Aldemex
             s.Magnet += 50 * Mathf.Min(lvWisp, 2);
             s.WispFuel += 3 * Mathf.Min(lvWisp, 2);
             if (lvWisp >= 3) s.Heal += 0.5f;
-            s.DmgMult += 0.2f * lvDmg;
+            s.DmgMult = 1f + 0.2f * lvDmg;
             if (Has(6)) s.MaxFuel = 125f;
             s.Hp = Mathf.Min(hp, s.MaxHp);
             s.Fuel = Mathf.Min(fuel, s.MaxFuel);
@@ -1302,7 +1302,7 @@ namespace Aldemex
 
         float SpellPow { get { return S.SpellPower * (Has(17) ? 1.25f : 1f); } }
         float WeaponDmg(int id) { return S.WeaponMult[id] * (id == 0 && Has(14) ? 1.5f : 1f); }
-        float DamageMult { get { return S.DmgMult * (rageTime > 0f ? rageMult : 1f); } }
+        float DamageMult { get { return S.Dmg * S.DmgMult * (rageTime > 0f ? rageMult : 1f); } }
         /// <summary>
         /// Haste and attack speed each divide cooldowns: haste 0.4 with AttackSpeed 0.2 and Has(12)
         /// gives 1 / 1.4 / 1.3 ≈ 0.55.

@@ -182,7 +182,8 @@ namespace Aldemex
                 float v = n.Value;
                 switch (n.Stat)
                 {
-                    case TreeStat.DamagePct:      s.DmgMult     += v / 100f; break;
+                    // Damage goes on Dmg, which Upgrades.Apply has raised and RecomputeStats keeps.
+                    case TreeStat.DamagePct:      s.Dmg         *= 1f + v / 100f; break;
                     case TreeStat.Ignite:         s.Ignite      += v; break;
                     case TreeStat.Crit:           s.Crit        += v; break;
                     case TreeStat.AttackSpeedPct: s.AttackSpeed += v / 100f; break;

@@ -278,6 +278,10 @@ namespace Aldemex.Tests
             Assert.Equal(new List<int> { first.Id }, saved.skills);
             Assert.Equal(2, saved.skillPoints);
             Shows("2 skill points", "Learned.");
+            // The learned damage reaches the menu card's Damage figure.
+            Do("click Back", "wait 0.4");
+            Shows("Damage", (1f + first.Value / 100f).ToString("0.0#"));
+            Do("click Skill Tree", "wait 0.4");
 
             ClickNode(second.Id);
             Do("wait 0.4", "click Learn", "wait 0.4");

@@ -241,6 +241,44 @@ namespace Aldemex.Tests
             Assert.Equal(3, saved.runLevels.Sum());
         }
 
+        /// <summary>Continues the saved attempt and returns what the first weapon hit takes from an enemy.</summary>
+        float FirstHit()
+        {
+            Do("click Continue", "wait 1.2");
+            WaitUntil(() => Root.Mode == Mode.Dialogue, 3f);
+            ReadOn();
+            for (int i = 0; i < 600; i++, Do("wait 0.016"))
+                foreach (Enemy e in Game.Enemies) if (e.Hp < e.MaxHp) return e.MaxHp - e.Hp;
+            return 0f;
+        }
+
+        [Fact]
+        public void KeenEdgeBoughtAtTheHearthMakesEachHitTakeMore()
+        {
+            Action<SaveData> bonePit = s =>
+            {
+                s.prologueDone = s.dashUnlocked = s.dashTutorialDone = s.hearthTutorialDone = true;
+                s.embers = 25;
+                s.runActive = true;
+                s.runRoom = 4;
+                s.runItems = new List<int> { Items.Knife };
+                s.runLevels = new List<int> { 1 };
+            };
+            Seed(bonePit);
+            Boot();
+            Do("wait 0.5");
+            float plain = FirstHit();
+            Assert.True(plain > 0f);
+
+            Host.Reset();
+            Seed(bonePit);
+            Boot();
+            Do("wait 0.5", "click Edda's Hearth", "wait 0.5", "click Buy  ·  25", "wait 0.5");
+            Assert.Equal(1, SaveStore.Load().upgrades[2]);
+            Do("click Back", "wait 0.5");
+            Assert.Equal(1.5f * plain, FirstHit(), 3);
+        }
+
         [Fact]
         public void AFirstLossAtTheCinderWardenTeachesTheHearthThenDefeatOffersTryAgainAtTheCheckpoint()
         {

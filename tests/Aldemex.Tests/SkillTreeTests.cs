@@ -40,9 +40,10 @@ namespace Aldemex.Tests
             SkillNode rope = SkillTree.Nodes.First(n => n.Stat == TreeStat.RopePct);
             SkillNode hp = SkillTree.Nodes.First(n => n.Stat == TreeStat.MaxHp);
             SkillNode burn = SkillTree.Nodes.First(n => n.Stat == TreeStat.BurnSlowerPct);
+            SkillNode dmg = SkillTree.Nodes.First(n => n.Stat == TreeStat.DamagePct);
             SkillNode notable = SkillTree.Nodes.First(n => n.Kind == NodeKind.Notable);
             var s = new Stats();
-            SkillTree.Apply(new List<int> { rope.Id, hp.Id, burn.Id, notable.Id }, s);
+            SkillTree.Apply(new List<int> { rope.Id, hp.Id, burn.Id, dmg.Id, notable.Id }, s);
 
             var fresh = new Stats();
             Assert.Equal(1f + rope.Value / 100f, s.WeaponMult[Items.Rope], 4);
@@ -50,6 +51,9 @@ namespace Aldemex.Tests
             Assert.Equal(fresh.MaxHp + hp.Value, s.MaxHp, 4);
             Assert.Equal(fresh.Burn * (1f - burn.Value / 100f), s.Burn, 4);
             Assert.Equal(fresh.Speed, s.Speed);
+            // Damage goes on Dmg, which RecomputeStats keeps while it sets DmgMult from the items.
+            Assert.Equal(fresh.Dmg * (1f + dmg.Value / 100f), s.Dmg, 4);
+            Assert.Equal(fresh.DmgMult, s.DmgMult);
         }
 
         [Fact]
