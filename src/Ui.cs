@@ -218,7 +218,6 @@ namespace Aldemex
         {
             caption.text = text;
             caption.color = new Color(Ink.r, Ink.g, Ink.b, alpha);
-            caption.enabled = !CleanFeed || KeepStoryText;
         }
 
         public bool SkipHint { set => skipHint.enabled = value && !CleanFeed; }
