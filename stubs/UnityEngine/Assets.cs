@@ -23,8 +23,6 @@ namespace UnityEngine
     {
         private readonly Color[] pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -33,8 +31,6 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-
-        public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
 
         /// <summary>Coordinates outside the texture clamp or repeat by the wrap mode.</summary>
         private int Index(int x, int y)
@@ -51,8 +47,6 @@ namespace UnityEngine
             }
             return y * width + x;
         }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
 
@@ -137,16 +131,12 @@ namespace UnityEngine
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        /// <summary>In pixels from the rect's bottom-left corner, as Unity reports it.</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.FullRect);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture };
     }
 
     public sealed class Shader : Object
@@ -178,9 +168,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-
-        public Shader shader { get; set; }
+        public Material(Shader shader) { }
     }
 
     public class Renderer : Component
@@ -197,7 +185,7 @@ namespace UnityEngine
         public bool flipX { get; set; }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum CameraClearFlags { SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -206,7 +194,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public CameraClearFlags clearFlags { get; set; }
         public RenderTexture targetTexture { get; set; }
         /// <summary>There is no renderer, so nothing is drawn.</summary>
         public void Render() { }

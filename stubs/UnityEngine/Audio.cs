@@ -55,10 +55,8 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool isPlaying { get; private set; }
-
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        /// <summary>There is no audio output, so nothing plays.</summary>
+        public void Play() { }
     }
 
     public class AudioListener : Behaviour

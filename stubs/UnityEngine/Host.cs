@@ -13,7 +13,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<(Object obj, double at)> doomed = new List<(Object, double)>();
+        static readonly List<Object> doomed = new List<Object>();
         static bool endOfFrame;
         static string dataPath;
 
@@ -38,22 +38,20 @@ namespace UnityEngine
         /// <summary>The root GameObjects alive, in creation order.</summary>
         public static List<GameObject> Roots => objects.Where(go => !go.destroyed && go.transform.parent is null).ToList();
 
-        /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods of the game, BeforeSceneLoad ones first.</summary>
+        /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods of the game.</summary>
         public static void Boot(Assembly game)
         {
             var methods = game.GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
-                .Where(x => x.a != null)
-                .OrderBy(x => x.a.loadType == RuntimeInitializeLoadType.BeforeSceneLoad ? 0 : 1);
-            foreach (var (m, _) in methods.ToList())
+                .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null);
+            foreach (MethodInfo m in methods.ToList())
             {
                 try { m.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
 
-        /// <summary>One frame: Start, Update, coroutines, LateUpdate, end-of-frame coroutines, then the due Destroys.</summary>
+        /// <summary>One frame: Start, Update, coroutines, LateUpdate, end-of-frame coroutines, then the Destroys.</summary>
         public static void Frame()
         {
             if (Quitting) return;
@@ -69,17 +67,12 @@ namespace UnityEngine
             endOfFrame = true;
             Resume();
             endOfFrame = false;
-            for (int i = 0; i < doomed.Count; i++)
-                if (doomed[i].at <= Time.now) { doomed[i].obj.Kill(); doomed.RemoveAt(i--); }
+            for (int i = 0; i < doomed.Count; i++) doomed[i].Kill();
+            doomed.Clear();
             objects.RemoveAll(go => go.destroyed);
             behaviours.RemoveAll(mb => mb.destroyed);
             coroutines.RemoveAll(c => c.done);
             Input.EndFrame();
-        }
-
-        public static void Run(int frames)
-        {
-            for (int i = 0; i < frames && !Quitting; i++) Frame();
         }
 
         /// <summary>Runs frames for that many seconds of unscaled time.</summary>
@@ -110,7 +103,7 @@ namespace UnityEngine
             QuitCode = null;
         }
 
-        internal static void Defer(Object obj, float t) => doomed.Add((obj, Time.now + t));
+        internal static void Defer(Object obj) => doomed.Add(obj);
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -142,7 +135,6 @@ namespace UnityEngine
                 {
                     WaitForEndOfFrame _ => Time.frameCount >= c.frame,
                     WaitForSeconds _ => Time.frameCount > c.frame && Time.now + 1e-5 >= c.until,
-                    Coroutine other => other.done,
                     _ => Time.frameCount > c.frame,
                 };
                 if (ready) Step(c);

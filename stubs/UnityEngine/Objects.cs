@@ -14,13 +14,9 @@ namespace UnityEngine
 
         public virtual string name { get; set; } = "";
 
-        public int GetInstanceID() => id;
-
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
-            if (obj != null) Host.Defer(obj, t);
+            if (obj != null) Host.Defer(obj);
         }
 
         public static void DontDestroyOnLoad(Object target) { }
@@ -51,16 +47,12 @@ namespace UnityEngine
         public override bool Equals(object other) => (other == null || other is Object) && this == other as Object;
 
         public override int GetHashCode() => id;
-
-        public override string ToString() => name + " (" + GetType().FullName + ")";
     }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -280,16 +272,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentT; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
-        public void SetAsFirstSibling()
-        {
-            if (parentT is null) return;
-            parentT.children.Remove(this);
-            parentT.children.Insert(0, this);
-        }
+        public Transform parent => parentT;
 
         public IEnumerator GetEnumerator()
         {
@@ -319,8 +302,6 @@ namespace UnityEngine
 
         static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -407,13 +388,11 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
-        public RuntimeInitializeLoadType loadType { get; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 }

@@ -85,14 +85,12 @@ namespace UnityEngine
     /// <summary>Keys and mouse buttons as the host feeds them; the edges last one frame.</summary>
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
 
-        public static bool anyKey => held.Count > 0 || down.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
 
         public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
@@ -112,13 +110,12 @@ namespace UnityEngine
 
         internal static void Release(KeyCode key)
         {
-            if (held.Remove(key)) up.Add(key);
+            held.Remove(key);
         }
 
         internal static void EndFrame()
         {
             down.Clear();
-            up.Clear();
         }
 
         internal static void Reset()
@@ -128,7 +125,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
     public static class Screen
     {

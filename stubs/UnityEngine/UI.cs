@@ -76,9 +76,7 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public float lineSpacing { get; set; } = 1f;
-        public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
@@ -185,12 +183,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; }
         public Graphic targetGraphic { get; set; }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-        }
     }
 
     public class Button : Selectable
@@ -206,17 +198,15 @@ namespace UnityEngine.UI
         float m_Value;
         RectTransform m_FillRect, m_HandleRect;
 
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        /// <summary>Clamped to minValue..maxValue; a change is sent to onValueChanged.</summary>
+        /// <summary>Clamped to 0..1; a change is sent to onValueChanged.</summary>
         public float value
         {
             get => m_Value;
             set
             {
-                float v = Mathf.Clamp(value, minValue, maxValue);
+                float v = Mathf.Clamp01(value);
                 if (v == m_Value) return;
                 m_Value = v;
                 UpdateVisuals();
@@ -228,7 +218,7 @@ namespace UnityEngine.UI
 
         void UpdateVisuals()
         {
-            float t = Mathf.InverseLerp(minValue, maxValue, m_Value);
+            float t = m_Value;
             if (m_FillRect != null) { m_FillRect.anchorMin = Vector2.zero; m_FillRect.anchorMax = new Vector2(t, 1f); }
             if (m_HandleRect != null) { m_HandleRect.anchorMin = new Vector2(t, 0f); m_HandleRect.anchorMax = new Vector2(t, 1f); }
         }
