@@ -5,14 +5,15 @@ using Xunit;
 
 namespace Aldemex.Tests
 {
-    public class AutotestTests
+    public class AutotestTests : EngineTests
     {
         [Fact]
         public void TheGamesOwnSweepPlaysTheDemoThroughAndPasses()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "aldemex-autotest-" + Environment.ProcessId);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            string dir = SaveDir;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            // The settings go to the persistent data folder under HOME: the test's own.
+            start.Environment["HOME"] = dir;
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"),
                 "-lbAutotest", "-lbShots", Path.Combine(dir, "shots"), "-lbSaveDir", dir })
                 start.ArgumentList.Add(a);

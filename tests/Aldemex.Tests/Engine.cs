@@ -11,10 +11,10 @@ using Xunit;
 namespace Aldemex.Tests
 {
     /// <summary>
-    /// Each test starts on a fresh engine and an empty save folder. SaveStore resolves its folder
-    /// once per process, so every test shares this one and empties it.
+    /// Each test starts on a fresh engine and an empty save and settings folder, removed when it
+    /// ends. SaveStore resolves its folder once per process, so every test shares this one.
     /// </summary>
-    public abstract class EngineTests
+    public abstract class EngineTests : IDisposable
     {
         protected static readonly string SaveDir = Path.Combine(Path.GetTempPath(), "aldemex-tests-" + Environment.ProcessId);
         protected static string SavePath => Path.Combine(SaveDir, "aldemex_save.json");
@@ -26,6 +26,11 @@ namespace Aldemex.Tests
             Host.PersistentDataPath = SaveDir;
             if (Directory.Exists(SaveDir)) Directory.Delete(SaveDir, true);
             Directory.CreateDirectory(SaveDir);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(SaveDir)) Directory.Delete(SaveDir, true);
         }
 
         /// <summary>Boots the game as the Player does.</summary>

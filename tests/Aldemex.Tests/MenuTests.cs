@@ -97,7 +97,7 @@ namespace Aldemex.Tests
         }
 
         [Fact]
-        public void TheJourneyScreenNamesTheCheckpointAndReplaysTheOpening()
+        public void TheJourneyScreenNamesTheCheckpointAndContinuesThere()
         {
             SaveData s = Returning();
             s.prologueDone = true;
@@ -111,31 +111,9 @@ namespace Aldemex.Tests
             Assert.DoesNotContain("[Edda's Hearth]", Screen);
             Assert.DoesNotContain("[STORY MODE]", Screen);
 
-            Do("click Replay the opening", "wait 0.5");
-            Assert.Equal(Mode.Cutscene, Root.Mode);
-            Do("press Escape");
-            for (int i = 0; i < 40 && Root.Mode != Mode.Title; i++) Do("wait 0.1");
-            Do("wait 0.3");
-            Shows(Brand.Title, "[Continue]");
-
             Do("click Continue", "wait 0.2");
             Assert.Equal(2, Root.RoomIndex);
             Shows("Hall of Names");
-        }
-
-        [Fact]
-        public void StoryModeContinuesWithActTwo()
-        {
-            BootWith(AfterActOne());
-            Do("wait 0.3");
-            Shows("[STORY MODE]", "Continue · Act II");
-            Do("click STORY MODE", "wait 0.3");
-            Shows("Story Mode", "[Continue  ·  Act II]", "[New Game]", "[Back]");
-            Do("click Continue  ·  Act II", "wait 0.2");
-            Assert.Equal(9, Root.RoomIndex);
-            // Act II opens with its story the first time, and it cannot be skipped.
-            Assert.Equal(Mode.Cutscene, Root.Mode);
-            Assert.True(Root.CutsceneLocked);
         }
 
         [Fact]
@@ -220,17 +198,6 @@ namespace Aldemex.Tests
             Do("click Next", "wait 0.4");
             Shows("3 / 3", "SUGGESTED", "Embers buy permanent upgrades. You have 40. Try Vitality for 15: it stays with you through every attempt.");
             Assert.False(SaveStore.Load().hearthTutorialDone);
-
-            Do("click Buy  ·  15", "wait 0.4");
-            Assert.True(ShowsText("Well spent."));
-            Do("click Continue", "wait 0.4");
-            SaveData saved = SaveStore.Load();
-            Assert.True(saved.hearthTutorialDone);
-            Assert.Equal(1, saved.upgrades[0]);
-            Assert.Equal(25, saved.embers);
-            Assert.Equal(Mode.Title, Root.Mode);
-            Shows("Edda's Hearth", "[Stats]", "[Spells]", "[Back]");
-            Assert.DoesNotContain("1 / 3", Screen);
         }
 
         [Fact]

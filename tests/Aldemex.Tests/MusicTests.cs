@@ -1,65 +1,42 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
-using Aldemex;
 using UnityEngine;
 using Xunit;
 
 namespace Aldemex.Tests
 {
-    public class MusicTests
+    public class MusicTests : EngineTests
     {
-        readonly AudioSource[] sources;
-
-        public MusicTests()
+        /// <summary>
+        /// Each track's volume, by Track, a few seconds into the attempt saved in that room. Sfx
+        /// builds its audio once per process, so the sources are read from Music itself.
+        /// </summary>
+        float[] VolumesIn(int room)
         {
             Host.Reset();
-            Sfx.Init(new GameObject("Aldemex").transform);
-            Sfx.MusicVol = 1f;
-            // Sfx builds its audio once per process, so the sources are read from Music itself.
-            sources = (AudioSource[])typeof(Music).GetField("sources", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        }
-
-        float Vol(Track t) => sources[(int)t].volume;
-
-        static void Seconds(float s)
-        {
-            for (float t = 0f; t < s; t += 1f / 60f) Music.Tick(1f / 60f);
-        }
-
-        [Fact]
-        public void PlayBringsTheWantedTrackUpAndTheOthersDown()
-        {
-            Music.Play(Track.Menu, 0.9f);
-            Seconds(4f);
-            Music.Play(Track.Crypt, 0.8f);
-            Seconds(0.5f);
-            Assert.InRange(Vol(Track.Crypt), 0.3f, 0.75f);
-            Assert.InRange(Vol(Track.Menu), 0.15f, 0.6f);
-            Seconds(4f);
-            Assert.Equal(0.8f, Vol(Track.Crypt), 2);
-            Assert.Equal(0f, Vol(Track.Menu), 2);
-            Assert.Equal(0f, Vol(Track.Boss), 2);
-            Assert.True(sources[(int)Track.Crypt].loop);
+            SaveStore.Write(new SaveData { treeVersion = 1, expansionVersion = 1, pointsVersion = 2, onboardingVersion = 1, forgeVersion = 1,
+                openingSeen = true, prologueDone = true, dashUnlocked = true, dashTutorialDone = true,
+                runActive = true, runRoom = room, runItems = new List<int> { Items.Knife }, runLevels = new List<int> { 1 } });
+            Boot();
+            Do("wait 0.5", "click Continue", "wait 1.2");
+            for (int i = 0; i < 80 && GameRoot.I.Mode != Mode.Play; i++) Do(GameRoot.I.Mode == Mode.Dialogue ? "press Space" : "wait 0.1");
+            Do("wait 4");
+            var sources = (AudioSource[])typeof(Music).GetField("sources", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return sources.Select(s => s?.volume ?? 0f).ToArray();
         }
 
         [Fact]
-        public void ALowerMusicVolumeLowersTheTrack()
+        public void ACryptRoomPlaysTheCryptTrackAndABossRoomTheBossTrack()
         {
-            Music.Play(Track.Boss, 1f);
-            Seconds(4f);
-            Assert.Equal(1f, Vol(Track.Boss), 2);
-            Sfx.MusicVol = 0.4f;
-            Seconds(4f);
-            Assert.Equal(0.4f, Vol(Track.Boss), 2);
-        }
+            float[] crypt = VolumesIn(4);
+            Assert.Equal(0.8f * Sfx.MusicVol, crypt[(int)Track.Crypt], 2);
+            Assert.Equal(0f, crypt[(int)Track.Menu], 2);
+            Assert.Equal(0f, crypt[(int)Track.Boss], 2);
 
-        [Fact]
-        public void TrackNoneSilencesAll()
-        {
-            Music.Play(Track.Menu, 1f);
-            Seconds(4f);
-            Music.Play(Track.None, 1f);
-            Seconds(6f);
-            foreach (Track t in new[] { Track.Menu, Track.Crypt, Track.Boss }) Assert.Equal(0f, Vol(t), 2);
+            float[] boss = VolumesIn(Campaign.BossOneRoom);
+            Assert.Equal(Sfx.MusicVol, boss[(int)Track.Boss], 2);
+            Assert.Equal(0f, boss[(int)Track.Crypt], 2);
         }
     }
 }

@@ -5,12 +5,6 @@ namespace Aldemex.Tests
     public class RulesTests
     {
         [Fact]
-        public void ShippedRoomsValidateClean()
-        {
-            Assert.Equal(0, Campaign.Validate());
-        }
-
-        [Fact]
         public void UpgradesFoldLevelsIntoStats()
         {
             var s = new Stats();

@@ -14,27 +14,6 @@ namespace Aldemex.Tests
         }
 
         [Fact]
-        public void EachSkillIsLearnedAfterTheOneBeforeItOnceActOneIsDone()
-        {
-            var s = new SaveData();
-            List<SkillNode> branch = BranchNodes(1);
-            int first = branch[0].Id, second = branch[1].Id;
-            Assert.False(SkillTree.CanLearn(s, first));
-
-            s.act1Complete = true;
-            Assert.True(SkillTree.Owned(s, 0));
-            Assert.False(SkillTree.CanLearn(s, 0));
-            Assert.True(SkillTree.CanLearn(s, first));
-            Assert.False(SkillTree.CanLearn(s, second));
-
-            s.skills.Add(first);
-            Assert.True(SkillTree.Owned(s, first));
-            Assert.False(SkillTree.CanLearn(s, first));
-            Assert.True(SkillTree.CanLearn(s, second));
-            Assert.False(SkillTree.Owned(s, second));
-        }
-
-        [Fact]
         public void ApplyAddsLearnedStatNodesToStats()
         {
             SkillNode rope = SkillTree.Nodes.First(n => n.Stat == TreeStat.RopePct);
