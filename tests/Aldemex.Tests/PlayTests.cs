@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 namespace Aldemex.Tests
 {
-    /// <summary>Issue 8's play jobs: the opening, the first rooms, gifts, chests, shrines and death.</summary>
+    /// <summary>The play jobs: the opening, the first rooms, gifts, chests, shrines, death and a room's music.</summary>
     public class PlayTests : EngineTests
     {
         static GameRoot Root => GameRoot.I;
@@ -47,6 +48,24 @@ namespace Aldemex.Tests
         void ReadOn()
         {
             for (int i = 0; i < 20 && Root.Mode == Mode.Dialogue; i++) Do("press Space", "wait 0.05");
+        }
+
+        /// <summary>An attempt saved in that room, after the prologue, carrying the knife.</summary>
+        static void Attempt(SaveData s, int room)
+        {
+            s.prologueDone = s.dashUnlocked = s.dashTutorialDone = true;
+            s.runActive = true;
+            s.runRoom = room;
+            s.runItems = new List<int> { Items.Knife };
+            s.runLevels = new List<int> { 1 };
+        }
+
+        /// <summary>Continues the saved attempt and reads the room's dialogue until play resumes.</summary>
+        void ContinueIntoPlay()
+        {
+            Do("click Continue", "wait 1.2");
+            WaitUntil(() => Root.Mode == Mode.Dialogue, 3f);
+            ReadOn();
         }
 
         static int LevelsCarried() => Game.Carried.Sum(h => h.Level) + Game.Spells.Sum(h => h.Level);
@@ -189,14 +208,7 @@ namespace Aldemex.Tests
         [Fact]
         public void AChestRewardAndAGiftPickedByKeyGoIntoTheAttemptTheNextShrineSaves()
         {
-            Seed(s =>
-            {
-                s.prologueDone = s.dashUnlocked = s.dashTutorialDone = true;
-                s.runActive = true;
-                s.runRoom = 4;
-                s.runItems = new List<int> { Items.Knife };
-                s.runLevels = new List<int> { 1 };
-            });
+            Seed(s => Attempt(s, 4));
             Boot();
             Do("wait 0.5");
             Assert.Contains("Act I · Stage 3 · The Stolen Lights Checkpoint: The Bone Pit", Screen);
@@ -244,9 +256,7 @@ namespace Aldemex.Tests
         /// <summary>Continues the saved attempt and returns what the first weapon hit takes from an enemy.</summary>
         float FirstHit()
         {
-            Do("click Continue", "wait 1.2");
-            WaitUntil(() => Root.Mode == Mode.Dialogue, 3f);
-            ReadOn();
+            ContinueIntoPlay();
             for (int i = 0; i < 600; i++, Do("wait 0.016"))
                 foreach (Enemy e in Game.Enemies) if (e.Hp < e.MaxHp) return e.MaxHp - e.Hp;
             return 0f;
@@ -257,12 +267,9 @@ namespace Aldemex.Tests
         {
             Action<SaveData> bonePit = s =>
             {
-                s.prologueDone = s.dashUnlocked = s.dashTutorialDone = s.hearthTutorialDone = true;
+                Attempt(s, 4);
+                s.hearthTutorialDone = true;
                 s.embers = 25;
-                s.runActive = true;
-                s.runRoom = 4;
-                s.runItems = new List<int> { Items.Knife };
-                s.runLevels = new List<int> { 1 };
             };
             Seed(bonePit);
             Boot();
@@ -277,6 +284,35 @@ namespace Aldemex.Tests
             Assert.Equal(1, SaveStore.Load().upgrades[2]);
             Do("click Back", "wait 0.5");
             Assert.Equal(1.5f * plain, FirstHit(), 3);
+        }
+
+        /// <summary>
+        /// Each track's volume, by Track, a few seconds into the attempt saved in that room. Sfx
+        /// builds its audio once per process, so the sources are read from Music itself.
+        /// </summary>
+        float[] VolumesIn(int room)
+        {
+            Host.Reset();
+            Seed(s => Attempt(s, room));
+            Boot();
+            Do("wait 0.5");
+            ContinueIntoPlay();
+            Do("wait 4");
+            var sources = (AudioSource[])typeof(Music).GetField("sources", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return sources.Select(s => s?.volume ?? 0f).ToArray();
+        }
+
+        [Fact]
+        public void ACryptRoomPlaysTheCryptTrackAndABossRoomTheBossTrack()
+        {
+            float[] crypt = VolumesIn(4);
+            Assert.Equal(0.8f * Sfx.MusicVol, crypt[(int)Track.Crypt], 2);
+            Assert.Equal(0f, crypt[(int)Track.Menu], 2);
+            Assert.Equal(0f, crypt[(int)Track.Boss], 2);
+
+            float[] boss = VolumesIn(Campaign.BossOneRoom);
+            Assert.Equal(Sfx.MusicVol, boss[(int)Track.Boss], 2);
+            Assert.Equal(0f, boss[(int)Track.Crypt], 2);
         }
 
         [Fact]
