@@ -666,7 +666,7 @@ namespace Aldemex
                     // This damage is taken straight off Hp rather than through Damage, so it
                     // brings no crit, knockback or burn. The story king's 1 Hp floor is therefore
                     // repeated here.
-                    foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, c.P) < c.R + e.R) { e.Hp -= 0.5f * DamageMult * (1f + 0.25f * spellUps[1]); e.Flash = 0.08f; if (e.Kind == 'k' && !Room.Arena) e.Hp = Mathf.Max(e.Hp, 1f); }
+                    foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, c.P) < c.R + e.R && !Immune(e)) { e.Hp -= 0.5f * DamageMult * (1f + 0.25f * spellUps[1]); e.Flash = 0.08f; if (e.Kind == 'k' && !Room.Arena) e.Hp = Mathf.Max(e.Hp, 1f); }
                     Spark(c.P + UnityEngine.Random.insideUnitCircle * c.R * 0.7f, Px.Hex("#7dffb0"), 2, 30f, 0.5f);
                 }
                 if (c.Life <= 0f) { UnityEngine.Object.Destroy(c.Sr.gameObject); clouds.RemoveAt(i); }
@@ -1660,7 +1660,7 @@ namespace Aldemex
                 {
                     // A burning death spreads to its neighbours.
                     foreach (Enemy o in Enemies)
-                        if (o != e && Vector2.Distance(o.P, e.P) < 40f + o.R)
+                        if (o != e && Vector2.Distance(o.P, e.P) < 40f + o.R && !Immune(o))
                         {
                             o.Hp -= 2f * DamageMult;
                             o.Flash = 0.14f;

@@ -64,6 +64,26 @@ namespace Aldemex.Tests
         }
 
         [Fact]
+        public void AShieldedBellowsTakesNothingFromAPoisonCloud()
+        {
+            // The Poison spell alone, so nothing but its cloud reaches the bellows.
+            game.StartAttempt(new int[6], new List<int>(), new int[4], new List<int> { Items.Poison }, new List<int> { 1 });
+            game.Load(Campaign.Rooms[Campaign.BossTwoRoom]);
+            game.DebugBossHp(0.49f);
+            Step(Vector2.zero);
+            Assert.True(game.BellowsShielded);
+            float hp = game.Boss.Hp;
+            // The Keeper stands at its edge, so the shades that come with the shield gather there.
+            game.P = game.Boss.P + new Vector2(game.Boss.R + 12f, 0f);
+            // A room's spells wait 2 s before their first cast; the cloud then stings for 3 s. The
+            // Keeper's health is kept full through the shades' blows.
+            var clouds = new List<Transform>();
+            for (int i = 0; i < 300; i++) { game.S.Hp = game.S.MaxHp; Step(Vector2.zero); if (clouds.Count == 0) Collect(root, "Poison", clouds); }
+            Assert.NotEmpty(clouds);
+            Assert.Equal(hp, game.Boss.Hp);
+        }
+
+        [Fact]
         public void ARoomWithAccentsGetsThemUnderTheRoomTheSameEachTime()
         {
             RoomDef def = Room("A1-3");
