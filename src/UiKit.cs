@@ -499,8 +499,9 @@ namespace Aldemex
                 for (int i = 0; i < verts.Count; i += 6)
                 {
                     // Corners come from entries 0, 1, 2 and 4 of each six, which is the layout of
-                    // a quad emitted as triangles 0-1-2 and 2-3-0.
-                    var TL = verts[i]; var TR = verts[i + 1]; var BR = verts[i + 2]; var BL = verts[i + 4];
+                    // an image quad emitted bottom-left, top-left, top-right, bottom-right as
+                    // triangles 0-1-2 and 2-3-0.
+                    var BL = verts[i]; var TL = verts[i + 1]; var TR = verts[i + 2]; var BR = verts[i + 4];
                     float top = Mathf.Max(TL.position.y, TR.position.y), bot = Mathf.Min(BL.position.y, BR.position.y);
                     // These are strict tests, so a quad that only touches the edge isn't cut. It
                     // goes whole to the band side when its bottom is at or above the edge.
