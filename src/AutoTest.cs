@@ -1142,6 +1142,8 @@ namespace Aldemex
             Debug.Log(overview);
             if (failures.Count == 0) Debug.Log("[LB] AUTOTEST PASS (" + shotIndex + " screenshots)");
             else Debug.Log("[LB] AUTOTEST FAIL: " + string.Join(" | ", failures));
+            // A trailer still recording stops and closes its CSV and WAV, as its own end does.
+            if (capturing) { capturing = false; StopAllCoroutines(); if (wav != null) { AudioRenderer.Stop(); CloseWav(); } csv.Close(); }
             // The exit code is 0 only when no failure was recorded.
             Application.Quit(failures.Count == 0 ? 0 : 1);
         }

@@ -1875,7 +1875,7 @@ namespace Aldemex
             // w / 6 is integer division, so this weight steps instead of sliding: 1 at wave 5, 2
             // at waves 6 to 11, 3 at waves 12 to 17. At wave 12 the table totals 15, so this kind
             // gets a 20% share.
-            if (w >= 5) table.Add(('b', 1f + w / 6f));
+            if (w >= 5) table.Add(('b', 1f + w / 6));
             float total = 0f;
             foreach (var e in table) total += e.Item2;
             float roll = UnityEngine.Random.value * total;
