@@ -492,7 +492,7 @@ namespace Aldemex
                 // The first visit to every Stage 3 or 4 room needs the dash unlocked.
                 if (Campaign.StageOf(room) >= 3 && Campaign.StageOf(room) <= 4 && first && !R.Game.DashUnlocked) Fail("T7 dash missing in stage " + Campaign.StageOf(room));
 
-                // ---------- checkpoint: lose in stage 4 (F9), resume there ----------
+                // ---------- checkpoint: lose in stage 4, resume there ----------
                 if (def.Id == "A1-6" && !died)
                 {
                     died = true;
@@ -510,7 +510,7 @@ namespace Aldemex
                     yield return new WaitForSeconds(0.8f);
                     yield return Shot("journey_screen");
                     if (R.Save.menuUnlocked) Fail("T14 main menu shown before Act I");
-                    // T3 part 1: the replay of a seen opening is skippable
+                    // T3: the replay of a seen opening is skippable
                     R.ReplayOpening();
                     yield return new WaitForSeconds(1f);
                     if (R.Mode != Mode.Cutscene || R.CutsceneLocked) Fail("T3 the opening replay should be skippable");
@@ -529,7 +529,7 @@ namespace Aldemex
                     room = 5;   // the scripted handling continues after the checkpoint
                 }
 
-                // ---------- boss (room 8), scripted loss first (F9), then the win ----------
+                // ---------- boss (room 8), scripted loss first, then the win ----------
                 else if (room == 8)
                 {
                     if (R.Game.Boss == null || R.Game.Boss.Kind != 'c') Fail("T8 the Stage 5 boss should be the Cinder Warden");
@@ -976,7 +976,7 @@ namespace Aldemex
             yield return WaitFor(() => R.Mode == Mode.Play && R.TrialWave == 20, 15, "trial wave 20");
             if (finished) yield break;
             // Full health so the Keeper survives to the 20:00 finish.
-            R.Game.S.Hp = R.Game.S.MaxHp;                 // survive the count (F8)
+            R.Game.S.Hp = R.Game.S.MaxHp;                 // survive the count
             // A trial victory is reported in Mode.Dead, as the results screen.
             yield return WaitFor(() => R.Mode == Mode.Dead, 15, "trial victory at 20:00");
             if (finished) yield break;

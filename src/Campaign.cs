@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Campaign data — hand-crafted rooms per PRD §12.
+// Campaign data — hand-crafted rooms.
 // Every room is a 20x12 grid of 48px cells with one door on the north wall at
 // columns 9-10. (0,0) is the bottom-left of the playfield.
 //   #  wall            .  floor        D  north door    T  trial door
@@ -15,7 +15,7 @@ using UnityEngine;
 // AFTER its last enemy falls, so a player never reads a monster before they
 // are done facing it.
 //
-// The five ChestItem/UnlockItem links pay off LATER (PRD §10): give the light
+// The five ChestItem/UnlockItem links pay off LATER: give the light
 // time to be taken away before it is given back.
 namespace Aldemex
 {
@@ -35,7 +35,7 @@ namespace Aldemex
         public string[] Map;
         public bool Shrine;       // a checkpoint: the Keeper respawns here
         public bool GatherAll;    // clearing the wisps below is a duty, not a toll
-        public bool Boss;         // routes to the boss ceremony (PRD §18)
+        public bool Boss;         // routes to the boss ceremony
         public bool BoonAfter;    // offer a boon on first clear
         public float EliteChance; // fraction of shades that start empowered
         public string Id;
@@ -71,7 +71,7 @@ namespace Aldemex
         /// A1-5 has no shrine, yet CheckpointFor(7) returns its index, 6.
         /// </summary>
         public bool StageStart;
-        // The room's objective line (PRD §21).
+        // The room's objective line.
         public string Objective;
     }
 
@@ -99,7 +99,7 @@ namespace Aldemex
             "", "The Last Lantern", "The First Dash", "The Stolen Lights",
             "The Cinder Watchtower", "The Cinder Warden" };
 
-        // Stage of a room — 0 outside the campaign (PRD §19).
+        // Stage of a room — 0 outside the campaign.
         public static int StageOf(int room)
         {
             // An out-of-range index gives 0 instead of throwing. Act II rooms never set Stage, so
@@ -139,7 +139,7 @@ namespace Aldemex
         private const string Floor = "##T##############T##";
 
         // Room indices the framework references directly.
-        public const int DashRoom   = 2;   // A1-1, the Hall of Names (PRD §12)
+        public const int DashRoom   = 2;   // A1-1, the Hall of Names
         /// <summary>
         /// DashRoom, BossOneRoom and BossTwoRoom are plain indices into Rooms, and Validate
         /// compares them with room ids. Inserting or moving a room ahead of them shifts what they
@@ -163,9 +163,8 @@ namespace Aldemex
         /// </summary>
         public static readonly RoomDef[] Rooms = {
 
-            // ----- Prologue · The Crypt Gate (PRD §11 Test 1 + §12 P1, P2) -------
-            // The first room has nothing to fight: the gathering is the duty
-            // (PRD §21.2).
+            // ----- Prologue · The Crypt Gate (P1, P2) -------
+            // The first room has nothing to fight: the gathering is the duty.
             new RoomDef {
                 // P1 is index 0 and a shrine, so every CheckpointFor scan can end here. Its map
                 // holds only wisps and no enemies.
@@ -217,7 +216,7 @@ namespace Aldemex
                 Clear = new[] { "|A freed light circles your lantern. It remembers a name, and wants to help." }
             },
 
-            // ----- Act I · Stage 2 · The First Dash (PRD §12 A1-1, A1-2) ---------
+            // ----- Act I · Stage 2 · The First Dash (A1-1, A1-2) ---------
             new RoomDef {
                 Id = "A1-1", Chapter = S2, Title = "Hall of Names", Shrine = true, BoonAfter = true,
                 Stage = 2, StageStart = true, Objective = "Dash through the shadow wall, then clear the hall",
@@ -260,7 +259,7 @@ namespace Aldemex
                     Floor }
             },
 
-            // ----- Act I · Stage 3 · The Stolen Lights (PRD §12 A1-3, A1-4) ------
+            // ----- Act I · Stage 3 · The Stolen Lights (A1-3, A1-4) ------
             new RoomDef {
                 Id = "A1-3", Chapter = S3, Title = "The Bone Pit", BoonAfter = true,
                 Stage = 3, StageStart = true, Objective = "Clear the pit, then open the chest",
@@ -307,7 +306,7 @@ namespace Aldemex
                     "|Beside it, a small bell on a cord: Ansel the bell-ringer's charm. Freed lights may now offer you the Bell Charm." }
             },
 
-            // ----- Act I · Stage 4 · The Cinder Watchtower (PRD §12 A1-5, A1-6) --
+            // ----- Act I · Stage 4 · The Cinder Watchtower (A1-5, A1-6) --
             new RoomDef {
                 Id = "A1-5", Chapter = S4, Title = "The Watchtower Stair", BoonAfter = true,
                 Stage = 4, StageStart = true, Objective = "Climb the Cinder Watchtower",
@@ -356,7 +355,7 @@ namespace Aldemex
                 Boss = true, Stage = 5, StageStart = true, Objective = "Defeat the Cinder Warden  ·  free Mira",
                 Map = new[] {
                     Door,
-                    "#........M.........#",  // Mira's cage: the ceremony's prize (PRD §18.2)
+                    "#........M.........#",  // Mira's cage: the ceremony's prize
                     "#..................#",
                     "#...s....c.....s...#",
                     "#..................#",
@@ -532,7 +531,7 @@ namespace Aldemex
         /// </summary>
         public const int BossTwoRoom = 15; // A2-7, Bellows Hall
 
-        // ----- Act III · The Flooded Halls (PRD §11 Test 7, §12 FH) -------------
+        // ----- Act III · The Flooded Halls (FH) -------------
         public const string FloodedChapter = "The Flooded Halls";
         /// <summary>
         /// This is a separate table outside Rooms. StageOf, IsCheckpoint, CheckpointFor, ActOf and
@@ -733,13 +732,13 @@ namespace Aldemex
             "Keeper|Light?",
             "Toren|A way home. She said the two weren't always the same.",
             "Toren|The Forge Lantern is sealed behind the great furnace. I'll show you." };
-        // Back home after the Forge (PRD §18.3).
+        // Back home after the Forge.
         public static readonly string[] ForgeHome = {
             "Edda|Green on the vines again. I had forgotten that colour.",
             "Edda|Your mother used to hum while she mended lanterns. This was hers.",
             "|Edda gives you a faded strip of cloth, embroidered with a lullaby pattern.",
             "|Somewhere beneath the village, a bell rings. No one is pulling its rope." };
-        // The Hollow King escapes (PRD §18.4).
+        // The Hollow King escapes.
         public static readonly string[] BossFlee = {
             "Hollow King|Enough! You burn brighter than I thought.",
             "Hollow King|Follow me down, little Keeper. If your flame lasts." };
@@ -747,7 +746,7 @@ namespace Aldemex
             "Keeper|He's running. Deeper.",
             "Keeper|Then so am I." };
 
-        // ----- the framework's check on itself (PRD §12.1 acceptance.md) -------
+        // ----- the framework's check on itself -------
         // Grid shape, one door on the north wall, at most one chest matching
         // ChestItem, and one boss per boss room.
         public static int Validate()
@@ -834,7 +833,7 @@ namespace Aldemex
             return problems;
         }
 
-        // ----- acts (PRD §11.3) ---------------------------------------------------
+        // ----- acts ---------------------------------------------------
         public static int ActOf(int roomIndex) { return roomIndex < ActTwoStart ? (roomIndex < ActOneStart ? 0 : 1) : 2; }
         /// <summary>
         /// ActStart gives the first index of an act that ActOf reports. ActOf(0) is 0, ActOf(5) is

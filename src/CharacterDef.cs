@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-// A playable lantern (PRD §16.6).
+// A playable lantern.
 namespace Aldemex
 {
     public sealed class CharacterDef
