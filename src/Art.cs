@@ -26,7 +26,7 @@ public static class Art
     {
         Vector2[] nodes = { new Vector2(8f, 14.5f), new Vector2(4f, 9.5f), new Vector2(12f, 9.5f),
             new Vector2(2.5f, 3f), new Vector2(8f, 4.5f), new Vector2(13.5f, 3f) };
-        (int, int)[] edges = { (0, 1), (0, 2), (1, 3), (1, 4), (2, 5) };
+        (int from, int to)[] edges = { (0, 1), (0, 2), (1, 3), (1, 4), (2, 5) };
         return Icon(Draw(16, 17, (float x, float y) => {
             Vector2 p = new Vector2(x, y);
             // The first match wins. A node's fill and ink ring are tested before later nodes and
@@ -37,7 +37,7 @@ public static class Art
                 if (d < r) return 'y';
                 if (d < r + 0.85f) return 'k';
             }
-            foreach (var e in edges) if (SegDist(p, nodes[e.Item1], nodes[e.Item2]) < 0.6f) return 'a';
+            foreach (var e in edges) if (SegDist(p, nodes[e.from], nodes[e.to]) < 0.6f) return 'a';
             return '.';
         }));
     }

@@ -415,7 +415,7 @@ namespace Aldemex
                     // Three wisps are spawned, but only 2.5 wisps' worth of fuel minus 2 is
                     // required after 0.15 s. With a WispFuel of 10, fuel must be at least 23 above
                     // f0.
-                    bool eased = fuelMid >= f0 + 2.5f * g.S.WispFuel - 2;   // the wisps gave their fuel
+                    bool fuelGiven = fuelMid >= f0 + 2.5f * g.S.WispFuel - 2;   // the wisps gave their fuel
                     // Both steps must darken less by more than 0.002, so a single jump fails.
                     bool gradual = after < mid - 0.002f && mid < before - 0.002f;
                     // Restores fuel, lights and health so the following rooms are unaffected.
@@ -430,7 +430,7 @@ namespace Aldemex
                     string gaugeLine = string.Join(" ", Enumerable.Range(0, levels.Length).Select(i => Mathf.RoundToInt(levels[i] * 100) + "%:" + flames[i] + "/" + oils[i]));
                     if (!gaugeGood) Fail("V2 lantern gauge (flame/oil): " + gaugeLine);
                     else Pass(119, "V2 HUD lantern follows fuel (flame/oil): " + gaugeLine);
-                    if (!ordered || !eased || !gradual || dark[0] > 0.75f || dark[dark.Length - 1] < 0.9f)
+                    if (!ordered || !fuelGiven || !gradual || dark[0] > 0.75f || dark[dark.Length - 1] < 0.9f)
                         Fail("V1 lighting: " + line + "| wisps fuel " + f0.ToString("0") + " -> " + fuelMid.ToString("0") + ", dark " + before.ToString("0.000") + " -> " + mid.ToString("0.000") + " -> " + after.ToString("0.000"));
                     else Pass(118, "V1 room darkness follows fuel: " + line
                         + "| 3 wisps: fuel " + f0.ToString("0") + " -> " + fuelMid.ToString("0") + ", dark " + before.ToString("0.000") + " -> " + mid.ToString("0.000") + " -> " + after.ToString("0.000") + " (gradual)");
@@ -469,7 +469,7 @@ namespace Aldemex
                     float trailHere = g.TrailAt(cpHere), trailFar = g.TrailAt(cpFar);
                     g.S.Fuel = fuel0; g.S.Hp = keepHp;
                     g.EnemiesDormant = false;
-                    string line = "warmth (red - blue) in the light " + bestMid(baseMid) + " vs dark " + bestMid(baseFar) + " at " + cpFar.ToString("0") + "; trail here " + trailHere.ToString("0.00") + ", far " + trailFar.ToString("0.00") + ", world stage " + WorldColor.Current.ToString("0.0");
+                    string line = "warmth (red - blue) in the light " + Fixed3(baseMid) + " vs dark " + Fixed3(baseFar) + " at " + cpFar.ToString("0") + "; trail here " + trailHere.ToString("0.00") + ", far " + trailFar.ToString("0.00") + ", world stage " + WorldColor.Current.ToString("0.0");
                     Vector4 pool = Shader.GetGlobalVector("_LB_Pool");
                     line += ", pool " + pool.ToString("0.00") + " (warmth is logged only: the grey stone has almost no colour to restore)";
                     // Requires world stage 1, pool x at most 0.5, pool y at least 1.2, trail at
@@ -477,7 +477,7 @@ namespace Aldemex
                     if (WorldColor.Current < 0.99f || pool.x > 0.5f || pool.y < 1.2f || trailHere < 0.5f || trailFar > 0.05f)
                         Fail("V3 colour pooling: " + line);
                     else Pass(120, "V3 colour pools in the lantern light: " + line);
-                    string bestMid(float x) => x.ToString("0.000");
+                    string Fixed3(float x) => x.ToString("0.000");
                 }
                 if (def.Id == "A1-4" && first)
                 {
@@ -682,11 +682,11 @@ namespace Aldemex
                             // auto-aim beside the shielded Bellows must not pick it,
                             // and the chain anchor sits below the HUD text, clear of the boss
                             var anchor = R.Game.DebugChainAnchor;
-                            var pAnchor = R.Game.P;
+                            var keeperPos = R.Game.P;
                             // Stands R + 12 beside the boss, so it is the nearest target.
                             R.Game.P = R.Game.Boss.P + new Vector2(R.Game.Boss.R + 12f, 0f);
                             var target = R.Game.DebugNearest(9999f);
-                            R.Game.P = pAnchor;
+                            R.Game.P = keeperPos;
                             R.Game.S.Hp = R.Game.S.MaxHp;
                             if (target == null || target.Kind == 'B') Fail("Q2 auto-aim picked " + (target == null ? "nothing" : "the shielded Bellows"));
                             else if (anchor == null || anchor.P.y < 120) Fail("Q2 chain anchor too high (under the HUD text): y " + (anchor != null ? anchor.P.y : -1));
@@ -769,11 +769,11 @@ namespace Aldemex
                         else Debug.Log("[LB] AUTOTEST skill tree ok: learned " + R.Save.skills.Count + ", points " + points + " -> " + R.Save.skillPoints);
                         yield return new WaitForSeconds(0.8f);
                         yield return Shot("skilltree_open");
-                        int spentBefore = R.Save.skillPoints;
+                        int pointsBefore = R.Save.skillPoints;
                         R.ResetSkills();
                         // A reset must clear every skill and raise the point count.
-                        if (R.Save.skills.Count != 0 || R.Save.skillPoints <= spentBefore) Fail("skill reset did not refund points");
-                        else Debug.Log("[LB] AUTOTEST skill reset ok: points " + spentBefore + " -> " + R.Save.skillPoints);
+                        if (R.Save.skills.Count != 0 || R.Save.skillPoints <= pointsBefore) Fail("skill reset did not refund points");
+                        else Debug.Log("[LB] AUTOTEST skill reset ok: points " + pointsBefore + " -> " + R.Save.skillPoints);
                         Pass(17, "Story Mode Act II, skill tree and saves intact (Trial follows)");
                         // ---------- Trial (Endless Night) ----------
                         yield return TrialTest();
@@ -1087,7 +1087,7 @@ namespace Aldemex
             bool warning = boss.Telegraphing && R.Game.DebugGustMarks > 0;
             float burstReach = R.Game.DebugGustMarkReach();
             // stunned: the warning is called off
-            boss.Stun = 1; float worked = 0; float lastCd = boss.Cd;
+            boss.Stun = 1; float warnedSeconds = 0; float lastCd = boss.Cd;
             // after waking, count the warning time until the next attack has run
             bool firstDone = false, clear = false;
             // At most 100 ticks of 0.05 s (5 s). The loop stops early if the boss is replaced.
@@ -1101,15 +1101,15 @@ namespace Aldemex
                 {
                     // A cooldown jump of more than 0.5 shows the next attack has run.
                     if (boss.Cd > lastCd + 0.5f) firstDone = true;   // the cooldown restarted: the attack is done
-                    else if (boss.Telegraphing) worked += 0.05f;
+                    else if (boss.Telegraphing) warnedSeconds += 0.05f;
                     lastCd = boss.Cd;
                 }
             }
             R.Game.P = pKeep; R.Game.S.Hp = R.Game.S.MaxHp;   // take nothing from these probes
             // At least 0.85 s of warning must come before that attack.
-            if (!warning || !clear || !firstDone || worked < 0.85f)
-                Fail("Q1 stun/telegraph: warning started " + warning + ", cleared by the stun " + clear + ", attack after waking " + firstDone + " with " + worked.ToString("0.00") + " s of warning");
-            else Pass(111, "Q1 a stun cancels the Bellows' warning; after waking its next attack is warned for " + worked.ToString("0.00") + " s (was 0 s)");
+            if (!warning || !clear || !firstDone || warnedSeconds < 0.85f)
+                Fail("Q1 stun/telegraph: warning started " + warning + ", cleared by the stun " + clear + ", attack after waking " + firstDone + " with " + warnedSeconds.ToString("0.00") + " s of warning");
+            else Pass(111, "Q1 a stun cancels the Bellows' warning; after waking its next attack is warned for " + warnedSeconds.ToString("0.00") + " s (was 0 s)");
             // Passes at 265 px, which allows the marks to fall up to 5 px short of the wind's 270.
             if (burstReach < 265f) Fail("Q4 wind marks reach " + burstReach.ToString("0") + " px, the wind reaches 270"); else Pass(114, "Q4 the wind-burst marks reach " + burstReach.ToString("0") + " px (the wind hits to 270 px)");
         }

@@ -131,12 +131,12 @@ namespace Aldemex
         /// This north wall row is shared by every room. The D cells at columns 9 and 10 are the
         /// door Validate requires, and the T cells at columns 2 and 17 are trial doors.
         /// </summary>
-        private const string Door  = "##T######DD######T##";
+        private const string NorthWall = "##T######DD######T##";
         /// <summary>
         /// This is the last row of every room, the south wall. It has trial doors at columns 2 and
         /// 17 and solid wall where the north row has its door.
         /// </summary>
-        private const string Floor = "##T##############T##";
+        private const string SouthWall = "##T##############T##";
 
         // Room indices the framework references directly.
         public const int DashRoom   = 2;   // A1-1, the Hall of Names
@@ -172,7 +172,7 @@ namespace Aldemex
                 GatherAll = true, Stage = 1, StageStart = true,
                 Objective = "Gather the wisps to feed your lantern",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#........w.........#",
                     "#...##........##...#",
@@ -183,7 +183,7 @@ namespace Aldemex
                     "#...##....w...##...#",
                     "#...##........##...#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "Keeper|The lights... they're down here. Every window in Emberfall.",
                     "|Move with WASD, the arrow keys or the left stick. Gather the drifting wisps: they feed your lantern.",
@@ -197,7 +197,7 @@ namespace Aldemex
                 Id = "P2", Chapter = S1, Title = "The Ossuary Steps", BoonAfter = true,
                 Stage = 1, Objective = "Defeat the shades to free their light",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#....s........s....#",
                     "#..................#",
@@ -208,7 +208,7 @@ namespace Aldemex
                     "#..##..........##..#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "Keeper|Eyes. Out past the light.",
                     "|Your knife stabs any enemy right next to you, all by itself: just get close.",
@@ -221,7 +221,7 @@ namespace Aldemex
                 Id = "A1-1", Chapter = S2, Title = "Hall of Names", Shrine = true, BoonAfter = true,
                 Stage = 2, StageStart = true, Objective = "Dash through the shadow wall, then clear the hall",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#...s....s....s....#",
                     "#..................#",
@@ -232,7 +232,7 @@ namespace Aldemex
                     "#==================#",  // shadow wall = Dash gate
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|A shrine of the old Keepers. It mends your wounds and fills your lantern, and remembers where you are.",
                     "Keeper|Names carved in every wall. Grandmother's name is here too." },
@@ -245,7 +245,7 @@ namespace Aldemex
                     "Keeper|Something spits in the dark. Green light... that isn't ours.",
                     "|Spit orbs fly slowly. Step aside, or dash straight through them." },
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#.s..............s.#",
                     "#.####......####...#",
@@ -256,7 +256,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#.........P........#",
-                    Floor }
+                    SouthWall }
             },
 
             // ----- Act I · Stage 3 · The Stolen Lights (A1-3, A1-4) ------
@@ -265,7 +265,7 @@ namespace Aldemex
                 Stage = 3, StageStart = true, Objective = "Clear the pit, then open the chest",
                 ChestItem = 8, EliteChance = 0.12f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.C................#",
                     "#..s.....b......s..#",
                     "#..................#",
@@ -276,7 +276,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|Something heavy drags its feet across the bones. Brutes hit twice as hard.",
                     "Keeper|A chest, up in the corner. Clear the room first.",
@@ -287,7 +287,7 @@ namespace Aldemex
                 BoonAfter = true, UnlockItem = 7, EliteChance = 0.12f, Stage = 3,
                 Objective = "Free the stolen lights",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#.s...s......s...s.#",
                     "#.......####.......#",
@@ -298,7 +298,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|Empty lanterns hang from every beam, each one tagged with a name from Emberfall.",
                     "Keeper|Ansel's. The baker's. Ours. The shades carry what was inside them.",
@@ -311,7 +311,7 @@ namespace Aldemex
                 Id = "A1-5", Chapter = S4, Title = "The Watchtower Stair", BoonAfter = true,
                 Stage = 4, StageStart = true, Objective = "Climb the Cinder Watchtower",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.p......s.......p.#",
                     "#..................#",
                     "#.s.##..s..s..##.s.#",
@@ -322,7 +322,7 @@ namespace Aldemex
                     "#..##..........##..#",
                     "#..##..........##..#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "Keeper|Ash on the steps, still warm. Something up there burns without any heat." },
                 EliteChance = 0.15f
@@ -331,7 +331,7 @@ namespace Aldemex
                 Id = "A1-6", Chapter = S4, Title = "The Ember Landing", BoonAfter = true,
                 Stage = 4, Objective = "Reach the top of the tower",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.s......p.......s.#",
                     "#..................#",
                     "#..####......####..#",
@@ -342,7 +342,7 @@ namespace Aldemex
                     "#.##............##.#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|A blue scarf is knotted to the railing, singed at the edges.",
                     "Keeper|Mira's. She led half the village to the square that night.",
@@ -354,7 +354,7 @@ namespace Aldemex
                 Id = "A1-7", Chapter = S5, Title = "The Cinder Watch", Shrine = true,
                 Boss = true, Stage = 5, StageStart = true, Objective = "Defeat the Cinder Warden  ·  free Mira",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#........M.........#",  // Mira's cage: the ceremony's prize
                     "#..................#",
                     "#...s....c.....s...#",
@@ -365,7 +365,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "Mira|Keeper?! No, go back! It's guarding the lights!",
                     "Cinder Warden|The King's lights stay with the King. Yours too, little flame.",
@@ -379,7 +379,7 @@ namespace Aldemex
                 Title = "The Rootbound Tunnel", Shrine = true, BoonAfter = true,
                 Objective = "Follow the tunnel to the forge",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#..s..........s....#",
                     "#....##......##....#",
@@ -390,7 +390,7 @@ namespace Aldemex
                     "#.....##....##.....#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|Past the Cinder Watchtower the road sinks into root-choked tunnels. Somewhere ahead, a forge is breathing.",
                     "Keeper|Smoke. And it moves on its own.",
@@ -402,7 +402,7 @@ namespace Aldemex
                 Title = "The Cold Furnaces", BoonAfter = true, EliteChance = 0.12f,
                 Objective = "Watch the vents: they glow before they burn",
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#..s....v..v....s..#",
                     "#..................#",
@@ -413,7 +413,7 @@ namespace Aldemex
                     "#.....v......v.....#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|Cracked furnaces line the hall. Their vents glow brighter just before they spit fire.",
                     "Keeper|Mira would know a way around these. I'll find my own." }
@@ -422,7 +422,7 @@ namespace Aldemex
                 Id = "A2-3", Act = 2, Look = RoomLook.Forge, Chapter = ActTwo,
                 Title = "The Rootbound Foundry", BoonAfter = true, ChestItem = 1, EliteChance = 0.15f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.C................#",
                     "#..................#",
                     "#zzz..##....##..zzz#",
@@ -433,7 +433,7 @@ namespace Aldemex
                     "#..b.....v......b..#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] { "Keeper|A chest among the old moulds. Clear the foundry first." }
             },
             new RoomDef {
@@ -441,7 +441,7 @@ namespace Aldemex
                 Title = "The Maker's Door", Shrine = true, BoonAfter = true, UnlockItem = 6,
                 EliteChance = 0.15f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#..p....s..s....p..#",
                     "#..................#",
@@ -452,7 +452,7 @@ namespace Aldemex
                     "#zz..............zz#",
                     "#zz..............zz#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|Beside a sealed door, a maker's mark is cut into the stone: a flame inside a lantern frame.",
                     "Keeper|That's the mark on my lantern. The same lines. The same hand.",
@@ -465,7 +465,7 @@ namespace Aldemex
                 Enter = new[] {
                     "Keeper|The slag still runs warm. Someone kept these fires fed." },
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.s.....b........s.#",
                     "#..................#",
                     "#..v..zzzz..zzzz.v.#",
@@ -476,7 +476,7 @@ namespace Aldemex
                     "#..................#",
                     "#.....v......v.....#",
                     "#.........P........#",
-                    Floor }
+                    SouthWall }
             },
             new RoomDef {
                 Id = "A2-6", Act = 2, Look = RoomLook.Forge, Chapter = ActTwo,
@@ -487,7 +487,7 @@ namespace Aldemex
                     "|The forge horn sounds once. There is no one left to blow it.",
                     "Keeper|Toren? Toren, is that you?" },
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.s..v........v..s.#",
                     "#..................#",
                     "#.####........####.#",
@@ -498,7 +498,7 @@ namespace Aldemex
                     "#v................v#",
                     "#..................#",
                     "#.........P........#",
-                    Floor }
+                    SouthWall }
             },
             new RoomDef {
                 Id = "A2-7", Act = 2, Look = RoomLook.Forge, Chapter = ActTwo,
@@ -510,7 +510,7 @@ namespace Aldemex
                     "Keeper|Not without you.",
                     "Toren|Then watch its breath. When it swells, wind or fire comes next!" },
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#........R.........#",
                     "#..................#",
                     "#..v.....B......v..#",
@@ -521,7 +521,7 @@ namespace Aldemex
                     "#.v..............v.#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor }
+                    SouthWall }
             },
         };
 
@@ -544,7 +544,7 @@ namespace Aldemex
                 Id = "FH-1", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
                 Title = "The Sunken Stair", Shrine = true, BoonAfter = true,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#..~l~~......~~l~..#",
                     "#..~~~~......~~~~..#",
@@ -555,7 +555,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|The stair runs down into black water. Somewhere below, the Hollow King is waiting.",
                     "Keeper|The water is cold. It wants the flame.",
@@ -569,7 +569,7 @@ namespace Aldemex
                     "Edda|(a memory) The old Keepers kept these halls dry, child. Then he let the water in.",
                     "|Lampreys hide in the water. When one coils, it is about to lunge." },
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#.d..####..####..d.#",
                     "#....#..#..#..#....#",
@@ -580,13 +580,13 @@ namespace Aldemex
                     "#.p..............p.#",
                     "#..................#",
                     "#.........P........#",
-                    Floor }
+                    SouthWall }
             },
             new RoomDef {
                 Id = "FH-3", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
                 Title = "The Weir", BoonAfter = true, ChestItem = 1, EliteChance = 0.15f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.C................#",
                     "#..................#",
                     "#~~~~~~~~..~~~~~~~~#",
@@ -597,7 +597,7 @@ namespace Aldemex
                     "#..................#",
                     "#.....d......d.....#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] { "Keeper|A chest on the far bank, past the weir. Clear the room first." }
             },
             new RoomDef {
@@ -605,7 +605,7 @@ namespace Aldemex
                 Title = "Lamplighter's Rest", Shrine = true, BoonAfter = true, UnlockItem = 6,
                 EliteChance = 0.15f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#.l~~~........~~~l.#",
                     "#..~~~...dd...~~~..#",
@@ -616,7 +616,7 @@ namespace Aldemex
                     "#~~~............~~~#",
                     "#~~~............~~~#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "|An old lamplighter's boots sit dry on a high shelf. Freed lights may now offer you the Swift Boots.",
                     "Edda|(a memory) His name was Aldric. He taught me to trim a wick, long ago.",
@@ -626,7 +626,7 @@ namespace Aldemex
                 Id = "FH-5", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
                 Title = "The Undertow", BoonAfter = true, EliteChance = 0.18f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.d.....b........d.#",
                     "#..................#",
                     "#~~~~~..~~~~..~~~~~#",
@@ -637,14 +637,14 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] { "Keeper|The current pulls toward the gate. So does something else." }
             },
             new RoomDef {
                 Id = "FH-6", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
                 Title = "Gate of Tides", BoonAfter = true, EliteChance = 0.20f,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#.d..l........l..d.#",
                     "#..................#",
                     "#.####~~~~~~~~####.#",
@@ -655,7 +655,7 @@ namespace Aldemex
                     "#~~..............~~#",
                     "#~~..d........d..~~#",
                     "#.........P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] { "|Something enormous moves behind the gate. The water rises and falls with its breath." },
                 Clear = new[] { "Keeper|Whatever you are, you're between me and him." }
             },
@@ -663,7 +663,7 @@ namespace Aldemex
                 Id = "FH-7", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
                 Title = "The Tide Warden", Shrine = true, Boss = true,
                 Map = new[] {
-                    Door,
+                    NorthWall,
                     "#..................#",
                     "#~~..............~~#",
                     "#~~.....d..d.....~~#",
@@ -674,7 +674,7 @@ namespace Aldemex
                     "#..................#",
                     "#..................#",
                     "#..S......P........#",
-                    Floor },
+                    SouthWall },
                 Enter = new[] {
                     "Tide Warden|...a flame. It has been so long since a flame came down the stair.",
                     "Tide Warden|Aldric bound me here to drown every light. Forgive me, little Keeper.",
@@ -788,7 +788,7 @@ namespace Aldemex
                     return;
                 }
                 // These are per-room tallies of P tiles, boss tiles (k, W, c, B) and C tiles.
-                int players = 0, foes = 0, chests = 0;
+                int players = 0, bosses = 0, chests = 0;
                 for (int row = 0; row < rm.Map.Length; row++)
                 {
                     string line = rm.Map[row];
@@ -809,7 +809,7 @@ namespace Aldemex
                         if (code == 'P') players++;
                         // Only the four boss codes count here. Ordinary enemies such as s, b, p or
                         // d do not.
-                        if (code == 'k' || code == 'W' || code == 'c' || code == 'B') foes++;
+                        if (code == 'k' || code == 'W' || code == 'c' || code == 'B') bosses++;
                         if (code == 'C') chests++;
                     }
                 }
@@ -824,7 +824,7 @@ namespace Aldemex
                 { Debug.LogError("[LB] Room " + rm.Id + " door must be at columns 9-10"); problems++; }
                 // A room flagged Boss passes only with exactly one boss tile. A2-7 has a single B
                 // and passes. A room without Boss fails when it holds exactly one.
-                if (rm.Boss != (foes == 1))
+                if (rm.Boss != (bosses == 1))
                 { Debug.LogError("[LB] Room " + rm.Id + " boss flag does not match k count"); problems++; }
             }
             // The summary line is logged every time, even with zero problems.

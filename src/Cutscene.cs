@@ -122,12 +122,12 @@ namespace Aldemex
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
                 {
-                    bool inner = col < 7 || col > 12;
-                    bool torch = inner && (col == 6 || col == 13) && row % 4 == 1;
+                    bool wall = col < 7 || col > 12;
+                    bool torch = wall && (col == 6 || col == 13) && row % 4 == 1;
                     Vector2 at = new Vector2(col * 32 + 16, row * 32 + 16);
-                    WorldColor.Apply(Px.SprAt(stage, "Tile", torch ? Art.TorchWall : (inner ? Art.Wall : Art.Floor[(col * 5 + row * 3) % 3]), 0, at));
+                    WorldColor.Apply(Px.SprAt(stage, "Tile", torch ? Art.TorchWall : (wall ? Art.Wall : Art.Floor[(col * 5 + row * 3) % 3]), 0, at));
                     if (torch) torches.Add(at);
-                    if (inner && !torch && (col == 5 || col == 14) && Px.Hash(col, row, 4) > 0.35f)
+                    if (wall && !torch && (col == 5 || col == 14) && Px.Hash(col, row, 4) > 0.35f)
                         for (int s = 0; s < 3; s++)
                         {
                             // A faint name carved into the wall.
@@ -203,19 +203,19 @@ namespace Aldemex
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
                 {
-                    bool inner = col < 7 || col > 12;
+                    bool wall = col < 7 || col > 12;
                     Vector2 at = new Vector2(col * 32 + 16, row * 32 + 16);
                     // The road from the village: clay flags against root-wall stone.
-                    WorldColor.Apply(Px.SprAt(stage, "Tile", inner ? Art.Wall : Art.Floor[(col * 5 + row * 3) % 3], 0, at)).color =
-                        inner ? new Color(0.96f, 0.86f, 0.78f) : new Color(0.93f, 0.83f, 0.74f);
-                    if (!inner) continue;
+                    WorldColor.Apply(Px.SprAt(stage, "Tile", wall ? Art.Wall : Art.Floor[(col * 5 + row * 3) % 3], 0, at)).color =
+                        wall ? new Color(0.96f, 0.86f, 0.78f) : new Color(0.93f, 0.83f, 0.74f);
+                    if (!wall) continue;
                     if ((col == 6 || col == 13) && Px.Hash(col, row, 5) > 0.3f)
                         for (int r = 0; r < 2; r++)
                         {
-                            var root = WorldColor.Apply(Px.SprAt(stage, "Root", Px.White, 2, at + new Vector2(col == 6 ? 10 : -10, -10 + r * 14)));
-                            root.color = Px.Hex("#5a3a22");
-                            root.transform.localScale = new Vector3(3f / 32f, (14 + Px.Hash(col, row + r, 6) * 10) / 32f, 1);
-                            root.transform.localRotation = Quaternion.Euler(0, 0, (Px.Hash(row, r, 7) - 0.5f) * 50);
+                            var rootSprite = WorldColor.Apply(Px.SprAt(stage, "Root", Px.White, 2, at + new Vector2(col == 6 ? 10 : -10, -10 + r * 14)));
+                            rootSprite.color = Px.Hex("#5a3a22");
+                            rootSprite.transform.localScale = new Vector3(3f / 32f, (14 + Px.Hash(col, row + r, 6) * 10) / 32f, 1);
+                            rootSprite.transform.localRotation = Quaternion.Euler(0, 0, (Px.Hash(row, r, 7) - 0.5f) * 50);
                         }
                 }
             // Low violet smoke drifting over the road.
@@ -231,9 +231,9 @@ namespace Aldemex
                 Sfx.SetLoops(0.45f, 0.35f, 0);
                 if (Cue(0.3f)) Music.Play(Track.Crypt, 0.55f);
                 if (Cue(5.6f)) Sfx.Play(Sfx.Bong, 0.35f, 0.45f);
-                float nd = Px.Smooth(0.2f, 7.5f, t);
-                float y = Mathf.Lerp(360, 60, nd);
-                float wobble = nd < 1 ? Mathf.Abs(Mathf.Sin(t * 10)) * 2 : 0;
+                float descend = Px.Smooth(0.2f, 7.5f, t);
+                float y = Mathf.Lerp(360, 60, descend);
+                float wobble = descend < 1 ? Mathf.Abs(Mathf.Sin(t * 10)) * 2 : 0;
                 Px.At(keeper, new Vector2(320, y - wobble));
                 for (int i = 0; i < puffs.Count; i++)
                 {

@@ -252,7 +252,7 @@ namespace Aldemex
         }
         void DrawEnemy(Enemy e)
         {
-            float bob = 0f, sx = 1f, sy = 1f, shake = 0f, zip = 0f;
+            float bob = 0f, sx = 1f, sy = 1f, shake = 0f, jitter = 0f;
             Color c = Color.white;
             switch (e.Kind)
             {
@@ -285,14 +285,14 @@ namespace Aldemex
                     // 0.7 matches the warden's windup.
                     float winding = e.Telegraphing ? Mathf.Clamp01(1f - e.Cd / 0.7f) : 0f;
                     sx = 1f + 0.12f * winding; sy = 1f + 0.08f * winding;
-                    zip = winding * 1.5f;   // the whole mass juddering while it gathers
+                    jitter = winding * 1.5f;   // the whole mass juddering while it gathers
                     break;
                 case 'B':
                     // Tinted while the shield is up.
                     float gust = e.Telegraphing ? Mathf.Clamp01(1f - e.Cd / 0.95f) : 0f;
                     sy = 1f + 0.05f * Mathf.Sin(time * 2f) + 0.16f * gust;
                     sx = 1f - 0.04f * Mathf.Sin(time * 2f) + 0.1f * gust;
-                    zip = gust * 1.5f;
+                    jitter = gust * 1.5f;
                     if (BellowsShielded) c = new Color(0.75f, 0.65f, 1f);
                     break;
                 case 'n': sx = sy = 1f + 0.08f * Mathf.Sin(time * 6f); break;
@@ -302,7 +302,7 @@ namespace Aldemex
                     // and is drawn with this one.
                     float bWind = e.Telegraphing ? Mathf.Clamp01(1f - e.Cd / 0.55f) : 0f;
                     sx = 1f + 0.14f * bWind; sy = 1f - 0.14f * bWind;   // squash, not stretch
-                    zip = bWind * 2.5f;
+                    jitter = bWind * 2.5f;
                     if (e.Charge > 0f) { sx = 1.1f; sy = 0.92f; }
                     break;
             }
@@ -312,8 +312,8 @@ namespace Aldemex
             // out.
             if (e.Flash > 0f) { c = new Color(1f, 0.45f, 0.45f); float k = e.Flash / 0.14f; sx *= 1f + 0.2f * k; sy *= 1f - 0.15f * k; }
 
-            // zip is a random horizontal jitter each frame, present only while winding up.
-            e.Go.transform.localPosition = Px.ToWorld(e.P + new Vector2(UnityEngine.Random.Range(-zip, zip), 0f));
+            // jitter is a random horizontal offset each frame, present only while winding up.
+            e.Go.transform.localPosition = Px.ToWorld(e.P + new Vector2(UnityEngine.Random.Range(-jitter, jitter), 0f));
             e.Body.transform.localPosition = Px.ToLocal(0f, bob);
             if (e.Elite) { sx *= 1.25f; sy *= 1.25f; if (e.Flash <= 0f) c = Color.Lerp(c, new Color(1f, 0.85f, 0.45f), 0.35f + 0.15f * Mathf.Sin(time * 4f)); }
             e.Body.transform.localScale = new Vector3(sx, sy, 1f);
@@ -344,7 +344,7 @@ namespace Aldemex
             if (moving) facing = input.normalized;
             // Only inputs longer than 1 are cut down; a partial stick push keeps its slower speed.
             if (input.sqrMagnitude > 1f) input.Normalize();
-            bool steady = Level(6) >= 3;
+            bool shadowStep = Level(6) >= 3;
             // A locked dash is treated as never pressed, so it never shows a refusal either.
             if (!DashUnlocked) dashPressed = false;
 
@@ -362,14 +362,14 @@ namespace Aldemex
                 // Has(11) leaves an afterimage mine that bursts 0.5 s later in a 45 px radius (see
                 // UpdateMines).
                 if (Has(11)) { SpriteRenderer ai = Px.SprAt(room, "Afterimage", Art.Orb, 940, P); ai.color = Px.Hex("#ff8a2a"); mines.Add(new Cloud { P = P, Life = 0.5f, R = 45f, Sr = ai }); }
-                // dashHit empties here, so the steady dash hit below can strike each enemy once
+                // dashHit empties here, so the Shadow Step dash hit below can strike each enemy once
                 // per dash.
                 dashHit.Clear(); Sfx.Play(Sfx.Dash, 0.5f, Sfx.Vary(0.1f));
                 Spark(P, new Color(0.8f, 0.85f, 1f, 0.8f), 6, 60f, 0.3f);
             }
-            // Dividing by these factors speeds regen: steady doubles it, Has(8) raises it by a
+            // Dividing by these factors speeds regen: Shadow Step doubles it, Has(8) raises it by a
             // third, and a DashMult above 1 slows it.
-            float regen = S.StaminaRegen / ((steady ? 0.5f : 1f) * (Has(8) ? 0.75f : 1f) * S.DashMult);
+            float regen = S.StaminaRegen / ((shadowStep ? 0.5f : 1f) * (Has(8) ? 0.75f : 1f) * S.DashMult);
             // There is no regen for 0.3 s after a dash.
             if (staminaDelay > 0f) staminaDelay -= dt; else Stamina = Mathf.Min(1f, Stamina + regen * dt);
             // The meter stays fully shown while not full or while refusing, then fades out over
@@ -393,7 +393,7 @@ namespace Aldemex
                 if (dash <= 0f && Character.DashSlam) AnvilSlam();
                 // This happens only with item 6 at level 3 or more; dashHit limits each enemy to
                 // one hit per dash.
-                if (steady) foreach (Enemy ed in Enemies) if (!dashHit.Contains(ed) && Vector2.Distance(ed.P, P) < ed.R + 14f) { dashHit.Add(ed); Damage(ed, 1f, 10f, 0f, 1.5f); }
+                if (shadowStep) foreach (Enemy ed in Enemies) if (!dashHit.Contains(ed) && Vector2.Distance(ed.P, P) < ed.R + 14f) { dashHit.Add(ed); Damage(ed, 1f, 10f, 0f, 1.5f); }
             } else Move(ref P, input.x * spd * (InWater(P) ? 0.6f : 1f) * dt, input.y * spd * (InWater(P) ? 0.6f : 1f) * dt, 9f);
             if (moving && InWater(P) && UnityEngine.Random.value < 0.15f) Spark(P + new Vector2(0f, 10f), Px.Hex("#6fa8c8"), 1, 40f, 0.3f);
             if (moving) walk += dt;
@@ -504,9 +504,9 @@ namespace Aldemex
                     float br = (54f + (S.Range - 52f)) * (wl >= 2 ? 1.2f : 1f);
                     // The arc's half-width is 40°, or 60° from level 3.
                     float bh = (wl >= 3 ? 60f : 40f) * Mathf.Deg2Rad;
-                    Enemy bf = Nearest(br); if (bf == null) break;
+                    Enemy target = Nearest(br); if (target == null) break;
                     h.Cd = S.SwingCd * CooldownMult; h.Count++; attackPulse = 0.12f;
-                    float ba = Mathf.Atan2(bf.P.y - P.y, bf.P.x - P.x);
+                    float ba = Mathf.Atan2(target.P.y - P.y, target.P.x - P.x);
                     // Odd and even swings sweep in opposite directions.
                     float bs = (h.Count % 2 == 0 ? 1f : -1f);
                     Lash(ba, br, bh, bs, wl);
@@ -518,27 +518,27 @@ namespace Aldemex
                     // Reach is 170 px at S.Range 52 and 238 px from level 2, ×1.3 more with
                     // Has(15).
                     float er = (170f + (S.Range - 52f) * 2f) * (wl >= 2 ? 1.4f : 1f) * (Has(15) ? 1.3f : 1f);
-                    Enemy ff = Nearest(er); if (ff == null) break;
+                    Enemy target = Nearest(er); if (target == null) break;
                     h.Cd = S.SwingCd * (wl >= 3 ? 1.2f : 1.5f) * CooldownMult; attackPulse = 0.12f;
-                    float ea = Mathf.Atan2(ff.P.y - P.y, ff.P.x - P.x);
+                    float ea = Mathf.Atan2(target.P.y - P.y, target.P.x - P.x);
                     // It fires 1, 2 or 5 pellets, spaced 7° or 12° and centred on the target
                     // bearing; five pellets span −24° to +24°.
                     int pellets = wl >= 5 ? 5 : (wl >= 3 ? 2 : 1);
                     float spread = (wl >= 5 ? 12f : 7f);
-                    int p = wl >= 5 ? 3 : (wl >= 4 ? 2 : 0);
+                    int pierce = wl >= 5 ? 3 : (wl >= 4 ? 2 : 0);
                     for (int i = 0; i < pellets; i++)
                     {
                         float a = ea + (i - (pellets - 1) / 2f) * spread * Mathf.Deg2Rad;
                         Vector2 dir = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
-                        SpriteRenderer q = Px.SprAt(room, "Ember", Art.Orb, 955, P);
-                        q.color = Px.Hex(wl >= 5 ? "#ff8a2a" : "#ffb347");
+                        SpriteRenderer ember = Px.SprAt(room, "Ember", Art.Orb, 955, P);
+                        ember.color = Px.Hex(wl >= 5 ? "#ff8a2a" : "#ffb347");
                         // Life is the travel time to the reach plus 0.1 s, so at 300 px/s pellets
                         // die 30 px past it.
-                        shots.Add(new Shot { P = P + dir * 8f, V = dir * 300f, Life = er / 300f + 0.1f, Friendly = true, Pierce = p, Dmg = (wl >= 2 ? 0.8f : 0.7f) * WeaponDmg(1), Hit = new HashSet<Enemy>(), Sr = q });
+                        shots.Add(new Shot { P = P + dir * 8f, V = dir * 300f, Life = er / 300f + 0.1f, Friendly = true, Pierce = pierce, Dmg = (wl >= 2 ? 0.8f : 0.7f) * WeaponDmg(1), Hit = new HashSet<Enemy>(), Sr = ember });
                     }
                     Sfx.Play(Sfx.Sling, 0.35f, Sfx.Vary(0.1f)); break;
                 }
-                case 2: {   // bellows
+                case 2: {   // bell hammer
                     if (h.Cd > 0f) break;
                     // The blast fires only when an enemy's edge is within nr − 8, but it hits
                     // everything whose edge is within nr.
@@ -606,34 +606,34 @@ namespace Aldemex
                 // A spell's cooldown is reset only when it casts, so an idle spell rechecks its
                 // condition every tick.
                 h.Cd -= dt; if (h.Cd > 0f) continue;
-                int l = h.Level; bool cast = false;
+                int lv = h.Level; bool cast = false;
                 switch (h.Id) {
                     // This heals below 40% health: 35%, 45% or 55% of max by level, scaled by
                     // spell upgrades and SpellPow, never past max.
-                    case 9: if (S.Hp < 0.4f * S.MaxHp) { S.Hp = Mathf.Min(S.MaxHp, S.Hp + S.MaxHp * (l >= 3 ? 0.55f : l >= 2 ? 0.45f : 0.35f) * (1f + 0.1f * spellUps[0]) * SpellPow); h.Cd = (l >= 2 ? 24f : 30f); Ring(P, 46f, 0.5f, Px.Hex("#7dffb0")); Spark(P, Px.Hex("#7dffb0"), 14, 90f, 0.6f); cast = true; } break;
+                    case 9: if (S.Hp < 0.4f * S.MaxHp) { S.Hp = Mathf.Min(S.MaxHp, S.Hp + S.MaxHp * (lv >= 3 ? 0.55f : lv >= 2 ? 0.45f : 0.35f) * (1f + 0.1f * spellUps[0]) * SpellPow); h.Cd = (lv >= 2 ? 24f : 30f); Ring(P, 46f, 0.5f, Px.Hex("#7dffb0")); Spark(P, Px.Hex("#7dffb0"), 14, 90f, 0.6f); cast = true; } break;
                     // It needs an enemy edge within 220 px. It then picks up to two centres within
                     // 260 px, each the enemy with the most others within 60 px (itself included),
                     // never the same one twice.
                     case 10: if (Nearest(220f) == null) break;
-                        int poolSize = l >= 3 ? 2 : 1;
+                        int cloudCount = lv >= 3 ? 2 : 1;
                         HashSet<Enemy> used = new HashSet<Enemy>();
-                        for (int pi = 0; pi < poolSize; pi++)
+                        for (int pi = 0; pi < cloudCount; pi++)
                         {
                             Enemy best = null; int score = -1;
                             foreach (Enemy e in Enemies) if (!used.Contains(e) && Vector2.Distance(e.P, P) <= 260f) { int cnt = 0; foreach (Enemy o in Enemies) if (Vector2.Distance(o.P, e.P) < 60f) cnt++; if (cnt > score) { score = cnt; best = e; } }
                             if (best == null) break;
                             used.Add(best);
-                            float cr = l >= 2 ? 70f : 55f;
+                            float cr = lv >= 2 ? 70f : 55f;
                             SpriteRenderer g = Px.SprAt(room, "Poison", Px.Disc, 60, best.P);
                             g.color = new Color(0.4f, 1f, 0.5f, 0.3f);
                             g.transform.localScale = Vector3.one * cr * 2f / T;
-                            clouds.Add(new Cloud { P = best.P, Life = (l >= 2 ? 4f : 3f) + (Has(18) ? 1.5f : 0), R = cr, Sr = g });
+                            clouds.Add(new Cloud { P = best.P, Life = (lv >= 2 ? 4f : 3f) + (Has(18) ? 1.5f : 0), R = cr, Sr = g });
                         }
                         h.Cd = 8f; cast = true; break;
                     // Haste fires when four or more enemies are within 160 px, or whenever a boss
                     // is present.
-                    case 11: { int enemiesNear = 0; foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < 160f) enemiesNear++; if (enemiesNear >= 4 || Boss != null) { hasteTime = (l >= 2 ? 7f : 5f) + spellUps[2] + (Has(18) ? 1.5f : 0); hasteAmt = l >= 3 ? 0.6f : 0.4f; h.Cd = 20f; Ring(P, 40f, 0.4f, Px.Hex("#6fa8ff")); cast = true; } break; }
-                    case 12: if (S.Hp < S.MaxHp * 0.5f || Boss != null) { rageTime = 6f + (Has(18) ? 1.5f : 0); rageMult = (l >= 3 ? 2f : l >= 2 ? 1.8f : 1.6f) + 0.1f * spellUps[3]; h.Cd = l >= 2 ? 22f : 25f; Ring(P, 50f, 0.45f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ff6a3d"), 12, 140f, 0.4f); cast = true; } break;
+                    case 11: { int enemiesNear = 0; foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < 160f) enemiesNear++; if (enemiesNear >= 4 || Boss != null) { hasteTime = (lv >= 2 ? 7f : 5f) + spellUps[2] + (Has(18) ? 1.5f : 0); hasteAmt = lv >= 3 ? 0.6f : 0.4f; h.Cd = 20f; Ring(P, 40f, 0.4f, Px.Hex("#6fa8ff")); cast = true; } break; }
+                    case 12: if (S.Hp < S.MaxHp * 0.5f || Boss != null) { rageTime = 6f + (Has(18) ? 1.5f : 0); rageMult = (lv >= 3 ? 2f : lv >= 2 ? 1.8f : 1.6f) + 0.1f * spellUps[3]; h.Cd = lv >= 2 ? 22f : 25f; Ring(P, 50f, 0.45f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ff6a3d"), 12, 140f, 0.4f); cast = true; } break;
                 }
                 // The base cooldown is set first, then scaled by SpellCd and Has(16)'s 20% cut.
                 // Has(19) grants 1 s of invulnerability on every cast.
@@ -777,7 +777,7 @@ namespace Aldemex
                 // 0.625.
                 float lp = Mathf.Clamp01(light.DarknessAt(en.P) * 1.6f);
                 if (en.Telegraphing) lp = Mathf.Max(lp, 0.6f + 0.4f * Mathf.Sin(time * 30f));   // a windup has to read in any pocket of light
-                foreach (SpriteRenderer e in en.Eyes) { Color c = e.color; c.a = lp; e.color = c; }
+                foreach (SpriteRenderer eye in en.Eyes) { Color c = eye.color; c.a = lp; eye.color = c; }
             }
         }
         /// <summary>
@@ -1241,7 +1241,7 @@ namespace Aldemex
             return (e.Kind == 'k' || e.Kind == 'W' || e.Kind == 'c' || e.Kind == 'B' ? 14f : e.Kind == 'b' ? 9f : e.Kind == 'd' ? 8f : 3f) + (e.Elite ? 7f : 0f);
         }
 
-        void HurtPlayer(float d, Enemy from)
+        void HurtPlayer(float dmg, Enemy from)
         {
             // Every source of harm goes through here, so invulnerability from dashes, casts or the
             // last hit covers all of them.
@@ -1254,7 +1254,7 @@ namespace Aldemex
                 Sfx.Play(Sfx.Dash, 0.35f, 1.4f);
                 return;
             }
-            S.Hp -= d;
+            S.Hp -= dmg;
             // FuelGuard is the fraction of the loss kept off; at 0.5, a boss's 14 becomes 7.
             float lost = FuelLossFrom(from) * (1f - S.FuelGuard);
             S.Fuel = Mathf.Max(0f, S.Fuel - lost);
@@ -1267,7 +1267,7 @@ namespace Aldemex
                 Notice = "-" + Mathf.RoundToInt(lost) + " lantern fuel";
             }
             inv = 0.9f; hurtFlash = 0.3f; HurtPulse = 1f;
-            Shake = Mathf.Min(0.6f, Shake + 0.3f + 0.1f * d);
+            Shake = Mathf.Min(0.6f, Shake + 0.3f + 0.1f * dmg);
             HitStop = 0.07f;
             // The Keeper is knocked 14 px straight away from the source unless the character is
             // Steady. Sourceless hits don't push.

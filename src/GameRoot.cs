@@ -137,12 +137,12 @@ namespace Aldemex
                     if (Game.HitStop > 0f) Game.HitStop -= dt;
                     else
                     {
-                        bool shootQ = false;
-                        Vector2 mv1 = Auto != null ? Auto.BotInput(out shootQ)
+                        bool botDash = false;
+                        Vector2 move = Auto != null ? Auto.BotInput(out botDash)
                             : new Vector2(Input.GetAxisRaw("Horizontal"), -Input.GetAxisRaw("Vertical"));
-                        bool dash = Auto != null ? shootQ
+                        bool dash = Auto != null ? botDash
                             : Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.LeftShift) || Input.GetKeyDown(KeyCode.RightShift) || Input.GetKeyDown(KeyCode.JoystickButton0);
-                        Game.Tick(dt, mv1, dash);
+                        Game.Tick(dt, move, dash);
                         PollGameEvents();
                         if (Game.ArenaBossKills > 0) AwardTrialBoss();
                         // PollGameEvents may have started a coroutine that switched Mode on its
@@ -1119,7 +1119,7 @@ namespace Aldemex
             // to level up, or 2.5 when the next level is their last. Spells always weigh 2.5, and
             // unlocked items not yet carried weigh 2. With weights 3, 3 and 2, a roll of 5 lands
             // on the second entry.
-            var pool = new List<(Offer, float)>();
+            var pool = new List<(Offer offer, float weight)>();
             // Levelling what you carry
             foreach (Held h in Game.Carried)
                 if (h.Level < h.Def.Max) pool.Add((new Offer { Id = h.Id, ToLevel = h.Level + 1 }, h.Level + 1 == h.Def.Max ? 2.5f : 3f));
@@ -1139,17 +1139,17 @@ namespace Aldemex
             while (picks.Count < 3 && pool.Count > 0)
             {
                 float total = 0f;
-                foreach (var p in pool) total += p.Item2;
+                foreach (var p in pool) total += p.weight;
                 float roll = UnityEngine.Random.value * total;
                 // Falling back to the last entry covers a roll that float rounding leaves just
                 // above zero.
                 int chosen = pool.Count - 1;
                 for (int i = 0; i < pool.Count; i++)
                 {
-                    roll -= pool[i].Item2;
+                    roll -= pool[i].weight;
                     if (roll <= 0f) { chosen = i; break; }
                 }
-                picks.Add(pool[chosen].Item1);
+                picks.Add(pool[chosen].offer);
                 pool.RemoveAt(chosen);
             }
             // Supplies fill any empty gift slots
@@ -1441,9 +1441,9 @@ namespace Aldemex
         void ShowHearthGuide()
         {
             int suggested = SuggestedUpgrade();
-            int slvl = save.upgrades[suggested];
+            int suggestedLevel = save.upgrades[suggested];
             // A maxed suggestion costs 0 here, which always reads as affordable.
-            int scost = slvl < Upgrades.Max(suggested) ? Upgrades.Cost[suggested][slvl] : 0;
+            int suggestedCost = suggestedLevel < Upgrades.Max(suggested) ? Upgrades.Cost[suggested][suggestedLevel] : 0;
             // A purchase jumps straight to the last step.
             if (hearthGuideBought) hearthGuideStep = 2;
             string step = (hearthGuideStep + 1) + " / " + HearthGuideSteps;
@@ -1467,9 +1467,9 @@ namespace Aldemex
 
             string text = hearthGuideBought
                 ? "Well spent. That strength is yours for good: every attempt starts with it now. Buy more if you like, or go on when you are ready."
-                : save.embers >= scost
-                    ? "Embers buy permanent upgrades. You have " + save.embers + ". Try " + Upgrades.Name[suggested] + " for " + scost + ": it stays with you through every attempt."
-                    : "Embers buy permanent upgrades. " + Upgrades.Name[suggested] + " costs " + scost + " and you have "
+                : save.embers >= suggestedCost
+                    ? "Embers buy permanent upgrades. You have " + save.embers + ". Try " + Upgrades.Name[suggested] + " for " + suggestedCost + ": it stays with you through every attempt."
+                    : "Embers buy permanent upgrades. " + Upgrades.Name[suggested] + " costs " + suggestedCost + " and you have "
                         + save.embers + ". Carry more lights home and come back: nothing here is ever lost.";
             Ui.Hearth(save, 0, HearthGuideBuy, null, null, null, -1,
                 new Ui.HearthGuide {
@@ -1851,10 +1851,10 @@ namespace Aldemex
         {
             // Every fifth wave brings a big foe. Waves 5, 10, 15 and 20 have fixed spawns. After
             // 20 the kind alternates on w / 5: wave 25 gets 'W' and wave 30 gets 'k'.
-            bool warden = w % 5 == 0;
-            Ui.Toast(warden ? "Wave " + w + "  ·  something big is coming" : "Wave " + w);
-            Sfx.Play(warden ? Sfx.Roar : Sfx.Chime, warden ? 0.6f : 0.4f, warden ? 0.7f : 0.9f);
-            if (!warden) return;
+            bool bigFoe = w % 5 == 0;
+            Ui.Toast(bigFoe ? "Wave " + w + "  ·  something big is coming" : "Wave " + w);
+            Sfx.Play(bigFoe ? Sfx.Roar : Sfx.Chime, bigFoe ? 0.6f : 0.4f, bigFoe ? 0.7f : 0.9f);
+            if (!bigFoe) return;
             // TrialHp gives 1.0 at wave 1 and about 2.33 at wave 20. Past 20 another 0.12 per wave
             // is added, so wave 25 is about 3.28.
             float hpMul = TrialHp(w);
@@ -1868,7 +1868,7 @@ namespace Aldemex
         void SpawnTrialEnemy(int w)
         {
             // new foes mix in as the waves climb
-            var table = new List<(char, float)> { ('s', 5f) };
+            var table = new List<(char kind, float weight)> { ('s', 5f) };
             if (w >= 2) table.Add(('p', 2f));
             if (w >= 3) table.Add(('d', 3f));
             if (w >= 4) table.Add(('l', 2f));
@@ -1877,16 +1877,16 @@ namespace Aldemex
             // gets a 20% share.
             if (w >= 5) table.Add(('b', 1f + w / 6));
             float total = 0f;
-            foreach (var e in table) total += e.Item2;
+            foreach (var e in table) total += e.weight;
             float roll = UnityEngine.Random.value * total;
             // The first kind is the default in case float rounding leaves roll above zero after
             // the last entry.
             char kind = 's';
-            foreach (var e in table) { roll -= e.Item2; if (roll <= 0f) { kind = e.Item1; break; } }
-            // The rider chance is zero or negative up to wave 2, so no riders appear there. After
+            foreach (var e in table) { roll -= e.weight; if (roll <= 0f) { kind = e.kind; break; } }
+            // The elite chance is zero or negative up to wave 2, so no elites appear there. After
             // that it grows 3% per wave, e.g. 24% at wave 10, and holds at 35% from wave 14.
-            bool rider = UnityEngine.Random.value < Mathf.Min(0.35f, 0.03f * (w - 2));
-            Game.SpawnAtEdge(kind, rider, TrialHp(w));
+            bool elite = UnityEngine.Random.value < Mathf.Min(0.35f, 0.03f * (w - 2));
+            Game.SpawnAtEdge(kind, elite, TrialHp(w));
         }
 
         IEnumerator TrialOver(bool won)

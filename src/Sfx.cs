@@ -259,8 +259,8 @@ namespace Aldemex
                 lp += (N() - lp) * 0.06f;
                 ph += Tau * Mathf.Lerp(75f, 48f, t / 1.5f) / Rate;
                 // Ramp from -1 to 1 once per cycle of ph.
-                float sq = (ph / Tau % 1f) * 2f - 1f;
-                return (lp * 2.4f * (0.5f + 0.5f * Mathf.Sin(Tau * 28f * t)) + sq * 0.35f) * Env(t, 0.15f, 0.6f) * 0.8f; });
+                float saw = (ph / Tau % 1f) * 2f - 1f;
+                return (lp * 2.4f * (0.5f + 0.5f * Mathf.Sin(Tau * 28f * t)) + saw * 0.35f) * Env(t, 0.15f, 0.6f) * 0.8f; });
 
             // Spikes grind (boss 1).
             lp = 0;
@@ -361,12 +361,12 @@ namespace Aldemex
                 return (lp * 0.9f + Mathf.Sin(ph) * 0.14f) * Env(t, 0.03f, 0.3f); });
 
             // Spitter: soggy gurgle.
-            ph = 0; float aux = 180f;
+            ph = 0; float basePitch = 180f;
             Gurgle = Make("spit_gurgle", 0.45f, t => {
                 // Base pitch jumps randomly within 140..300 Hz, about 88 times per second on
                 // average.
-                if (rng.NextDouble() < 0.002) aux = 140f + (float)rng.NextDouble() * 160f;
-                ph += Tau * (aux + 60f * t) / Rate;
+                if (rng.NextDouble() < 0.002) basePitch = 140f + (float)rng.NextDouble() * 160f;
+                ph += Tau * (basePitch + 60f * t) / Rate;
                 return Mathf.Sin(ph) * (0.5f + 0.5f * Mathf.Sin(Tau * 23f * t)) * Mathf.Min(t / 0.1f, 1f) * 0.28f; });
 
             // Gob: a wet sputter that tears.
@@ -430,9 +430,9 @@ namespace Aldemex
                 lp += (N() - lp) * 0.015f;
                 // A 0.25 Hz swell, so the 8 s loop holds exactly two cycles. 55, 82.5 and 110 Hz
                 // also complete whole cycles in 8 s.
-                float day = 0.6f + 0.4f * Mathf.Sin(Tau * 0.25f * t);
-                return (0.2f * Mathf.Sin(Tau * 55f * t) * day + 0.12f * Mathf.Sin(Tau * 82.5f * t) * (1.6f - day)
-                      + 0.05f * Mathf.Sin(Tau * 110f * t) * day) + lp * 1.2f; });
+                float swell = 0.6f + 0.4f * Mathf.Sin(Tau * 0.25f * t);
+                return (0.2f * Mathf.Sin(Tau * 55f * t) * swell + 0.12f * Mathf.Sin(Tau * 82.5f * t) * (1.6f - swell)
+                      + 0.05f * Mathf.Sin(Tau * 110f * t) * swell) + lp * 1.2f; });
 
             float click = 0, hiss = 0;
             crackle = MakeLoop("crackle", 4f, t => {

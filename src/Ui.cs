@@ -26,7 +26,7 @@ namespace Aldemex
         readonly Image dlgTail, dlgShine;
         readonly Outline dlgTailOutline;
         readonly RectTransform dlgNextChip;
-        readonly Image dlgPortrait, dlgPortraitGlow, dlgTabBg;
+        readonly Image dlgPortrait, dlgPortraitGlow, dlgBubbleBg;
         readonly Outline dlgFrameOutline, dlgPortraitOutline;
         readonly GameObject dlgTab;
         readonly Text dlgName, dlgBody, dlgNext;
@@ -93,7 +93,7 @@ namespace Aldemex
             scaler.referenceResolution = new Vector2(1280, 720);
             scaler.matchWidthOrHeight = 0.5f;
             this.canvas = (RectTransform)go.transform;
-            // The place's EventSystem, and only when there isn't one already.
+            // The scene's EventSystem, and only when there isn't one already.
             if (UnityEngine.Object.FindAnyObjectByType<UnityEngine.EventSystems.EventSystem>() == null)
             {
                 var es = new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem),
@@ -156,7 +156,7 @@ namespace Aldemex
             dlgTailOutline = tail.gameObject.AddComponent<Outline>(); dlgTailOutline.effectColor = BubbleEdge; dlgTailOutline.effectDistance = new Vector2(2, -2);
             // The panel.
             var bubble = Rect(dialog, "Bubble", new Vector2(0, 0), new Vector2(1, 1), new Vector2(160, 6), Vector2.zero);
-            dlgTabBg = Img(bubble, BubbleFill);
+            dlgBubbleBg = Img(bubble, BubbleFill);
             dlgFrameOutline = bubble.gameObject.AddComponent<Outline>(); dlgFrameOutline.effectColor = BubbleEdge; dlgFrameOutline.effectDistance = new Vector2(2, -2);
             dlgShine = Img(Rect(bubble, "Shine", new Vector2(0, 1), new Vector2(1, 1), new Vector2(3, -5), new Vector2(-3, -3)),
                 new Color(1, 1, 1, .55f));

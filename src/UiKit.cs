@@ -37,14 +37,14 @@ namespace Aldemex
             // 72.
             int W = P * plain.Length + 60, H = P * 2 + 20;
             var alpha32 = RenderText(plain, displayBlack, P, W, H);
-            var mk = new bool[W * H];
+            var inkMask = new bool[W * H];
             // The hard alpha cut at 110 turns anti-aliased edges into a binary mask, so the output
             // has no partial-alpha ink.
-            for (int i = 0; i < mk.Length; i++) mk[i] = alpha32[i].a > 110;
+            for (int i = 0; i < inkMask.Length; i++) inkMask[i] = alpha32[i].a > 110;
             int gx0 = W, gx1 = -1, gy0 = H, gy1 = -1;
             for (int yy = 0; yy < H; yy++)
                 for (int xx = 0; xx < W; xx++)
-                    if (mk[yy * W + xx]) { gx0 = Mathf.Min(gx0, xx); gx1 = Mathf.Max(gx1, xx); gy0 = Mathf.Min(gy0, yy); gy1 = Mathf.Max(gy1, yy); }
+                    if (inkMask[yy * W + xx]) { gx0 = Mathf.Min(gx0, xx); gx1 = Mathf.Max(gx1, xx); gy0 = Mathf.Min(gy0, yy); gy1 = Mathf.Max(gy1, yy); }
             // Caching null lets later calls with this key skip rendering. No offset is stored, so
             // the cache-hit path leaves glyphOffset at 0.
             if (gx1 < 0) { headingCache[key] = null; return null; }   // nothing to draw; stay null
@@ -58,7 +58,7 @@ namespace Aldemex
             // oh keeps one spare row above the ink.
             int x0 = gx0 - dx, y0 = gy0 - dy, ow = gx1 - gx0 + 1 + dx * 2, oh = gy1 + 2 - y0;
             var o = new Color32[ow * oh];
-            bool M(int x, int y) => x >= 0 && y >= 0 && x < W && y < H && mk[y * W + x];
+            bool M(int x, int y) => x >= 0 && y >= 0 && x < W && y < H && inkMask[y * W + x];
             void Put(int x, int y, Color32 c) { if (x >= x0 && y >= y0 && x < x0 + ow && y < y0 + oh) o[(y - y0) * ow + x - x0] = c; }
             bool Empty(int x, int y) => x >= x0 && y >= y0 && x < x0 + ow && y < y0 + oh && o[(y - y0) * ow + x - x0].a == 0;
             for (int y = gy0; y <= gy1; y++)
@@ -362,8 +362,8 @@ namespace Aldemex
             o.effectColor = Line;
             o.effectDistance = new Vector2(2, -2);
             // The label fills the button, so callers can inset it with offsets.
-            var text = Label(go.transform, label, fontSize, Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Center, Vector2.zero, Vector2.zero).rectTransform;
-            text.anchorMin = Vector2.zero; text.anchorMax = Vector2.one;
+            var labelRt = Label(go.transform, label, fontSize, Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Center, Vector2.zero, Vector2.zero).rectTransform;
+            labelRt.anchorMin = Vector2.zero; labelRt.anchorMax = Vector2.one;
             go.AddComponent<UiFx>().Delay = delay;
             return b;
         }

@@ -18,7 +18,7 @@ namespace Aldemex
             // Speakers missing from SpeakerColor fall back to a pale lavender.
             Color c = SpeakerColor.TryGetValue(speaker, out string hex) ? Px.Hex(hex) : new Color(0.85f, 0.82f, 0.92f);
             dlgTab.SetActive(!nar);
-            dlgTabBg.color = nar ? NarrationFill : BubbleFill;
+            dlgBubbleBg.color = nar ? NarrationFill : BubbleFill;
             dlgFrameOutline.effectColor = nar ? new Color(Amber.r, Amber.g, Amber.b, 0.55f) : BubbleEdge;
             dlgTail.gameObject.SetActive(!nar);
             dlgShine.enabled = !nar;
@@ -77,7 +77,7 @@ namespace Aldemex
             var who = m.Character ?? Characters.Keeper;
             // Only characters other than the Keeper show their role after the name.
             Label(card, who.Name.ToUpperInvariant() + (who == Characters.Keeper ? "" : "  ·  " + who.Role.ToUpperInvariant()), 17, who == Characters.Keeper ? Gold : who.Accent, TextAnchor.MiddleLeft, FontStyle.Bold, TL, new Vector2(18, -12), new Vector2(164, 24));
-            if (m.ChangeCharacter != null) { var b = MakeButton(card, "Characters", 13, m.ChangeCharacter, TL, new Vector2(186, -11), new Vector2(112, 26)).GetComponentInChildren<Text>(); b.horizontalOverflow = HorizontalWrapMode.Overflow; b.rectTransform.offsetMin = new Vector2(6, 2); b.rectTransform.offsetMax = new Vector2(-6, -2); }
+            if (m.ChangeCharacter != null) { var label = MakeButton(card, "Characters", 13, m.ChangeCharacter, TL, new Vector2(186, -11), new Vector2(112, 26)).GetComponentInChildren<Text>(); label.horizontalOverflow = HorizontalWrapMode.Overflow; label.rectTransform.offsetMin = new Vector2(6, 2); label.rectTransform.offsetMax = new Vector2(-6, -2); }
             Img(Rect(card, "Rule", TL, TL, new Vector2(18, -42), new Vector2(298, -41)), new Color(Gold.r, Gold.g, Gold.b, 0.3f));
             var ks = m.Keeper;
             (Sprite icon, string label, string value)[] cells = {

@@ -37,10 +37,10 @@ namespace Aldemex
                 var bar = Box(panel, Top, new Vector2(0, y), new Vector2(760, 60), CardDark, Line);
                 Label(bar, row.name, 22, Ink, TextAnchor.MiddleLeft, FontStyle.Bold, new Vector2(0, 0.5f), new Vector2(24, 0), new Vector2(240, 40));
                 var value = Label(bar, Pct(row.get()), 20, Amber, TextAnchor.MiddleRight, FontStyle.Bold, new Vector2(1, 0.5f), new Vector2(-20, 0), new Vector2(80, 40));
-                var slider = MakeSlider(bar, row.get(), _ =>
+                var slider = MakeSlider(bar, row.get(), v =>
                 {
-                    row.set(_);
-                    value.text = Pct(_);
+                    row.set(v);
+                    value.text = Pct(v);
                     // Settings are saved on every slider change, so there is no separate apply
                     // step.
                     Sfx.SaveSettings();
@@ -92,9 +92,9 @@ namespace Aldemex
             // adding a new one.
             if (guide != null && guide.HighlightBank)
             {
-                var sdw = bank.GetComponent<Outline>();
-                sdw.effectColor = Gold;
-                sdw.effectDistance = new Vector2(4, -4);
+                var outline = bank.GetComponent<Outline>();
+                outline.effectColor = Gold;
+                outline.effectDistance = new Vector2(4, -4);
             }
 
             Button statsBtn = null, spellsBtn = null;
@@ -134,18 +134,18 @@ namespace Aldemex
                 {
                     int id = i;
                     int lv = s.upgrades[i];
-                    bool max = lv >= Upgrades.Max(i);
+                    bool maxed = lv >= Upgrades.Max(i);
                     // Cost is indexed by current level, and only below Max(i). A maxed row costs 0
                     // and shows MAX.
-                    int cost = max ? 0 : Upgrades.Cost[i][lv];
-                    var buy = UpgradeRow(panel, i, Upgrades.Icon(i), Upgrades.Name[i], Upgrades.Per[i] + " per level", lv, Upgrades.Max(i), cost, !max && s.embers >= cost, true, () => buyStat(id), rowTop);
+                    int cost = maxed ? 0 : Upgrades.Cost[i][lv];
+                    var buy = UpgradeRow(panel, i, Upgrades.Icon(i), Upgrades.Name[i], Upgrades.Per[i] + " per level", lv, Upgrades.Max(i), cost, !maxed && s.embers >= cost, true, () => buyStat(id), rowTop);
                     if (guide != null && guide.Highlight == i)
                     {
                         // Frame it, not just the badge behind it: on a long reading that badge is
                         // easy to lose above the fold, and a lesson nobody can see is not taught.
-                        var box = buy.transform.parent.GetComponent<Outline>();
-                        box.effectColor = Gold;
-                        box.effectDistance = new Vector2(3, -3);
+                        var outline = buy.transform.parent.GetComponent<Outline>();
+                        outline.effectColor = Gold;
+                        outline.effectDistance = new Vector2(3, -3);
                         Chip(buy.transform.parent, "SUGGESTED", Gold, new Vector2(1, 0.5f), new Vector2(-212, 0), 88);
                         if (buy.interactable) { suggestedBtn = buy; }
                     }
@@ -166,20 +166,20 @@ namespace Aldemex
                     int lv = s.spellUps[i];
                     // Spell upgrades all cap at 3, and one cost table indexed by level serves
                     // every spell.
-                    bool max = lv >= 3;
-                    int cost = max ? 0 : SpellUpgrades.Cost[lv];
+                    bool maxed = lv >= 3;
+                    int cost = maxed ? 0 : SpellUpgrades.Cost[lv];
                     // A row can only be bought while the spell tab is open. Locked rows are still
                     // drawn, dimmed and labelled LOCKED.
-                    var buy = UpgradeRow(panel, i, SpellUpgrades.Icon(i), SpellUpgrades.Name[i], SpellUpgrades.Per[i] + " per level  (" + Items.Get(SpellUpgrades.Spell[i]).Name + ")", lv, 3, cost, open && !max && s.embers >= cost, open, () => buySpell(id));
+                    var buy = UpgradeRow(panel, i, SpellUpgrades.Icon(i), SpellUpgrades.Name[i], SpellUpgrades.Per[i] + " per level  (" + Items.Get(SpellUpgrades.Spell[i]).Name + ")", lv, 3, cost, open && !maxed && s.embers >= cost, open, () => buySpell(id));
                     if (buy.interactable && firstBtn == null) { firstBtn = buy; }
                     if (id == focus && buy.interactable) { suggestedBtn = buy; }
                 }
             }
 
-            Button walk = null;
+            Button doneBtn = null;
             if (guide != null)
             {
-                walk = MakeButton(panel, guide.DoneLabel, 20, guide.Done, new Vector2(0.5f, 0), new Vector2(0, 24), new Vector2(360, 48), 0.3f);
+                doneBtn = MakeButton(panel, guide.DoneLabel, 20, guide.Done, new Vector2(0.5f, 0), new Vector2(0, 24), new Vector2(360, 48), 0.3f);
             }
             else
             {
@@ -188,7 +188,7 @@ namespace Aldemex
             // Focus goes, in order, to the suggested row, then the first affordable row, then the
             // Done button when guided, and otherwise the active tab button. The tab buttons exist
             // only unguided and the Done button only guided, so the fallback never lands on null.
-            Select((suggestedBtn ?? firstBtn ?? (guide != null ? walk : (tab == 0 ? statsBtn : spellsBtn))).gameObject);
+            Select((suggestedBtn ?? firstBtn ?? (guide != null ? doneBtn : (tab == 0 ? statsBtn : spellsBtn))).gameObject);
         }
 
         /// <summary>A blessing row: icon, name, level pips, and the buy button. When it cannot be
@@ -239,7 +239,7 @@ namespace Aldemex
 
             var detail = Box(panel, TR, new Vector2(-40, -122), new Vector2(560, 520), CardDark, Line);
 
-            var kinds = new[] { ("WEAPONS", ItemKind.Weapon, KindColor(ItemKind.Weapon)), ("TOOLS", ItemKind.Tool, KindColor(ItemKind.Tool)), ("SPELLS", ItemKind.Spell, KindColor(ItemKind.Spell)) };
+            (string label, ItemKind kind, Color color)[] kinds = { ("WEAPONS", ItemKind.Weapon, KindColor(ItemKind.Weapon)), ("TOOLS", ItemKind.Tool, KindColor(ItemKind.Tool)), ("SPELLS", ItemKind.Spell, KindColor(ItemKind.Spell)) };
 
             GameObject firstTile = null;
             // Rows 0–2 are item kinds and row 3 is the bestiary. Each row steps down 132, so the
@@ -247,7 +247,7 @@ namespace Aldemex
             for (int k = 0; k < 4; k++)
             {
                 float headY = -122 - k * 132;
-                Label(panel, k < 3 ? kinds[k].Item1 : "BESTIARY", 13, k < 3 ? kinds[k].Item3 : Px.Hex("#ff6a8a"), TextAnchor.UpperLeft, FontStyle.Bold, TL, new Vector2(48, headY), new Vector2(400, 18));
+                Label(panel, k < 3 ? kinds[k].label : "BESTIARY", 13, k < 3 ? kinds[k].color : Px.Hex("#ff6a8a"), TextAnchor.UpperLeft, FontStyle.Bold, TL, new Vector2(48, headY), new Vector2(400, 18));
                 int n = 0;
                 if (k < 3)
                 {
@@ -256,7 +256,7 @@ namespace Aldemex
                     list.Sort((p, q) => (p.Id == 13 ? -1 : p.Id).CompareTo(q.Id == 13 ? -1 : q.Id));
                     foreach (var def in list)
                     {
-                        if (def.Kind != kinds[k].Item2) { continue; }
+                        if (def.Kind != kinds[k].kind) { continue; }
                         bool got = s.items.Contains(def.Id);
                         // A tile's tag is FOUND once owned, START for Act 0, otherwise the act in
                         // Roman numerals. The clamp keeps the index inside the seven-entry table,
@@ -274,10 +274,10 @@ namespace Aldemex
                 {
                     foreach (var e in Bestiary)
                     {
-                        bool met = s.seen.Contains(e.Item1);
+                        bool met = s.seen.Contains(e.ch);
                         // Enemies are keyed by a single char, and any key not matched here gets
                         // the King sprite.
-                        var spr = e.Item1 == 's' ? Art.Shade : e.Item1 == 'p' ? Art.Spitter : e.Item1 == 'b' ? Art.Brute : Art.King;
+                        var spr = e.ch == 's' ? Art.Shade : e.ch == 'p' ? Art.Spitter : e.ch == 'b' ? Art.Brute : Art.King;
                         Tile(panel, new Vector2(48 + n * 110, headY - 20), spr, met, met ? Px.Hex("#ff6a8a") : Line,
                             met ? "MET" : "???", met ? Px.Hex("#ff6a8a") : new Color(1, 1, 1, 0.4f), () => EnemyDetail(detail, e, spr, met), 0.03f * (15 + n));
                         n++;
@@ -348,16 +348,16 @@ namespace Aldemex
             }
         }
 
-        private void EnemyDetail(RectTransform panelRt, (char, string, string, string) e, Sprite spr, bool met)
+        private void EnemyDetail(RectTransform panelRt, (char ch, string name, string stats, string desc) e, Sprite spr, bool met)
         {
             foreach (Transform child in panelRt) { Object.Destroy(child.gameObject); }
             Color c = Px.Hex("#ff6a8a");
             panelRt.GetComponent<Outline>().effectColor = met ? c : Line;
 
-            DetailHeader(panelRt, spr, met, c, met ? e.Item2 : "???", "ENEMY", met ? e.Item3 : "Not met yet.");
+            DetailHeader(panelRt, spr, met, c, met ? e.name : "???", "ENEMY", met ? e.stats : "Not met yet.");
             if (met)
             {
-                Label(panelRt, e.Item4, 18, Ink, TextAnchor.UpperLeft, FontStyle.Normal, TL, new Vector2(24, -160), new Vector2(510, 200));
+                Label(panelRt, e.desc, 18, Ink, TextAnchor.UpperLeft, FontStyle.Normal, TL, new Vector2(24, -160), new Vector2(510, 200));
             }
         }
 

@@ -108,7 +108,7 @@ namespace Aldemex
                 Shadow(sign);
             }
 
-            GameObject focused = null, root0 = null;
+            GameObject focused = null, startNode = null;
             foreach (SkillNode n in Aldemex.SkillTree.Nodes)
             {
                 bool owned = Aldemex.SkillTree.Owned(s, n.Id);
@@ -148,16 +148,16 @@ namespace Aldemex
                 if (owned || open)
                 {
                     // A keystone's icon is smaller so it fits inside the diamond.
-                    float fs = n.Kind == NodeKind.Keystone ? d * 0.5f : d * 0.58f;
-                    Image ic = Icon(go.transform, Aldemex.SkillTree.Icon(n), Center, Vector2.zero, new Vector2(fs, fs));
+                    float iconSize = n.Kind == NodeKind.Keystone ? d * 0.5f : d * 0.58f;
+                    Image ic = Icon(go.transform, Aldemex.SkillTree.Icon(n), Center, Vector2.zero, new Vector2(iconSize, iconSize));
                     if (n.Kind == NodeKind.Keystone) ic.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -45f);
                     if (!owned) ic.color = new Color(1f, 1f, 1f, 0.7f);
                 }
                 else
                 {
-                    Image lock_ = Icon(go.transform, Art.Lock, Center, Vector2.zero, new Vector2(d * 0.55f, d * 0.55f));
-                    if (n.Kind == NodeKind.Keystone) lock_.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -45f);
-                    lock_.color = new Color(1f, 1f, 1f, 0.45f);
+                    Image lockIcon = Icon(go.transform, Art.Lock, Center, Vector2.zero, new Vector2(d * 0.55f, d * 0.55f));
+                    if (n.Kind == NodeKind.Keystone) lockIcon.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -45f);
+                    lockIcon.color = new Color(1f, 1f, 1f, 0.45f);
                 }
 
                 if (n.Kind == NodeKind.Keystone || n.Kind == NodeKind.Start)
@@ -183,7 +183,7 @@ namespace Aldemex
                     if (!Aldemex.SkillTree.Owned(s, n.Id)) learn(n.Id);
                 });
                 if (n.Id == focus) focused = go;
-                if (n.Kind == NodeKind.Start) root0 = go;
+                if (n.Kind == NodeKind.Start) startNode = go;
             }
 
             treeScroll.horizontalScrollbar = MakeScrollbar(view, true);
@@ -210,7 +210,7 @@ namespace Aldemex
 
             // Focus the chosen node, or the start node.
             {
-                GameObject first = focused != null ? focused : root0;
+                GameObject first = focused != null ? focused : startNode;
                 Canvas.ForceUpdateCanvases(); Select(first);
             }
 
@@ -255,7 +255,7 @@ namespace Aldemex
             SkillDetail(detail, shown, s, learn);
 
             // Place the view on the chosen node, or on the start node.
-            CenterOn((RectTransform)(focused ?? root0).transform);
+            CenterOn((RectTransform)(focused ?? startNode).transform);
             // Snap straight to the target and stop the easing that CenterOn started, so the screen
             // opens already on the node.
             treeScroll.normalizedPosition = treeTarget;
@@ -384,7 +384,7 @@ namespace Aldemex
                 ("Trial", "20 MINUTES", "Survive 20 waves of one minute each. Every wave is harder than the last; every fifth wave brings something big. A gift after each wave.",
                     s.trialBestTime > 0 ? "Best: " + Mathf.FloorToInt(s.trialBestTime / 60f) + ":" + Mathf.FloorToInt(s.trialBestTime % 60f).ToString("00")
                         + "  ·  wave " + s.trialBestWave + (s.trialWins > 0 ? "  ·  won " + s.trialWins + "x" : "") : "No record yet",
-                    (Action)trial, Art.SkillIcon[12]),
+                    trial, Art.SkillIcon[12]),
                 ("Endless Night", endless != null ? "NO LIMIT" : "FULL GAME", "The waves never stop and keep growing stronger. How long can your light last?",
                     endless != null ? (s.endlessBestTime > 0 ? "Best: " + Mathf.FloorToInt(s.endlessBestTime / 60f) + ":" + Mathf.FloorToInt(s.endlessBestTime % 60f).ToString("00") : "No record yet")
                         : "Available in the full game.",
@@ -399,10 +399,10 @@ namespace Aldemex
                 // The two cards sit at x -190 and +190 around the centre.
                 RectTransform card = Box(root, Center, new Vector2((i - 0.5f) * 380f, -14f), new Vector2(340f, 440f),
                     locked ? new Color(0.06f, 0.05f, 0.08f, 1f) : CardDark, locked ? Line : Px.Hex("#b58cf0"));
-                Image glow2 = Icon(card, Px.Disc, Top, new Vector2(0f, -24f), new Vector2(110f, 110f));
-                glow2.color = new Color(0.71f, 0.55f, 0.94f, locked ? 0.05f : 0.2f);
-                Image icon2 = Icon(card, sprite, Top, new Vector2(0f, -36f), new Vector2(84f, 84f));
-                if (locked) { icon2.color = new Color(0.3f, 0.26f, 0.36f, 1f); Icon(card, Art.Lock, Top, new Vector2(0f, -50f), new Vector2(48f, 48f)); }
+                Image glow = Icon(card, Px.Disc, Top, new Vector2(0f, -24f), new Vector2(110f, 110f));
+                glow.color = new Color(0.71f, 0.55f, 0.94f, locked ? 0.05f : 0.2f);
+                Image icon = Icon(card, sprite, Top, new Vector2(0f, -36f), new Vector2(84f, 84f));
+                if (locked) { icon.color = new Color(0.3f, 0.26f, 0.36f, 1f); Icon(card, Art.Lock, Top, new Vector2(0f, -50f), new Vector2(48f, 48f)); }
                 Label(card, title, 28, locked ? Muted : Ink, TextAnchor.MiddleCenter, FontStyle.Bold, Top, new Vector2(0f, -144f), new Vector2(320f, 36f));
                 Chip(card, tag, locked ? Line : Px.Hex("#b58cf0"), Top, new Vector2(0f, -186f), 140f);
                 Label(card, desc, 16, locked ? Muted : Ink, TextAnchor.UpperCenter, FontStyle.Normal, Top, new Vector2(0f, -222f), new Vector2(296f, 100f));
