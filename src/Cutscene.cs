@@ -221,8 +221,7 @@ namespace Aldemex
             // Low violet smoke drifting over the road.
             for (int i = 0; i < 6; i++)
             {
-                var c = Px.Spr(stage, "Smoke", Px.Disc, 120, new Color(0.28f, 0.2f, 0.4f, 0.35f));
-                puffs.Add(c);
+                puffs.Add(Px.Spr(stage, "Smoke", Px.Disc, 120, new Color(0.28f, 0.2f, 0.4f, 0.35f)));
             }
             var keeper = WorldColor.Apply(Px.SprAt(stage, "Keeper", Art.Keeper, 100, new Vector2(320, 360)));
             yield return Scene(8f, t =>

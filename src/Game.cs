@@ -1161,8 +1161,7 @@ namespace Aldemex
 
         void AddWisp(Vector2 p)
         {
-            SpriteRenderer sr = Px.SprAt(room, "Wisp", Art.Wisp, 95, p);
-            wisps.Add(new Wisp { P = p, T = UnityEngine.Random.value * 3f, Sr = sr });
+            wisps.Add(new Wisp { P = p, T = UnityEngine.Random.value * 3f, Sr = Px.SprAt(room, "Wisp", Art.Wisp, 95, p) });
         }
 
         void Spark(Vector2 p, Color c, int n, float speed = 160f, float life = 0.4f)

@@ -111,8 +111,7 @@ namespace Aldemex
 
         public static SpriteRenderer SprAt(Transform parent, string name, Sprite sprite, int order, Vector2 stagePos)
         {
-            var s = Spr(parent, name, sprite, order, Color.white);
-            return At(s, stagePos);
+            return At(Spr(parent, name, sprite, order, Color.white), stagePos);
         }
 
         public static SpriteRenderer At(SpriteRenderer sr, Vector2 stagePos)

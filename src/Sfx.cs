@@ -336,8 +336,8 @@ namespace Aldemex
                 lp += (N() - lp) * 0.35f;
                 float crack = (N() - lp) * Mathf.Sin(Mathf.PI * Mathf.Clamp01(t / 0.12f)) * 0.25f;
                 // The impact lands at 0.11 s, just before the crack envelope closes at 0.12 s.
-                float hit = t <= 0.11f ? 0 : (float)(N() * Mathf.Exp(-(t - 0.11f) / 0.006f) * 0.9f
-                    + Mathf.Sin(Tau * 2400f * (t - 0.11f)) * Mathf.Exp(-(t - 0.11f) / 0.02f) * 0.2f);
+                float hit = t <= 0.11f ? 0 : N() * Mathf.Exp(-(t - 0.11f) / 0.006f) * 0.9f
+                    + Mathf.Sin(Tau * 2400f * (t - 0.11f)) * Mathf.Exp(-(t - 0.11f) / 0.02f) * 0.2f;
                 return crack + hit; });
 
             // Shade: eerie falling wail with a tremolo.

@@ -56,8 +56,7 @@ namespace Aldemex
             }
             // Nodes get 120 units of margin on every side, and P adds the same 120. For example, x
             // from -500 to 700 gives width 1440, and the node at -500 sits at 120.
-            Vector2 size = new Vector2(maxX - minX + 240f, maxY - minY + 240f);
-            treeContent.sizeDelta = size;
+            treeContent.sizeDelta = new Vector2(maxX - minX + 240f, maxY - minY + 240f);
             // Zoom is applied only as scale, so sizeDelta and anchoredPosition stay in unscaled
             // units. CenterOn multiplies by treeZoom itself.
             treeContent.localScale = Vector3.one * treeZoom;
@@ -209,10 +208,7 @@ namespace Aldemex
             MakeButton(root, "Back", 22, back, BR, new Vector2(-40f, 20f), new Vector2(200f, 44f), 0.3f);
 
             // Focus the chosen node, or the start node.
-            {
-                GameObject first = focused != null ? focused : startNode;
-                Canvas.ForceUpdateCanvases(); Select(first);
-            }
+            Canvas.ForceUpdateCanvases(); Select(focused != null ? focused : startNode);
 
             // Guide panel: highlight the point balance, the tree or the detail
             // card, then a button to go on.
