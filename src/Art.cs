@@ -148,60 +148,60 @@ public static class Art
     static void LoadIcons()
     {
         // Has 14 slots, 0 to 13, each filled below.
-        ItemIcon = new Sprite[14];
-        ItemIcon[13] = Icon(
+        ItemIcon = new Sprite[Items.Count];
+        ItemIcon[Items.Knife] = Icon(
             "................","............kk..","...........kwwk.","..........kwwlk.",".........kwwlk..",
             "........kwwlk...",".......kwwlk....","......kwwlk.....","...kkkkwlk......","...kyyyyk.......",
             "...kkyykk.......","...khhk.........","..khhk..........",".khhk...........",".kkk............","................");
-        ItemIcon[0] = Icon(
+        ItemIcon[Items.Rope] = Icon(
             "................","..........kkk...",".........kfyfk..","........kbfyfk..","........kb.kk...",
             ".......kbk......","..kkkkkbk.......",".kbbbbbbbk......","kbBkkkkkBbk.....","kbk.kkk.kbk.....",
             "kbkkbbbkkbk.....","kbBbBkBbBbk.....",".kbbbbbbbk......","..kkkkkkk.......","................","................");
-        ItemIcon[1] = Icon(
+        ItemIcon[Items.Sling] = Icon(
             "................",".kk.........kk..","khk........khk..","khk........khk..",".khk......khk...",
             ".kbhk....khbk...","..kbbk..kbbk....","...kbbkkbbk.....","....kkffkk......",".....kfyfk......",
             ".....khhk.......",".....khHk.......",".....khHk.......",".....khHk.......",".....kkkk.......","................");
-        ItemIcon[2] = Icon(
+        ItemIcon[Items.Hammer] = Icon(
             "................","....kkkkkkk.....","...kmmwmmmmk....","..kmmwmmmmmmk...","..kmwmmmmmmMk...",
             "..kmmmmmmmmMk...",".kmmmmmmmmmMMk..",".kMMMMMMMMMMMk..","..kkkkkhkkkkk...","......khk.......",
             "......khk.......","......kHk.......","......khk.......","......kHk.......",".....kHHHk......",".....kkkkk......");
-        ItemIcon[3] = Icon(
+        ItemIcon[Items.Flail] = Icon(
             "..........k.k...",".........kfkfk..","........kfyyyfk.",".........kyyyk..","........kfyyyfk.",
             ".........kfkfk..","........l.k.k...",".......l........","......l.........",".....l..........",
             "....kk..........","...khk..........","..khk...........",".khk............","kHk.............","kk..............");
-        ItemIcon[4] = Icon(
+        ItemIcon[Items.Flask] = Icon(
             "................",".....kkkkkk.....",".....kHHHHk.....",".....kkkkkk.....","......kcck......",
             "......kcck......",".....kcwcck.....","....kcwccccck...","...kcwccccccck..","...kaaaaaaaaak..",
             "...kayaaaaaaak..","...kaaaaaaaaak..","...kaaaaaaaaok..","....kaaaaaaok...",".....kkkkkkk....","................");
-        ItemIcon[5] = Icon(
+        ItemIcon[Items.Heart] = Icon(
             "................","..kkkk....kkkk..",".kmmmmk..kmmmmk.","kmwmmmmkkmmmmMMk","kmwmmmmmmmmmmMMk",
             "kmmmmmrrrrmmmMMk","kmmmmrRrrrrmmMMk",".kmmmrrrrrrmMMk.","..kmmmrrrrmmMk..","...kmmmmmmmMk...",
             "....kmmmmmMk....",".....kmmmMk.....","......kmMk......",".......kk.......","................","................");
-        ItemIcon[6] = Icon(
+        ItemIcon[Items.Boots] = Icon(
             "................",".....kkkkk......",".....ksssk......",".kk..ksssk......","kwwk.ksssk......",
             "kwlwkksssk......",".kwlkksssk......","..kkkssssk......",".....ksssskkk...",".....kssssssskk.",
             ".....kSSSSSSSSSk",".....kkkkkkkkkkk","................","................","................","................");
-        ItemIcon[7] = Icon(
+        ItemIcon[Items.Charm] = Icon(
             ".......kk.......","......k..k......",".......kk.......","......kyyk......",".....kyyyyk.....",
             "....kywyyyyk....","....kwyyyyyk....","....kyyyyyyk....","...kyyyyyyyyk...","..kyyyyyyyyyyk..",
             "..kooooooooook..","...kkkkkkkkkk...","......kook......",".......kk.......",".....f....f.....","................");
-        ItemIcon[8] = Icon(
+        ItemIcon[Items.Whetstone] = Icon(
             "..........kk....",".........kwlk...","........kwlk....",".......kwlk.....","......kwlk.y....",
             ".....kwlk.y.y...","....kwlk..y.....","...kkkk.........","..khk...........","..kkkkkkkkkkkk..",
             ".kgggggggggggdk.",".kglgggglggggdk.",".kddddddddddddk.","..kkkkkkkkkkkk..","................","................");
-        ItemIcon[9] = Icon(
+        ItemIcon[Items.Heal] = Icon(
             "................","......kkkk......","......knnk...w..","......kGnk..wyw.","......kGnk...w..",
             "..kkkkkGnkkkkk..","..kGGGGGnnnnnk..","..knnnnnnnnnNk..","..kkkkknnkkkkk..","......knNk......",
             "......knNk......","......kNNk......","......kkkk......",".w..............","wyw.............",".w..............");
-        ItemIcon[10] = Icon(
+        ItemIcon[Items.Poison] = Icon(
             "......G..G......",".......G........",".....kkkkkk.....",".....kPPPPk.....","......kcck......",
             "......kcck......",".....kcGGck.....","....kcGnGGck....","...kGnGGnGGGk...","...knkknnkknk...",
             "...knkknnkknk...","...knnnnnnnnk...","...knnkknkknk...","....kNNNNNNk....",".....kkkkkk.....","................");
-        ItemIcon[11] = Icon(
+        ItemIcon[Items.Haste] = Icon(
             "..........kkkk..",".........kyyyk..","........kyyyk...",".......kyyyk....","......kyyyk.....",
             ".....kyyyykkkk..","....kyyyyyyyyk..","...kkkkkyyyyk...","l......kyyyk....",".ll...kyyyk.....",
             "l....kyyyk......","....kyyk........","...kyk..........","...kk...........","................","................");
-        ItemIcon[12] = Icon(
+        ItemIcon[Items.Rage] = Icon(
             "......k.........",".....kok........",".....kok....k...","....korok..kok..","....korrokkook..",
             "...korrrroorok..","..korrrrrrrrrok.","..korrRrrrRrrok.","..korrrRrRrrrok.",".korrrrrrrrrrrok",
             ".korrRRRRRrrrrok",".korrrrrrrrrrrok","..koyyyyyyyyyok.","...koyyyyyyyok..","....kkkkkkkkk...","................");

@@ -368,9 +368,9 @@ namespace Aldemex
 
                 if (def.Id == "A1-2" && first)
                 {
-                    // spells: cast Heal and Flame Pulse
-                    R.Game.DebugSetLevel(9, 1);
-                    R.Game.DebugSetLevel(12, 1);
+                    // spells: cast Heal and Rage
+                    R.Game.DebugSetLevel(Items.Heal, 1);
+                    R.Game.DebugSetLevel(Items.Rage, 1);
                     R.Game.S.Hp = 2f;
                     yield return new WaitForSeconds(0.6f);
                     yield return Shot("spells_cast");
@@ -481,10 +481,10 @@ namespace Aldemex
                 }
                 if (def.Id == "A1-4" && first)
                 {
-                    if (R.Game.Level(8) == 0) Fail("Whetstone not carried after the Bone Pit chest");
+                    if (R.Game.Level(Items.Whetstone) == 0) Fail("Whetstone not carried after the Bone Pit chest");
                     yield return new WaitForSeconds(1.5f);
                     yield return Shot("combat_stage3");
-                    R.Game.DebugSetLevel(13, 5);
+                    R.Game.DebugSetLevel(Items.Knife, 5);
                     yield return new WaitForSeconds(1.4f);
                     yield return Shot("combat_masteries");
                 }
@@ -521,7 +521,7 @@ namespace Aldemex
                     R.ContinueGame();
                     yield return WaitFor(() => R.Mode == Mode.Play && R.RoomIndex == 6, 30, "resume at the Stage 4 checkpoint");
                     if (finished) yield break;
-                    if (R.Game.Level(13) < 5 || R.Game.Level(8) == 0) Fail("T15 checkpoint gear not restored");
+                    if (R.Game.Level(Items.Knife) < 5 || R.Game.Level(Items.Whetstone) == 0) Fail("T15 checkpoint gear not restored");
                     Pass(15, "a loss in " + def.Id + " resumes at " + Campaign.Rooms[6].Id + " (Stage 4 checkpoint) with the checkpoint gear");
                     // Set to 5 so the room++ at the end of the loop makes the next pass read room
                     // 6, where ContinueGame resumed. died keeps the scripted loss from happening
@@ -538,7 +538,7 @@ namespace Aldemex
                     if (!bossLost)
                     {
                         Pass(8, "the Cinder Warden appears in Stage 5 (" + def.Title + ")");
-                        if (R.Game.DashUnlocked && R.Save.items.Contains(8) && R.Save.items.Contains(7))
+                        if (R.Game.DashUnlocked && R.Save.items.Contains(Items.Whetstone) && R.Save.items.Contains(Items.Charm))
                             Pass(7, "Stages 3-4 played with the dash, brutes, elites, the Bone Pit chest, gifts, and a checkpoint before the boss");
                         // lose: killed before the keepers are freed -> retry
                         bossLost = true;
@@ -604,7 +604,7 @@ namespace Aldemex
                         // the boss chest: the second weapon slot
                         yield return WaitFor(() => R.Mode == Mode.Cutscene, 40, "act I ending cutscene");
                         if (finished) yield break;
-                        if (R.Game.Level(0) == 0 || !R.Save.weaponSlot2) Fail("boss chest did not give the Ember Rope / weapon slot 2");
+                        if (R.Game.Level(Items.Rope) == 0 || !R.Save.weaponSlot2) Fail("boss chest did not give the Ember Rope / weapon slot 2");
                         lockAct1End = R.CutsceneLocked;
                         R.SkipRequested = true;
                         yield return WaitFor(() => WorldColor.Current > 0.05f, 90, "colour starting to return");
@@ -746,7 +746,7 @@ namespace Aldemex
                         yield return Shot("demo_end");
                         var d = SaveStore.Load();
                         if (d == null || !d.act2Complete) Fail("save does not record Act II complete");
-                        else if (!d.items.Contains(1) || !d.items.Contains(6)) Fail("Act II unlocks missing (Sling/Boots)");
+                        else if (!d.items.Contains(Items.Sling) || !d.items.Contains(Items.Boots)) Fail("Act II unlocks missing (Sling/Boots)");
                         else if (!d.greatLanterns.Contains(2)) Fail("Great Lantern 2 not saved");
                         else if (d.deaths != 2) Fail("save deaths wrong (" + d.deaths + ")");
                         else if (!d.rescued.Contains("toren") || d.worldStage != 2) Fail("F4 Toren / world stage after Act II: " + string.Join(",", d.rescued) + ", stage " + d.worldStage);

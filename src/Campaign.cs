@@ -263,7 +263,7 @@ namespace Aldemex
             new RoomDef {
                 Id = "A1-3", Chapter = S3, Title = "The Bone Pit", BoonAfter = true,
                 Stage = 3, StageStart = true, Objective = "Clear the pit, then open the chest",
-                ChestItem = 8, EliteChance = 0.12f,
+                ChestItem = Items.Whetstone, EliteChance = 0.12f,
                 Map = new[] {
                     NorthWall,
                     "#.C................#",
@@ -284,7 +284,7 @@ namespace Aldemex
             },
             new RoomDef {
                 Id = "A1-4", Chapter = S3, Title = "The Quiet Chapel", Shrine = true,
-                BoonAfter = true, UnlockItem = 7, EliteChance = 0.12f, Stage = 3,
+                BoonAfter = true, UnlockItem = Items.Charm, EliteChance = 0.12f, Stage = 3,
                 Objective = "Free the stolen lights",
                 Map = new[] {
                     NorthWall,
@@ -420,7 +420,7 @@ namespace Aldemex
             },
             new RoomDef {
                 Id = "A2-3", Act = 2, Look = RoomLook.Forge, Chapter = ActTwo,
-                Title = "The Rootbound Foundry", BoonAfter = true, ChestItem = 1, EliteChance = 0.15f,
+                Title = "The Rootbound Foundry", BoonAfter = true, ChestItem = Items.Sling, EliteChance = 0.15f,
                 Map = new[] {
                     NorthWall,
                     "#.C................#",
@@ -438,7 +438,7 @@ namespace Aldemex
             },
             new RoomDef {
                 Id = "A2-4", Act = 2, Look = RoomLook.Forge, Chapter = ActTwo,
-                Title = "The Maker's Door", Shrine = true, BoonAfter = true, UnlockItem = 6,
+                Title = "The Maker's Door", Shrine = true, BoonAfter = true, UnlockItem = Items.Boots,
                 EliteChance = 0.15f,
                 Map = new[] {
                     NorthWall,
@@ -584,7 +584,7 @@ namespace Aldemex
             },
             new RoomDef {
                 Id = "FH-3", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
-                Title = "The Weir", BoonAfter = true, ChestItem = 1, EliteChance = 0.15f,
+                Title = "The Weir", BoonAfter = true, ChestItem = Items.Sling, EliteChance = 0.15f,
                 Map = new[] {
                     NorthWall,
                     "#.C................#",
@@ -602,7 +602,7 @@ namespace Aldemex
             },
             new RoomDef {
                 Id = "FH-4", Act = 3, Look = RoomLook.Flooded, Chapter = FloodedChapter,
-                Title = "Lamplighter's Rest", Shrine = true, BoonAfter = true, UnlockItem = 6,
+                Title = "Lamplighter's Rest", Shrine = true, BoonAfter = true, UnlockItem = Items.Boots,
                 EliteChance = 0.15f,
                 Map = new[] {
                     NorthWall,

@@ -18,7 +18,7 @@ namespace Aldemex
         /// One multiplier per index 0 to 13, all starting at 1 so nothing is scaled until changed.
         /// The length is fixed at 14, and any other index throws.
         /// </summary>
-        public float[] WeaponMult = Ones(14);
+        public float[] WeaponMult = Ones(Items.Count);
         /// <summary>
         /// The field initializer calls this once per Stats, so every instance gets its own array.
         /// </summary>

@@ -59,7 +59,7 @@ namespace Aldemex
         /// <summary>Whether a prisoner stands in this room.</summary>
         public bool HasPrisoner { get { return prisoner != null; } }
         /// <summary>
-        /// Dash afterimages (Has(11)) that burst when their Life runs out.
+        /// Dash afterimages (Has(Skills.Afterimage)) that burst when their Life runs out.
         /// </summary>
         readonly List<Cloud> mines = new List<Cloud>();
         // ---- the forge ---------------------------------------------------------------------
@@ -344,7 +344,7 @@ namespace Aldemex
             if (moving) facing = input.normalized;
             // Only inputs longer than 1 are cut down; a partial stick push keeps its slower speed.
             if (input.sqrMagnitude > 1f) input.Normalize();
-            bool shadowStep = Level(6) >= 3;
+            bool shadowStep = Level(Items.Boots) >= 3;
             // A locked dash is treated as never pressed, so it never shows a refusal either.
             if (!DashUnlocked) dashPressed = false;
 
@@ -359,17 +359,17 @@ namespace Aldemex
                 dash = Character.DashTime; inv = Mathf.Max(inv, 0.2f);
                 Stamina -= S.StaminaCost;
                 staminaDelay = 0.3f; staminaShow = 1f;
-                // Has(11) leaves an afterimage mine that bursts 0.5 s later in a 45 px radius (see
+                // Has(Skills.Afterimage) leaves an afterimage mine that bursts 0.5 s later in a 45 px radius (see
                 // UpdateMines).
-                if (Has(11)) { SpriteRenderer ai = Px.SprAt(room, "Afterimage", Art.Orb, 940, P); ai.color = Px.Hex("#ff8a2a"); mines.Add(new Cloud { P = P, Life = 0.5f, R = 45f, Sr = ai }); }
+                if (Has(Skills.Afterimage)) { SpriteRenderer ai = Px.SprAt(room, "Afterimage", Art.Orb, 940, P); ai.color = Px.Hex("#ff8a2a"); mines.Add(new Cloud { P = P, Life = 0.5f, R = 45f, Sr = ai }); }
                 // dashHit empties here, so the Shadow Step dash hit below can strike each enemy once
                 // per dash.
                 dashHit.Clear(); Sfx.Play(Sfx.Dash, 0.5f, Sfx.Vary(0.1f));
                 Spark(P, new Color(0.8f, 0.85f, 1f, 0.8f), 6, 60f, 0.3f);
             }
-            // Dividing by these factors speeds regen: Shadow Step doubles it, Has(8) raises it by a
+            // Dividing by these factors speeds regen: Shadow Step doubles it, Has(Skills.LightStep) raises it by a
             // third, and a DashMult above 1 slows it.
-            float regen = S.StaminaRegen / ((shadowStep ? 0.5f : 1f) * (Has(8) ? 0.75f : 1f) * S.DashMult);
+            float regen = S.StaminaRegen / ((shadowStep ? 0.5f : 1f) * (Has(Skills.LightStep) ? 0.75f : 1f) * S.DashMult);
             // There is no regen for 0.3 s after a dash.
             if (staminaDelay > 0f) staminaDelay -= dt; else Stamina = Mathf.Min(1f, Stamina + regen * dt);
             // The meter stays fully shown while not full or while refusing, then fades out over
@@ -391,7 +391,7 @@ namespace Aldemex
                 // down.
                 if (dash <= 0f && BarrierTop >= 0f && P.y + 9f > BarrierTop && P.y - 9f < BarrierBottom) P.y = (facing.y <= 0f ? BarrierTop - 10f : BarrierBottom + 10f);
                 if (dash <= 0f && Character.DashSlam) AnvilSlam();
-                // This happens only with item 6 at level 3 or more; dashHit limits each enemy to
+                // This happens only with the Boots at level 3 or more; dashHit limits each enemy to
                 // one hit per dash.
                 if (shadowStep) foreach (Enemy ed in Enemies) if (!dashHit.Contains(ed) && Vector2.Distance(ed.P, P) < ed.R + 14f) { dashHit.Add(ed); Damage(ed, 1f, 10f, 0f, 1.5f); }
             } else Move(ref P, input.x * spd * (InWater(P) ? 0.6f : 1f) * dt, input.y * spd * (InWater(P) ? 0.6f : 1f) * dt, 9f);
@@ -415,7 +415,7 @@ namespace Aldemex
             // Burn is 1.4·S.Burn per second, ×2.5 in smoke: 1.4 or 3.5 with Burn at 1. This floor
             // applies after burning and before the empty check, so that check never fires while
             // the floor holds.
-            if (Level(4) >= 4) S.Fuel = Mathf.Max(S.Fuel, 25f);   // never quite out
+            if (Level(Items.Flask) >= 4) S.Fuel = Mathf.Max(S.Fuel, 25f);   // never quite out
             // An empty lantern drains 1 health per second.
             if (S.Fuel <= 0f) { S.Fuel = 0f; S.Hp -= dt; }
 
@@ -433,10 +433,10 @@ namespace Aldemex
             if (!Room.Arena && Boss != null && Boss.Kind == 'k' && Boss.Hp <= BossFleeHp) BossLow = true;
 
             // Second Wind: a killing blow still lands and the Keeper stands again.
-            if (S.Hp <= 0f && Level(5) >= 4 && !secondWindUsed) { secondWindUsed = true; S.Hp = 3f; inv = 1.5f; Ring(P, 50f, 0.5f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ffb347"), 16, 180f, 0.5f); Sfx.Play(Sfx.Shrine, 0.7f, 1.4f); Notice = "Second Wind!"; }
+            if (S.Hp <= 0f && Level(Items.Heart) >= 4 && !secondWindUsed) { secondWindUsed = true; S.Hp = 3f; inv = 1.5f; Ring(P, 50f, 0.5f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ffb347"), 16, 180f, 0.5f); Sfx.Play(Sfx.Shrine, 0.7f, 1.4f); Notice = "Second Wind!"; }
             // Undying Flame: once per attempt, a blow that would have ended the run leaves the
             // Keeper standing at half health with at least 50 fuel.
-            if (S.Hp <= 0f && Has(7) && !undyingUsed) { undyingUsed = true; S.Hp = S.MaxHp * 0.5f; S.Fuel = Mathf.Max(S.Fuel, 50f); inv = 2f; Ring(P, 70f, 0.6f, Px.Hex("#ffe27a")); Spark(P, Px.Hex("#ffe27a"), 24, 200f, 0.6f); Sfx.Play(Sfx.Chime, 0.8f, 0.8f); Notice = "Undying Flame!"; }
+            if (S.Hp <= 0f && Has(Skills.UndyingFlame) && !undyingUsed) { undyingUsed = true; S.Hp = S.MaxHp * 0.5f; S.Fuel = Mathf.Max(S.Fuel, 50f); inv = 2f; Ring(P, 70f, 0.6f, Px.Hex("#ffe27a")); Spark(P, Px.Hex("#ffe27a"), 24, 200f, 0.6f); Sfx.Play(Sfx.Chime, 0.8f, 0.8f); Notice = "Undying Flame!"; }
             // Second Wind is checked before Undying Flame, so the room's Second Wind is spent
             // first and the once-per-attempt Undying Flame is kept.
             if (S.Hp <= 0f) IsDead = true;
@@ -461,9 +461,9 @@ namespace Aldemex
         void Attack(Held h, float dt) {
             h.Cd -= dt;
             int wl = h.Level, wid = h.Id;
-            // Weapon 13 is handled before the switch and returns once it strikes. With no target
+            // The Knife is handled before the switch and returns once it strikes. With no target
             // in range it falls through to a switch that has no case for it.
-            if (wid == 13 && h.Cd <= 0f) {
+            if (wid == Items.Knife && h.Cd <= 0f) {
                 // Reach is 30 px at the base S.Range of 52 and 40.5 px from level 4, plus half of
                 // any extra range.
                 float r = 30f * (wl >= 4 ? 1.35f : 1f) + (S.Range - 52f) * 0.5f;
@@ -475,14 +475,14 @@ namespace Aldemex
                     // Up to Character.KnifeTargets enemies are struck, nearest first in the list;
                     // the nearest takes its blow after the rest.
                     int others = Mathf.Min(near.Count, Character.KnifeTargets);
-                    for (int i = 1; i < others; i++) Damage(near[i], (wl >= 2 ? 1.4f : 1f) * WeaponDmg(13), 6f, 0f, wl >= 5 ? 2f : 0f);
+                    for (int i = 1; i < others; i++) Damage(near[i], (wl >= 2 ? 1.4f : 1f) * WeaponDmg(Items.Knife), 6f, 0f, wl >= 5 ? 2f : 0f);
                     Enemy first = near[0];
-                    Damage(first, (wl >= 2 ? 1.4f : 1f) * WeaponDmg(13), 6f, 0f, wl >= 5 ? 2f : 0f);
+                    Damage(first, (wl >= 2 ? 1.4f : 1f) * WeaponDmg(Items.Knife), 6f, 0f, wl >= 5 ? 2f : 0f);
                     // Count also counts stabs made below level 5, so the first burst comes on
                     // whichever fifth stab follows reaching level 5.
                     if (wl >= 5 && h.Count % 5 == 0)
                     { // every fifth stab bursts around its target
-                        foreach (Enemy e in Enemies) if (e != first && Vector2.Distance(e.P, first.P) < 40f + e.R) Damage(e, WeaponDmg(13), 8f, 0f, 2f);
+                        foreach (Enemy e in Enemies) if (e != first && Vector2.Distance(e.P, first.P) < 40f + e.R) Damage(e, WeaponDmg(Items.Knife), 8f, 0f, 2f);
                         Ring(first.P, 40f, 0.3f, Px.Hex("#ff8a2a")); Spark(first.P, Px.Hex("#ffb347"), 8, 120f, 0.3f);
                     }
                     // The thrust itself, drawn toward the target.
@@ -498,7 +498,7 @@ namespace Aldemex
                 }
             }
             switch (wid) {
-                case 0: {  // the lash
+                case Items.Rope: {  // the lash
                     if (h.Cd > 0f) break;
                     // Reach is 54 px at S.Range 52, and 64.8 px from level 2.
                     float br = (54f + (S.Range - 52f)) * (wl >= 2 ? 1.2f : 1f);
@@ -513,11 +513,11 @@ namespace Aldemex
                     if (wl >= 4) Lash(ba + Mathf.PI, br, bh, -bs, wl);   // the cross: front and behind at once
                     Sfx.Play(Sfx.Whip, 0.45f, Sfx.Vary(0.1f)); break;
                 }
-                case 1: {   // sling of embers
+                case Items.Sling: {   // sling of embers
                     if (h.Cd > 0f) break;
                     // Reach is 170 px at S.Range 52 and 238 px from level 2, ×1.3 more with
-                    // Has(15).
-                    float er = (170f + (S.Range - 52f) * 2f) * (wl >= 2 ? 1.4f : 1f) * (Has(15) ? 1.3f : 1f);
+                    // Has(Skills.HunterEye).
+                    float er = (170f + (S.Range - 52f) * 2f) * (wl >= 2 ? 1.4f : 1f) * (Has(Skills.HunterEye) ? 1.3f : 1f);
                     Enemy target = Nearest(er); if (target == null) break;
                     h.Cd = S.SwingCd * (wl >= 3 ? 1.2f : 1.5f) * CooldownMult; attackPulse = 0.12f;
                     float ea = Mathf.Atan2(target.P.y - P.y, target.P.x - P.x);
@@ -534,11 +534,11 @@ namespace Aldemex
                         ember.color = Px.Hex(wl >= 5 ? "#ff8a2a" : "#ffb347");
                         // Life is the travel time to the reach plus 0.1 s, so at 300 px/s pellets
                         // die 30 px past it.
-                        shots.Add(new Shot { P = P + dir * 8f, V = dir * 300f, Life = er / 300f + 0.1f, Friendly = true, Pierce = pierce, Dmg = (wl >= 2 ? 0.8f : 0.7f) * WeaponDmg(1), Hit = new HashSet<Enemy>(), Sr = ember });
+                        shots.Add(new Shot { P = P + dir * 8f, V = dir * 300f, Life = er / 300f + 0.1f, Friendly = true, Pierce = pierce, Dmg = (wl >= 2 ? 0.8f : 0.7f) * WeaponDmg(Items.Sling), Hit = new HashSet<Enemy>(), Sr = ember });
                     }
                     Sfx.Play(Sfx.Sling, 0.35f, Sfx.Vary(0.1f)); break;
                 }
-                case 2: {   // bell hammer
+                case Items.Hammer: {   // bell hammer
                     if (h.Cd > 0f) break;
                     // The blast fires only when an enemy's edge is within nr − 8, but it hits
                     // everything whose edge is within nr.
@@ -549,14 +549,14 @@ namespace Aldemex
                     bool big = wl >= 4 && h.Count % 3 == 0;
                     if (big) nr *= 2f;
                     attackPulse = 0.2f;
-                    foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < nr + e.R) Damage(e, 2.5f * WeaponDmg(2), big ? 34f : 26f, big ? 1.2f : 0.6f, 0f);
+                    foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < nr + e.R) Damage(e, 2.5f * WeaponDmg(Items.Hammer), big ? 34f : 26f, big ? 1.2f : 0.6f, 0f);
                     Ring(P, nr, big ? 0.45f : 0.3f, new Color(1, 0.9f, 0.6f));
                     Ring(P, nr * 0.6f, 0.22f, Color.white);
                     Spark(P, Px.Hex("#9a93ab"), big ? 20 : 12, 220f, 0.35f);
                     Shake = Mathf.Min(0.6f, Shake + (big ? 0.4f : 0.22f));
                     Sfx.Play(Sfx.Bong, big ? 0.8f : 0.6f, big ? 0.8f : Sfx.Vary(0.05f)); break;
                 }
-                case 3: {   // flail: orbiting ball(s)
+                case Items.Flail: {   // flail: orbiting ball(s)
                     float fr = S.Range + 8f + (wl >= 3 ? 16 : 0);
                     // Spin speed scales with 0.55 / S.SwingCd and with attack-speed bonuses: 5.5
                     // rad/s at SwingCd 0.55 with none. flailAngle is shared with Draw.
@@ -568,7 +568,7 @@ namespace Aldemex
                         float a = flailAngle + fi * Mathf.PI * 2f / flails;
                         Vector2 ball = P + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * fr;
                         // HitCd gives each enemy 0.35 s between flail hits, across all balls.
-                        foreach (Enemy e in Enemies) if (e.HitCd <= 0f && Vector2.Distance(ball, e.P) <= e.R + 8f) { e.HitCd = 0.35f; Damage(e, 0.8f * WeaponDmg(3), 10f, 0f, wl >= 4 ? 2f : 0f); }
+                        foreach (Enemy e in Enemies) if (e.HitCd <= 0f && Vector2.Distance(ball, e.P) <= e.R + 8f) { e.HitCd = 0.35f; Damage(e, 0.8f * WeaponDmg(Items.Flail), 10f, 0f, wl >= 4 ? 2f : 0f); }
                     }
                     // h.Cd only paces the whoosh sound here; hits are gated by HitCd.
                     if (h.Cd <= 0f) { h.Cd = 0.45f; Sfx.Play(Sfx.Swing, 0.12f, 1.5f); }   // sound only, paced coarsely
@@ -586,7 +586,7 @@ namespace Aldemex
                 float diff = Mathf.DeltaAngle(a * Mathf.Rad2Deg, Mathf.Atan2(to.y, to.x) * Mathf.Rad2Deg) * Mathf.Deg2Rad;
                 // Close enemies are struck regardless of angle.
                 if (Mathf.Abs(diff) > half + 0.2f && to.magnitude > e.R + 12f) continue;
-                Damage(e, WeaponDmg(0), 14f, 0f, lv >= 5 ? 2.5f : 0f);
+                Damage(e, WeaponDmg(Items.Rope), 14f, 0f, lv >= 5 ? 2.5f : 0f);
             }
             // Knots and a free tip travelling down the length: reads as rope at the pixel size
             // without a single stretched sprite.
@@ -610,11 +610,11 @@ namespace Aldemex
                 switch (h.Id) {
                     // This heals below 40% health: 35%, 45% or 55% of max by level, scaled by
                     // spell upgrades and SpellPow, never past max.
-                    case 9: if (S.Hp < 0.4f * S.MaxHp) { S.Hp = Mathf.Min(S.MaxHp, S.Hp + S.MaxHp * (lv >= 3 ? 0.55f : lv >= 2 ? 0.45f : 0.35f) * (1f + 0.1f * spellUps[0]) * SpellPow); h.Cd = (lv >= 2 ? 24f : 30f); Ring(P, 46f, 0.5f, Px.Hex("#7dffb0")); Spark(P, Px.Hex("#7dffb0"), 14, 90f, 0.6f); cast = true; } break;
+                    case Items.Heal: if (S.Hp < 0.4f * S.MaxHp) { S.Hp = Mathf.Min(S.MaxHp, S.Hp + S.MaxHp * (lv >= 3 ? 0.55f : lv >= 2 ? 0.45f : 0.35f) * (1f + 0.1f * spellUps[0]) * SpellPow); h.Cd = (lv >= 2 ? 24f : 30f); Ring(P, 46f, 0.5f, Px.Hex("#7dffb0")); Spark(P, Px.Hex("#7dffb0"), 14, 90f, 0.6f); cast = true; } break;
                     // It needs an enemy edge within 220 px. It then picks up to two centres within
                     // 260 px, each the enemy with the most others within 60 px (itself included),
                     // never the same one twice.
-                    case 10: if (Nearest(220f) == null) break;
+                    case Items.Poison: if (Nearest(220f) == null) break;
                         int cloudCount = lv >= 3 ? 2 : 1;
                         HashSet<Enemy> used = new HashSet<Enemy>();
                         for (int pi = 0; pi < cloudCount; pi++)
@@ -627,17 +627,17 @@ namespace Aldemex
                             SpriteRenderer g = Px.SprAt(room, "Poison", Px.Disc, 60, best.P);
                             g.color = new Color(0.4f, 1f, 0.5f, 0.3f);
                             g.transform.localScale = Vector3.one * cr * 2f / T;
-                            clouds.Add(new Cloud { P = best.P, Life = (lv >= 2 ? 4f : 3f) + (Has(18) ? 1.5f : 0), R = cr, Sr = g });
+                            clouds.Add(new Cloud { P = best.P, Life = (lv >= 2 ? 4f : 3f) + (Has(Skills.LingeringMagic) ? 1.5f : 0), R = cr, Sr = g });
                         }
                         h.Cd = 8f; cast = true; break;
                     // Haste fires when four or more enemies are within 160 px, or whenever a boss
                     // is present.
-                    case 11: { int enemiesNear = 0; foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < 160f) enemiesNear++; if (enemiesNear >= 4 || Boss != null) { hasteTime = (lv >= 2 ? 7f : 5f) + spellUps[2] + (Has(18) ? 1.5f : 0); hasteAmt = lv >= 3 ? 0.6f : 0.4f; h.Cd = 20f; Ring(P, 40f, 0.4f, Px.Hex("#6fa8ff")); cast = true; } break; }
-                    case 12: if (S.Hp < S.MaxHp * 0.5f || Boss != null) { rageTime = 6f + (Has(18) ? 1.5f : 0); rageMult = (lv >= 3 ? 2f : lv >= 2 ? 1.8f : 1.6f) + 0.1f * spellUps[3]; h.Cd = lv >= 2 ? 22f : 25f; Ring(P, 50f, 0.45f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ff6a3d"), 12, 140f, 0.4f); cast = true; } break;
+                    case Items.Haste: { int enemiesNear = 0; foreach (Enemy e in Enemies) if (Vector2.Distance(e.P, P) < 160f) enemiesNear++; if (enemiesNear >= 4 || Boss != null) { hasteTime = (lv >= 2 ? 7f : 5f) + spellUps[2] + (Has(Skills.LingeringMagic) ? 1.5f : 0); hasteAmt = lv >= 3 ? 0.6f : 0.4f; h.Cd = 20f; Ring(P, 40f, 0.4f, Px.Hex("#6fa8ff")); cast = true; } break; }
+                    case Items.Rage: if (S.Hp < S.MaxHp * 0.5f || Boss != null) { rageTime = 6f + (Has(Skills.LingeringMagic) ? 1.5f : 0); rageMult = (lv >= 3 ? 2f : lv >= 2 ? 1.8f : 1.6f) + 0.1f * spellUps[3]; h.Cd = lv >= 2 ? 22f : 25f; Ring(P, 50f, 0.45f, Px.Hex("#e5484d")); Spark(P, Px.Hex("#ff6a3d"), 12, 140f, 0.4f); cast = true; } break;
                 }
-                // The base cooldown is set first, then scaled by SpellCd and Has(16)'s 20% cut.
-                // Has(19) grants 1 s of invulnerability on every cast.
-                if (cast) { SpellCast = h.Id; h.Cd *= S.SpellCd * (Has(16) ? 0.8f : 1f); if (Has(19)) inv = Mathf.Max(inv, 1f); Sfx.Play(h.Id == 9 ? Sfx.Shrine : h.Id == 10 ? Sfx.Gurgle : h.Id == 11 ? Sfx.Dash : Sfx.Roar, 0.55f, h.Id == 12 ? 1.6f : h.Id == 9 ? 1.3f : 1f); }
+                // The base cooldown is set first, then scaled by SpellCd and Has(Skills.SwiftCasting)'s 20% cut.
+                // Has(Skills.SpellWard) grants 1 s of invulnerability on every cast.
+                if (cast) { SpellCast = h.Id; h.Cd *= S.SpellCd * (Has(Skills.SwiftCasting) ? 0.8f : 1f); if (Has(Skills.SpellWard)) inv = Mathf.Max(inv, 1f); Sfx.Play(h.Id == Items.Heal ? Sfx.Shrine : h.Id == Items.Poison ? Sfx.Gurgle : h.Id == Items.Haste ? Sfx.Dash : Sfx.Roar, 0.55f, h.Id == Items.Rage ? 1.6f : h.Id == Items.Heal ? 1.3f : 1f); }
             }
         }
         // Land mines pulse while armed, then pop in place the way a cloud discharges.
@@ -702,7 +702,7 @@ namespace Aldemex
             DrawForge();
 
             if (flailBalls.Count > 0) {
-                int fl = Level(3);
+                int fl = Level(Items.Flail);
                 // This must match the radius in Attack's flail case, so the drawn balls sit where
                 // hits are tested.
                 float fr = S.Range + 8f + (fl >= 3 ? 16 : 0);
@@ -898,9 +898,9 @@ namespace Aldemex
             Spark(P, Px.Hex("#c98a4a"), 14, 160f, 0.4f);
             Shake = Mathf.Min(0.6f, Shake + 0.18f);
             Sfx.Play(Sfx.Bong, 0.45f, 0.7f);
-            // The slam is scaled by weapon 13's multiplier whether or not that weapon is carried.
+            // The slam is scaled by the Knife's multiplier whether or not that weapon is carried.
             foreach (Enemy e in Enemies)
-                if (Vector2.Distance(e.P, P) < AnvilRadius + e.R) Damage(e, 2f * WeaponDmg(13), 30f, 0.5f, 0f);
+                if (Vector2.Distance(e.P, P) < AnvilRadius + e.R) Damage(e, 2f * WeaponDmg(Items.Knife), 30f, 0.5f, 0f);
             AnvilSlams++;
         }
 
@@ -930,8 +930,8 @@ namespace Aldemex
                 Held h = new Held { Id = ids[i], Level = i < levels.Count ? Mathf.Max(1, levels[i]) : 1, Cd = 0.3f };
                 if (h.Def.Kind == ItemKind.Spell) Spells.Add(h); else Carried.Add(h);
             }
-            // Has(3) raises weapon 13 to at least level 2 at the start.
-            if (Has(3)) foreach (Held h in Carried) if (h.Id == 13 && h.Level < 2) h.Level = 2;
+            // Has(Skills.Bonfire) raises the Knife to at least level 2 at the start.
+            if (Has(Skills.Bonfire)) foreach (Held h in Carried) if (h.Id == Items.Knife && h.Level < 2) h.Level = 2;
             S = new Stats();
             // Stats are rebuilt before health and fuel are filled, so they fill to the caps that
             // items and upgrades give.
@@ -952,9 +952,9 @@ namespace Aldemex
             // Level never passes the item's Max. Gaining a maxed item still rebuilds stats and the
             // flail.
             held.Level = Mathf.Min(def.Max, held.Level + 1);
-            // Item 5 adds 3 max health per level up to level 3 (see RecomputeStats). This adds the
+            // The Heart adds 3 max health per level up to level 3 (see RecomputeStats). This adds the
             // same 3 to current health.
-            if (id == 5 && held.Level <= 3) S.Hp += 3f;
+            if (id == Items.Heart && held.Level <= 3) S.Hp += 3f;
             RecomputeStats();
             BuildFlail();
             return held.Level;
@@ -971,8 +971,8 @@ namespace Aldemex
             SkillTree.Apply(treeNodes, s);
             // Item levels count only up to these caps: health and burn 3, speed 2, damage 3. The
             // wisp item's magnet and fuel stop at 2, and it heals from level 3.
-            int lvHp = Mathf.Min(Level(5), 3), lvBurn = Mathf.Min(Level(4), 3), lvSpeed = Mathf.Min(Level(6), 2);
-            int lvWisp = Level(7), lvDmg = Mathf.Min(Level(8), 3);
+            int lvHp = Mathf.Min(Level(Items.Heart), 3), lvBurn = Mathf.Min(Level(Items.Flask), 3), lvSpeed = Mathf.Min(Level(Items.Boots), 2);
+            int lvWisp = Level(Items.Charm), lvDmg = Mathf.Min(Level(Items.Whetstone), 3);
             s.MaxHp += 3 * lvHp;
             // Each burn level cuts burn by 15%; level 3 leaves 0.85³ ≈ 0.61.
             s.Burn *= Mathf.Pow(0.85f, lvBurn);
@@ -981,7 +981,7 @@ namespace Aldemex
             s.WispFuel += 3 * Mathf.Min(lvWisp, 2);
             if (lvWisp >= 3) s.Heal += 0.5f;
             s.DmgMult = 1f + 0.2f * lvDmg;
-            if (Has(6)) s.MaxFuel = 125f;
+            if (Has(Skills.DeepReservoir)) s.MaxFuel = 125f;
             s.Hp = Mathf.Min(hp, s.MaxHp);
             s.Fuel = Mathf.Min(fuel, s.MaxFuel);
             S = s;
@@ -1188,7 +1188,7 @@ namespace Aldemex
             foreach (SpriteRenderer b in flailBalls) if (b) UnityEngine.Object.Destroy(b.gameObject);
             foreach (SpriteRenderer c in flailChain) if (c) UnityEngine.Object.Destroy(c.gameObject);
             flailBalls.Clear(); flailChain.Clear();
-            int lv = Level(3);
+            int lv = Level(Items.Flail);
             // There are no flail sprites without the item or while the player is hidden.
             if (lv == 0 || !player.activeSelf) return;
             // Level 1 gives one ball, levels 2–3 two, and 4 and up three, each with three chain
@@ -1245,8 +1245,8 @@ namespace Aldemex
             // Every source of harm goes through here, so invulnerability from dashes, casts or the
             // last hit covers all of them.
             if (inv > 0f) return;
-            // Has(10) gives a 15% dodge: no damage, and 0.4 s of invulnerability.
-            if (Has(10) && UnityEngine.Random.value < 0.15f)
+            // Has(Skills.Evasion) gives a 15% dodge: no damage, and 0.4 s of invulnerability.
+            if (Has(Skills.Evasion) && UnityEngine.Random.value < 0.15f)
             {
                 inv = 0.4f;
                 Spark(P, new Color(0.8f, 0.9f, 1f), 8, 120f, 0.3f);
@@ -1281,10 +1281,10 @@ namespace Aldemex
 
         float LightRadius { get { return LightRadiusAt(S.Fuel); } }
         /// <summary>
-        /// With no bonuses, 0 fuel gives 38 px and 100 fuel gives 168 px. Has(4) adds 15%, and
+        /// With no bonuses, 0 fuel gives 38 px and 100 fuel gives 168 px. Has(Skills.SteadyFlame) adds 15%, and
         /// LightMult scales the result.
         /// </summary>
-        float LightRadiusAt(float fuel) { return (38f + fuel * 1.3f) * (Has(4) ? 1.15f : 1f) * S.LightMult; }
+        float LightRadiusAt(float fuel) { return (38f + fuel * 1.3f) * (Has(Skills.SteadyFlame) ? 1.15f : 1f) * S.LightMult; }
         public float AmbientDark { get { return light.Strength; } }
         public float TrailAt(Vector2 p) { return light.TrailAt(p); }
         public float DarknessAt(Vector2 p) { return light.DarknessAt(p); }
@@ -1299,35 +1299,35 @@ namespace Aldemex
             for (int i = 0; i < n; i++) AddWisp(P + new Vector2(i * 3 - n, 2f));
         }
 
-        float SpellPow { get { return S.SpellPower * (Has(17) ? 1.25f : 1f); } }
-        float WeaponDmg(int id) { return S.WeaponMult[id] * (id == 0 && Has(14) ? 1.5f : 1f); }
+        float SpellPow { get { return S.SpellPower * (Has(Skills.PotentSpells) ? 1.25f : 1f); } }
+        float WeaponDmg(int id) { return S.WeaponMult[id] * (id == Items.Rope && Has(Skills.RopeEdge) ? 1.5f : 1f); }
         float DamageMult { get { return S.Dmg * S.DmgMult * (rageTime > 0f ? rageMult : 1f); } }
         /// <summary>
-        /// Haste and attack speed each divide cooldowns: haste 0.4 with AttackSpeed 0.2 and Has(12)
+        /// Haste and attack speed each divide cooldowns: haste 0.4 with AttackSpeed 0.2 and Has(Skills.QuickDraw)
         /// gives 1 / 1.4 / 1.3 ≈ 0.55.
         /// </summary>
-        float CooldownMult { get { return (hasteTime > 0f ? 1f / (1f + hasteAmt) : 1f) / (1f + S.AttackSpeed + (Has(12) ? 0.1f : 0f)); } }
+        float CooldownMult { get { return (hasteTime > 0f ? 1f / (1f + hasteAmt) : 1f) / (1f + S.AttackSpeed + (Has(Skills.QuickDraw) ? 0.1f : 0f)); } }
 
         void Damage(Enemy e, float dmg, float knock, float stun = 0f, float burn = 0f)
         {
             // A shielded bellows takes nothing here at all: no damage, stun, burn or knockback.
             if (Immune(e)) return;
             dmg *= DamageMult;
-            if (Has(1) && e.Burn > 0f) dmg *= 1.3f;
-            if (UnityEngine.Random.value < (Has(0) ? 0.1f : 0f) + S.Ignite) burn = Mathf.Max(burn, 2f);
+            if (Has(Skills.FanFlames) && e.Burn > 0f) dmg *= 1.3f;
+            if (UnityEngine.Random.value < (Has(Skills.Kindling) ? 0.1f : 0f) + S.Ignite) burn = Mathf.Max(burn, 2f);
             // The order is rage and global multipliers, then the bonus on burning targets, then
             // the ×3 crit.
-            if (UnityEngine.Random.value < (Level(8) >= 4 ? 0.2f : 0f) + S.Crit) { dmg *= 3f; Spark(e.P, Px.Hex("#ffe27a"), 6, 220f, 0.3f); }
+            if (UnityEngine.Random.value < (Level(Items.Whetstone) >= 4 ? 0.2f : 0f) + S.Crit) { dmg *= 3f; Spark(e.P, Px.Hex("#ffe27a"), 6, 220f, 0.3f); }
             e.Hp -= dmg;
             // Outside the arena the story king never drops below 1 Hp.
             if (e.Kind == 'k' && !Room.Arena) e.Hp = Mathf.Max(e.Hp, 1f);
             e.Flash = 0.14f;
-            if (Has(13)) { knock *= 1.25f; if (stun > 0f) stun += 0.3f; }
+            if (Has(Skills.HeavyHands)) { knock *= 1.25f; if (stun > 0f) stun += 0.3f; }
             e.Stun = Mathf.Max(e.Stun, stun);
             e.Burn = Mathf.Max(e.Burn, burn);
             // give scales knockback by kind; the chain anchor is never knocked back.
             float give = e.Kind == 'k' ? 0.2f : e.Kind == 'b' ? 0.45f : e.Kind == 'B' ? 0.1f : e.Kind == 'n' ? 0f : 1f;
-            if (rageTime > 0f && Level(12) >= 3) knock *= 1.6f;
+            if (rageTime > 0f && Level(Items.Rage) >= 3) knock *= 1.6f;
             // An enemy exactly on the Keeper has no direction to be pushed, so a random one is
             // used.
             Vector2 away = (e.P - P).sqrMagnitude > 0.01f ? (e.P - P).normalized : UnityEngine.Random.insideUnitCircle.normalized;
@@ -1652,10 +1652,10 @@ namespace Aldemex
                     for (int j = 0; j < 6; j++) AddWisp(e.P + UnityEngine.Random.insideUnitCircle * 30f);
                 if (e == Boss) Boss = null;
                 if (e.Elite) { AddWisp(e.P + new Vector2(-10f, 0f)); AddWisp(e.P + new Vector2(0f, 10f)); }
-                if (Has(9) && UnityEngine.Random.value < 0.25f) AddWisp(e.P + new Vector2(-8f, 6f));
+                if (Has(Skills.Scavenger) && UnityEngine.Random.value < 0.25f) AddWisp(e.P + new Vector2(-8f, 6f));
                 // Spread damage is taken straight off Hp, not through Damage, so it brings no
                 // knockback or crit. The story king's 1 Hp floor is therefore repeated by hand.
-                if (Has(2) && e.Burn > 0f)
+                if (Has(Skills.EmberBurst) && e.Burn > 0f)
                 {
                     // A burning death spreads to its neighbours.
                     foreach (Enemy o in Enemies)
@@ -1801,8 +1801,8 @@ namespace Aldemex
             JustCleared = true;
             foreach (SpriteRenderer d in doors) if (d) d.sprite = Art.DoorOpen;
             Sfx.Play(Sfx.Door, 0.7f, 1f);
-            // Has(5) heals 1 whenever a door opens.
-            if (Has(5)) S.Hp = Mathf.Min(S.MaxHp, S.Hp + 1f);
+            // Has(Skills.Hearthwarmth) heals 1 whenever a door opens.
+            if (Has(Skills.Hearthwarmth)) S.Hp = Mathf.Min(S.MaxHp, S.Hp + 1f);
         }
 
         public void SpawnChest(Vector2 at, int item)

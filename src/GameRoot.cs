@@ -83,7 +83,7 @@ namespace Aldemex
             // A save that never finished the opening replays it with the starting loadout, without
             // erasing progress.
             if (!SaveStore.Exists) NewGame();
-            else if (!save.openingSeen) { StartAttempt(new List<int> { 13 }, new List<int> { 1 }, 0); StartCoroutine(NewGameFlow()); }
+            else if (!save.openingSeen) { StartAttempt(new List<int> { Items.Knife }, new List<int> { 1 }, 0); StartCoroutine(NewGameFlow()); }
             else ShowTitle();
         }
 
@@ -465,7 +465,7 @@ namespace Aldemex
             }
             else
             {
-                Game.StartAttempt(save.upgrades, save.skills, save.spellUps, new List<int> { 13 }, new List<int> { 1 });
+                Game.StartAttempt(save.upgrades, save.skills, save.spellUps, new List<int> { Items.Knife }, new List<int> { 1 });
                 actStatus = "Your journey starts with";
             }
             // What the next journey starts with
@@ -493,7 +493,7 @@ namespace Aldemex
                 TreeLocked = !treeOpen,
                 HearthNew = !save.hearthTutorialDone,
                 TreeNew = !save.skillTutorialDone,
-                JournalBadge = save.items.Count + " / " + 14 + " found",
+                JournalBadge = save.items.Count + " / " + Items.Count + " found",
                 Hearth = () => ShowHearth(),
                 Tree = ShowSkillTree,
                 Journal = ShowJournal,
@@ -528,7 +528,7 @@ namespace Aldemex
             string act = save.act2Complete ? "Demo complete. Wishlist Lumaheart on Steam to follow the full release."
                 : save.act1Complete ? "Act II · What the Forge Remembers" : save.prologueDone ? "Act I · The Crypt" : "Prologue · The Crypt Gate";
             if (save.trialBestWave > 0) act += "\nTrial best: wave " + save.trialBestWave + "  ·  " + Clock(save.trialBestTime);
-            return tag + act + "\nItems unlocked: " + save.items.Count + " of " + 14;
+            return tag + act + "\nItems unlocked: " + save.items.Count + " of " + Items.Count;
         }
 
         /// <summary>
@@ -761,7 +761,7 @@ namespace Aldemex
             bool intro = save != null && save.openingSeen;
             save = new SaveData { treeVersion = 1, expansionVersion = 1, pointsVersion = 2, skillPoints = 3, onboardingVersion = 1, forgeVersion = 1, openingSeen = intro };
             SaveStore.Write(save);
-            StartAttempt(new List<int> { 13 }, new List<int> { 1 }, 0);
+            StartAttempt(new List<int> { Items.Knife }, new List<int> { 1 }, 0);
             StartCoroutine(NewGameFlow());
         }
 
@@ -814,7 +814,7 @@ namespace Aldemex
             else
             {
                 index = save.act1Complete ? 9 : (save.prologueDone ? 2 : 0);
-                StartAttempt(new List<int> { 13 }, new List<int> { 1 }, 0);
+                StartAttempt(new List<int> { Items.Knife }, new List<int> { 1 }, 0);
             }
             UnityEngine.Debug.Log("[LB] Continue at " + Campaign.Rooms[index].Id + (save.runActive ? " (saved attempt)" : " (new attempt)"));
             StartCoroutine(StartFlow(index));
@@ -1153,7 +1153,7 @@ namespace Aldemex
                 pool.RemoveAt(chosen);
             }
             // Supplies fill any empty gift slots
-            int[] filler = { -1, -2, -3 };
+            int[] filler = { Supplies.Mend, Supplies.Oil, Supplies.Lights };
             // Supplies fill the gaps in order: -1, then -2, then -3. An empty pool therefore
             // yields all three. f never passes 2 because picks holds at most three.
             int f = 0;
@@ -1189,8 +1189,8 @@ namespace Aldemex
             {
                 // Supply -1 gives 4 health, -2 gives 40 fuel, and any other supply gives 10
                 // lights. Health and fuel are capped at their maximum.
-                if (o.Id == -1) Game.S.Hp = Mathf.Min(Game.S.MaxHp, Game.S.Hp + 4f);
-                else if (o.Id == -2) Game.S.Fuel = Mathf.Min(Game.S.MaxFuel, Game.S.Fuel + 40f);
+                if (o.Id == Supplies.Mend) Game.S.Hp = Mathf.Min(Game.S.MaxHp, Game.S.Hp + 4f);
+                else if (o.Id == Supplies.Oil) Game.S.Fuel = Mathf.Min(Game.S.MaxFuel, Game.S.Fuel + 40f);
                 else Game.LightsFreed += 10;
                 Sfx.Play(Sfx.Boon, 0.5f, 0.9f);
                 Ui.Toast(Supplies.Name[Supplies.Index(o.Id)] + "  ·  " + Supplies.Text[Supplies.Index(o.Id)]);
@@ -1221,7 +1221,7 @@ namespace Aldemex
             Ui.ClearToast();
             ItemDef d = id >= 0 ? Items.Get(id) : null;
             // Id -2 is the trial cache: 15 lights plus full health and fuel.
-            if (id == -2)
+            if (id == Game.BossCache)
             {
                 Game.LightsFreed += 15;
                 Game.S.Hp = Game.S.MaxHp;
@@ -1236,7 +1236,7 @@ namespace Aldemex
             }
             // Id -3 is a boss hoard: 25 lights, then a gift. Setting bossChestTaken releases the
             // waiting boss flow.
-            if (id == -3)
+            if (id == Game.BossHoard)
             {
                 Game.LightsFreed += 25;
                 UnityEngine.Debug.Log("[LB] Boss hoard: +25 lights and a gift");
@@ -1252,7 +1252,7 @@ namespace Aldemex
             }
             // Only a boss chest holding id 0 while the second weapon slot is still closed opens
             // that slot. After that, id 0 falls through to the ordinary cases.
-            if (bossChest && id == 0 && !save.weaponSlot2)
+            if (bossChest && id == Items.Rope && !save.weaponSlot2)
             {
                 // The Cinder Warden's chest: the ember rope opens the second weapon slot for good
                 save.weaponSlot2 = true;
@@ -1366,7 +1366,7 @@ namespace Aldemex
         {
             save.runActive = true;
             save.runRoom = Campaign.CheckpointFor(RoomIndex);
-            save.runItems = new List<int> { 13 };
+            save.runItems = new List<int> { Items.Knife };
             save.runLevels = new List<int> { 1 };
             // Does not write. Die writes the save once, after this.
             save.runLights = 0;
@@ -1520,7 +1520,7 @@ namespace Aldemex
             float tw = 0f;
             while (!ok) { tw += Time.deltaTime; if (Auto != null && tw > 1.2f) ok = true; yield return null; }
             Ui.HidePanel();
-            Game.SpawnChest(Game.LastBossDeath, 0);
+            Game.SpawnChest(Game.LastBossDeath, Items.Rope);
             Game.S.Fuel = Game.S.MaxFuel;
             Ui.Objective("Open the Warden's chest");
             // Cleared before switching to Play. ChestReward sets it again when the chest is taken.
@@ -1546,7 +1546,7 @@ namespace Aldemex
             int points = 3;
             save.bossWins++; save.skillPoints += points;
             if (!save.cleared.Contains(Game.Room.Id)) save.cleared.Add(Game.Room.Id);
-            if (!save.items.Contains(8)) save.items.Add(8);
+            if (!save.items.Contains(Items.Whetstone)) save.items.Add(Items.Whetstone);
 
             save.runActive = false;
             save.act2Items = new List<int>();
@@ -1596,7 +1596,7 @@ namespace Aldemex
             }
             Game.DissolveEnemies(true);
             yield return RunDialogue(Campaign.AfterFlee);
-            Game.SpawnChest(bossPos, 0);
+            Game.SpawnChest(bossPos, Items.Rope);
             Game.S.Fuel = Game.S.MaxFuel;
             Ui.Toast("A chest rises where the echo sank");
             bossChestTaken = false;
@@ -1615,7 +1615,7 @@ namespace Aldemex
             int points = 3;
             save.bossWins++; save.skillPoints += points;
             if (!save.cleared.Contains(Game.Room.Id)) save.cleared.Add(Game.Room.Id);
-            if (!save.items.Contains(8)) save.items.Add(8);
+            if (!save.items.Contains(Items.Whetstone)) save.items.Add(Items.Whetstone);
             save.runActive = false;
             SaveStore.Write(save);
 
@@ -1678,7 +1678,7 @@ namespace Aldemex
             while (!ok) { tw += Time.deltaTime; if (Auto != null && tw > 1.2f) ok = true; yield return null; }
             Ui.HidePanel();
             // Id -3 makes this a boss hoard chest.
-            Game.SpawnChest(Game.LastBossDeath, -3);
+            Game.SpawnChest(Game.LastBossDeath, Game.BossHoard);
             Game.S.Fuel = Game.S.MaxFuel;
             Ui.Objective("Open the chest the Bellows left");
             bossChestTaken = false;
@@ -1770,7 +1770,7 @@ namespace Aldemex
             spawnTimer = 1.5f;
             RoomIndex = -1; // ambient: never the campaign's current room while the run is on
 
-            StartAttempt(new List<int> { 13 }, new List<int> { 1 }, 0);
+            StartAttempt(new List<int> { Items.Knife }, new List<int> { 1 }, 0);
             UnityEngine.Debug.Log("[LB] Trial start (" + (endless ? "endless" : "20 minutes") + ")");
             StartCoroutine(TrialFlow());
         }

@@ -135,7 +135,7 @@ namespace Aldemex
                     {
                         s.weaponSlot2 = true;
                         if (!s.greatLanterns.Contains(1)) s.greatLanterns.Add(1);
-                        if (!s.items.Contains(0)) s.items.Add(0);
+                        if (!s.items.Contains(Items.Rope)) s.items.Add(Items.Rope);
                     }
                     if (s.act2Complete && !s.greatLanterns.Contains(2)) s.greatLanterns.Add(2);
                     s.expansionVersion = 1;
@@ -185,12 +185,12 @@ namespace Aldemex
                 s.skills.RemoveAll(id => id <= 0 || id >= SkillTree.Nodes.Count);
                 if (s.spellUps == null || s.spellUps.Length != 4) s.spellUps = new int[4];
                 if (s.seen == null) s.seen = new List<int>();
-                if (s.act1Complete && !s.items.Contains(8)) s.items.Add(8);
+                if (s.act1Complete && !s.items.Contains(Items.Whetstone)) s.items.Add(Items.Whetstone);
                 // Starter gear is always present.
                 foreach (int id in Items.StartingUnlocks())
                     if (!s.items.Contains(id)) s.items.Add(id);
                 // Runs after the starter pass, so only ids 0..13 survive.
-                s.items.RemoveAll(id => id < 0 || id >= 14);            // ids still live
+                s.items.RemoveAll(id => id < 0 || id >= Items.Count);            // ids still live
                 // runItems and runLevels are parallel lists; a length mismatch discards the
                 // attempt.
                 if (s.runItems == null || s.runLevels == null || s.runItems.Count != s.runLevels.Count)

@@ -252,8 +252,8 @@ namespace Aldemex
                 if (k < 3)
                 {
                     var list = new System.Collections.Generic.List<ItemDef>(Items.All);
-                    // The story's warden sits at the front of its row, ahead of that row's Act-0 start.
-                    list.Sort((p, q) => (p.Id == 13 ? -1 : p.Id).CompareTo(q.Id == 13 ? -1 : q.Id));
+                    // The Keeper's Knife sits at the front of the weapons row.
+                    list.Sort((p, q) => (p.Id == Items.Knife ? -1 : p.Id).CompareTo(q.Id == Items.Knife ? -1 : q.Id));
                     foreach (var def in list)
                     {
                         if (def.Kind != kinds[k].kind) { continue; }
@@ -288,8 +288,8 @@ namespace Aldemex
             MakeButton(panel, "Back", 22, back, new Vector2(0, 0), new Vector2(48, 16), new Vector2(220, 44), 0.3f);
 
             Select(firstTile);
-            // The detail pane opens on item 13, whatever tile holds focus.
-            ItemDetail(detail, Items.Get(13), s);
+            // The detail pane opens on the Keeper's Knife, whatever tile holds focus.
+            ItemDetail(detail, Items.Get(Items.Knife), s);
         }
 
         /// <summary>One icon tile in the journal grid.</summary>
