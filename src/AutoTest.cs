@@ -42,7 +42,7 @@ namespace Aldemex
                 yield return new WaitForSeconds(0.5f);   // let the room switch settle before editing it
                 var g = R.Game;
                 Vector2 hold = new Vector2(200, 250);
-                for (int stage = 0; stage <= 5; stage++)
+                for (int stage = 0; stage <= WorldColor.Full; stage++)
                 {
                     // Each world stage reloads the room before measuring.
                     g.Load(def, false);
@@ -292,7 +292,7 @@ namespace Aldemex
                 }
 
                 // ---------- dash lesson (the first Stage 2 moment) ----------
-                if (room == 2 && first)
+                if (room == Campaign.DashRoom && first)
                 {
                     yield return WaitFor(() => R.Mode == Mode.Play && R.RoomIndex == expect && R.Save.dashUnlocked, 40, "dash lesson prompt");
                     if (finished) yield break;
@@ -347,7 +347,7 @@ namespace Aldemex
                     else Pass(101, "C1 before the rescue only the Keeper is playable (Mira refused)");
                     if (Mathf.Abs(WorldColor.Current) > 0.001f) Fail("Stage 1 should be grey (world stage 0), got " + WorldColor.Current);
                 }
-                if (room == 2 && first)
+                if (room == Campaign.DashRoom && first)
                 {
                     // a dash after the lesson, then a second one straight after is refused
                     yield return WaitFor(() => R.Game.Stamina >= 0.999f, 5, "stamina refilled after the lesson dash");
@@ -424,7 +424,7 @@ namespace Aldemex
                     g.S.Hp = keepHp;
                     g.EnemiesDormant = false;
                     // V2: the HUD lantern gauge starts full, ends at its lowest, and drops at every fuel step
-                    bool gaugeGood = flames[0] == 5 && oils[0] == 7 && flames[flames.Length - 1] == 1 && oils[oils.Length - 1] == 1;
+                    bool gaugeGood = flames[0] == Art.GaugeFlameMax && oils[0] == Art.GaugeOilMax && flames[flames.Length - 1] == 1 && oils[oils.Length - 1] == 1;
                     for (int i = 1; i < flames.Length; i++)
                         if (flames[i] > flames[i - 1] || oils[i] > oils[i - 1] || (flames[i] == flames[i - 1] && oils[i] == oils[i - 1])) gaugeGood = false;
                     string gaugeLine = string.Join(" ", Enumerable.Range(0, levels.Length).Select(i => Mathf.RoundToInt(levels[i] * 100) + "%:" + flames[i] + "/" + oils[i]));
@@ -530,7 +530,7 @@ namespace Aldemex
                 }
 
                 // ---------- boss (room 8), scripted loss first, then the win ----------
-                else if (room == 8)
+                else if (room == Campaign.BossOneRoom)
                 {
                     if (R.Game.Boss == null || R.Game.Boss.Kind != 'c') Fail("T8 the Stage 5 boss should be the Cinder Warden");
                     yield return new WaitForSeconds(2.5f);
@@ -570,7 +570,7 @@ namespace Aldemex
                         }
                         else Debug.Log("[LB] AUTOTEST note: " + embers0 + " embers, not enough for " + cost + " (no purchase forced)");
                         R.GuideDone();
-                        yield return WaitFor(() => R.Mode == Mode.Play && R.RoomIndex == 8, 30, "retry the Cinder Warden");
+                        yield return WaitFor(() => R.Mode == Mode.Play && R.RoomIndex == Campaign.BossOneRoom, 30, "retry the Cinder Warden");
                         if (finished) yield break;
                         if (!R.Save.hearthTutorialDone) Fail("Hearth tutorial not marked done");
                         // upgrades carried back onto the player (Vitality raises max health)
@@ -973,7 +973,7 @@ namespace Aldemex
             if (finished) yield break;
             // wave 20 at 20:00, then victory
             R.TrialTime = 1199f;
-            yield return WaitFor(() => R.Mode == Mode.Play && R.TrialWave == 20, 15, "trial wave 20");
+            yield return WaitFor(() => R.Mode == Mode.Play && R.TrialWave == GameRoot.TrialWaves, 15, "trial wave 20");
             if (finished) yield break;
             // Full health so the Keeper survives to the 20:00 finish.
             R.Game.S.Hp = R.Game.S.MaxHp;                 // survive the count
@@ -983,7 +983,7 @@ namespace Aldemex
             yield return new WaitForSeconds(0.8f);
             yield return Shot("trial_results");
             var d = SaveStore.Load();
-            if (d == null || d.trialWins < 1 || d.trialBestWave < 20) Fail("trial win not saved");
+            if (d == null || d.trialWins < 1 || d.trialBestWave < GameRoot.TrialWaves) Fail("trial win not saved");
             else Debug.Log("[LB] AUTOTEST trial ok: wins " + d.trialWins + ", best wave " + d.trialBestWave + ", points " + d.skillPoints);
         }
 

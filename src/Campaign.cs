@@ -795,7 +795,7 @@ namespace Aldemex
                     // A row of the wrong width is reported and skipped whole. Its walls go
                     // unchecked and its tiles uncounted, so a P on that row also trips the one-P
                     // check. Skipping also keeps line[19] from reading past a short row.
-                    if (line.Length != 20)
+                    if (line.Length != Game.W)
                     {
                         Debug.LogError("[LB] Room " + rm.Id + " row " + row + " has " + line.Length + " columns");
                         problems++;

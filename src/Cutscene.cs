@@ -117,7 +117,7 @@ namespace Aldemex
         /// </summary>
         IEnumerator CryptDescent()
         {
-            int cols = 20, rows = 12;
+            int cols = Game.W, rows = Game.H;
             var torches = new List<Vector2>();
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
@@ -162,7 +162,7 @@ namespace Aldemex
         /// </summary>
         IEnumerator CryptCrown()
         {
-            int cols = 20, rows = 12;
+            int cols = Game.W, rows = Game.H;
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
                     WorldColor.Apply(Px.SprAt(stage, "Tile", row < 2 ? Art.Wall : Art.Floor[(col * 5 + row * 3) % 3], 0, new Vector2(col * 32 + 16, row * 32 + 16)));
@@ -197,7 +197,7 @@ namespace Aldemex
         // road, and the Keeper walking down it.
         IEnumerator ForgeRoad()
         {
-            int cols = 20, rows = 12;
+            int cols = Game.W, rows = Game.H;
             // The same hall the Crypt descent used.
             var puffs = new List<SpriteRenderer>();
             for (int row = 0; row < rows; row++)
@@ -252,7 +252,7 @@ namespace Aldemex
         // fading in behind the bellows late in the shot.
         IEnumerator ForgeBreath()
         {
-            int cols = 20, rows = 12;
+            int cols = Game.W, rows = Game.H;
             for (int row = 0; row < rows; row++)
                 for (int col = 0; col < cols; col++)
                 {
@@ -316,7 +316,7 @@ namespace Aldemex
         IEnumerator Village()
         {
             BuildVillage(out _, out _);
-            WorldColor.Set(5f);
+            WorldColor.Set(WorldColor.Full);
             yield return Scene(8f, t =>
             {
                 root.CamOffset = new Vector2(Mathf.Lerp(-0.5f, 0.5f, t / 8f), 0);
@@ -369,7 +369,7 @@ namespace Aldemex
                 for (int i = 0; i < windows.Count; i++)
                     if (Cue(6 + i * 0.2f)) Sfx.Play(Sfx.Wisp, 0.18f, 0.75f + i * 0.04f);
                 skyR.color = Color.Lerp(Color.white, new Color(0.28f, 0.2f, 0.38f), dark);
-                WorldColor.Set(Mathf.Lerp(5, 0, Px.Smooth(5f, 8.5f, t)));
+                WorldColor.Set(Mathf.Lerp(WorldColor.Full, 0, Px.Smooth(5f, 8.5f, t)));
                 Light.Strength = 0.9f * dark;
                 float quake = t > 1 && t < 5.5f ? Mathf.Sin((t - 1) / 4.5f * Mathf.PI) : 0;
                 root.CamOffset = quake > 0 ? Random.insideUnitCircle * 0.09f * quake : Vector2.zero;
@@ -462,8 +462,8 @@ namespace Aldemex
         {
             var doors = new List<SpriteRenderer>();
             var torches = new List<Vector2>();
-            for (int row = 0; row < 12; row++)
-                for (int col = 0; col < 20; col++)
+            for (int row = 0; row < Game.H; row++)
+                for (int col = 0; col < Game.W; col++)
                 {
                     Vector2 at = new Vector2(col * 32 + 16, row * 32 + 16);
                     bool torch = row == 5 && (col == 6 || col == 13);
@@ -502,8 +502,8 @@ namespace Aldemex
         // The Keeper lights the Great Lantern, and colour flows back into the world.
         IEnumerator GreatLantern(int act, int from, int to)
         {
-            for (int row = 0; row < 12; row++)
-                for (int col = 0; col < 20; col++)
+            for (int row = 0; row < Game.H; row++)
+                for (int col = 0; col < Game.W; col++)
                 {
                     Vector2 at = new Vector2(col * 32 + 16, row * 32 + 16);
                     Sprite sprite = row < 3
@@ -608,7 +608,7 @@ namespace Aldemex
             Ui.Caption("", 0);
             Ui.Title("", "", 0);
             Ui.SkipHint = false;
-            Light.Strength = 0.8f;
+            Light.Strength = Lighting.PlayStrength;
             root.ResetCamera(false);
             root.Game.Visible = true;
             WorldColor.Set(root.Save.worldStage);

@@ -24,7 +24,7 @@ namespace Aldemex
         /// Tile size in pixels. Room positions are pixels, with tile (x, y) centred at x·32 + 16; a
         /// sprite scale of n / T draws n pixels.
         /// </summary>
-        const float T = 32f;
+        const float T = Px.Tile;
         /// <summary>Outside the arena the king cannot drop below this; at it, he flees.</summary>
         public const float BossFleeHp = 20f;
         /// <summary>
@@ -41,7 +41,7 @@ namespace Aldemex
         public bool StaminaRefused { get { return staminaFail > 0f; } }
         public Stats S = new Stats();
         public CharacterDef Character = Characters.Keeper;
-        int[] meta = new int[6];
+        int[] meta = new int[Upgrades.Count];
         readonly HashSet<int> skills = new HashSet<int>();
         readonly List<int> treeNodes = new List<int>();
         /// <summary>Set once a story boss falls.</summary>
@@ -915,7 +915,7 @@ namespace Aldemex
         public void StartAttempt(int[] upgrades, IEnumerable<int> skillList, int[] spellUpgrades, IList<int> ids, IList<int> levels)
         {
             // Null arrays fall back to all zeros.
-            meta = upgrades ?? new int[6];
+            meta = upgrades ?? new int[Upgrades.Count];
             skills.Clear(); treeNodes.Clear();
             if (skillList != null) treeNodes.AddRange(skillList);
             // Has() sees only what SkillTree.Keystones yields; all chosen nodes still feed

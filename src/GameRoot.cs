@@ -288,7 +288,7 @@ namespace Aldemex
         }
 
         // Weapon slots open with the act: the knife always, the rope from the Cinder Warden
-        int WeaponSlotsOpen => trial ? 4 : Items.WeaponSlots(Campaign.ActOf(RoomIndex), save.weaponSlot2);
+        int WeaponSlotsOpen => trial ? Items.MaxWeaponSlots : Items.WeaponSlots(Campaign.ActOf(RoomIndex), save.weaponSlot2);
         // Spell slots open with the act
         int SpellSlotsOpen => trial ? 0 : Items.SpellSlots(Campaign.ActOf(RoomIndex));
 
@@ -303,8 +303,8 @@ namespace Aldemex
         {
             if (k == ItemKind.Weapon) return WeaponSlotsOpen - CountKind(ItemKind.Weapon);
             if (k == ItemKind.Spell) return SpellSlotsOpen - Game.Spells.Count;
-            // Tools have a fixed two slots, matching the 2 passed to SetSlots.
-            return 2 - CountKind(ItemKind.Tool);
+            // Tools have a fixed two slots, matching the ToolSlots passed to SetSlots.
+            return Items.ToolSlots - CountKind(ItemKind.Tool);
         }
 
         void RefreshSlots()
@@ -313,7 +313,7 @@ namespace Aldemex
             var tools = new List<Held>();
             // Everything carried that is not a weapon goes in the tool row.
             foreach (var h in Game.Carried) (h.Def.Kind == ItemKind.Weapon ? weapons : tools).Add(h);
-            Ui.SetSlots(weapons, WeaponSlotsOpen, tools, 2, Game.Spells, SpellSlotsOpen);
+            Ui.SetSlots(weapons, WeaponSlotsOpen, tools, Items.ToolSlots, Game.Spells, SpellSlotsOpen);
         }
 
         // ----- flow --------------------------------------------------------
@@ -354,7 +354,7 @@ namespace Aldemex
         {
             // This mirrors ContinueGame before Act I: a saved run resumes its room, otherwise play
             // starts at index 2 after the prologue, or at 0.
-            int point = save.runActive ? save.runRoom : (save.prologueDone ? 2 : 0);
+            int point = save.runActive ? save.runRoom : (save.prologueDone ? Campaign.ActOneStart : 0);
             RoomDef d = Campaign.Rooms[point];
             var actions = new List<(string, Action)> { ("Continue", ContinueGame) };
             if (save.hearthTutorialDone) actions.Add(("Edda's Hearth", () => ShowHearth()));
@@ -563,7 +563,7 @@ namespace Aldemex
             int lvl = save.spellUps[i];
             // The level check runs before Cost[lvl], so spell upgrades top out at 3 and Cost is
             // read only at indices 0 to 2.
-            if (!SpellUpgrades.Open(save) || lvl >= 3 || save.embers < SpellUpgrades.Cost[lvl]) return;
+            if (!SpellUpgrades.Open(save) || lvl >= SpellUpgrades.Max || save.embers < SpellUpgrades.Cost[lvl]) return;
             save.embers -= SpellUpgrades.Cost[lvl];
             save.spellUps[i] = lvl + 1;
             SaveStore.Write(save);
@@ -808,12 +808,12 @@ namespace Aldemex
             }
             else if (save.act1Complete && save.act2Items.Count > 0)
             {
-                index = 9;
+                index = Campaign.ActTwoStart;
                 StartAttempt(new List<int>(save.act2Items), new List<int>(save.act2Levels), 0);
             }
             else
             {
-                index = save.act1Complete ? 9 : (save.prologueDone ? 2 : 0);
+                index = save.act1Complete ? Campaign.ActTwoStart : (save.prologueDone ? Campaign.ActOneStart : 0);
                 StartAttempt(new List<int> { Items.Knife }, new List<int> { 1 }, 0);
             }
             UnityEngine.Debug.Log("[LB] Continue at " + Campaign.Rooms[index].Id + (save.runActive ? " (saved attempt)" : " (new attempt)"));
@@ -905,7 +905,7 @@ namespace Aldemex
             RefreshSlots();
 
             // Reaching index 2 marks the prologue done. It is written with the next save.
-            if (index >= 2 && !save.prologueDone) save.prologueDone = true;
+            if (index >= Campaign.ActOneStart && !save.prologueDone) save.prologueDone = true;
             foreach (Enemy e in Game.Enemies) if (!save.seen.Contains((int)e.Kind)) save.seen.Add((int)e.Kind);
 
             // A negative UnlockItem means the room unlocks nothing.
@@ -942,14 +942,14 @@ namespace Aldemex
             if (def.StageStart && def.Stage > 0) yield return StageCard(def.Stage);
 
             // Dash lesson in the third room, the first time only
-            if (index == 2 && !save.dashTutorialDone) { yield return DashLessonStart(); yield break; }
+            if (index == Campaign.DashRoom && !save.dashTutorialDone) { yield return DashLessonStart(); yield break; }
 
             // Back at a boss a second time: a short hint replaces the full introduction
             string[] intro = def.Enter;
             // A boss room visited before, marked by 1000 + its index, gets a one-line hint instead
             // of its full introduction.
-            if (index == 8 && save.intros.Contains(1008)) intro = new[] { "Mira|You came back! When its brazier flares, get out of the ring. Dash!" };
-            else if (index == 15 && save.intros.Contains(1015)) intro = new[] { "Toren|Keeper, you came back! Watch its breath: wind or fire comes next!" };
+            if (index == Campaign.BossOneRoom && save.intros.Contains(1008)) intro = new[] { "Mira|You came back! When its brazier flares, get out of the ring. Dash!" };
+            else if (index == Campaign.BossTwoRoom && save.intros.Contains(1015)) intro = new[] { "Toren|Keeper, you came back! Watch its breath: wind or fire comes next!" };
             if (intro.Length > 0) yield return RunDialogue(intro);
             else Mode = Mode.Play;
             // The marker is added only after the intro has played, so the first visit always gets
@@ -1020,7 +1020,7 @@ namespace Aldemex
                 "|Every lantern-bearer has gifts of their own. The friends you bring home will fight, and dash, in their own way."
             });
             Game.EnemiesDormant = false;
-            Ui.Objective(Campaign.Rooms[2].Objective);
+            Ui.Objective(Campaign.Rooms[Campaign.DashRoom].Objective);
         }
 
         string Carrying()
@@ -1342,7 +1342,7 @@ namespace Aldemex
                     + " embers, checkpoint " + Campaign.Rooms[save.runRoom].Id);
                 // A first loss at room index 8 opens the Hearth lesson instead of the defeat
                 // screen. The lesson ends by calling ContinueGame.
-                if (RoomIndex == 8 && !save.hearthTutorialDone) StartCoroutine(HearthTutorial(true));
+                if (RoomIndex == Campaign.BossOneRoom && !save.hearthTutorialDone) StartCoroutine(HearthTutorial(true));
                 else ShowDefeat(gained);
                 return;
             }
@@ -1427,7 +1427,7 @@ namespace Aldemex
         int SuggestedUpgrade()
         {
             int best = 0, cost = int.MaxValue;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Upgrades.Count; i++)
             {
                 int lvl = save.upgrades[i];
                 if (lvl >= Upgrades.Max(i)) continue;
@@ -1800,7 +1800,7 @@ namespace Aldemex
             trialTime += dt;
             // The 20-minute trial is won at 1200 s. This is checked before the wave update, so
             // wave 21 never begins in that mode.
-            if (!endless && trialTime >= 20f * 60f)
+            if (!endless && trialTime >= TrialWaves * WaveSeconds)
             {
                 StartCoroutine(TrialOver(true));
                 return;

@@ -15,7 +15,7 @@ namespace Aldemex
         /// <summary>
         /// Load forces length 6 and clamps each level against Upgrades.Max.
         /// </summary>
-        public int[] upgrades = new int[6];
+        public int[] upgrades = new int[Upgrades.Count];
         public List<int> items = Items.StartingUnlocks();
         public int skillPoints;
         public List<int> skills = new List<int>();
@@ -94,7 +94,7 @@ namespace Aldemex
         public static bool Exists => File.Exists(FilePath);
 
         /// <summary>Worldmap art stage 0-5, from lit Great Lanterns.</summary>
-        public static int StageFor(int lanterns) => Mathf.Clamp(lanterns, 0, 5);
+        public static int StageFor(int lanterns) => Mathf.Clamp(lanterns, 0, WorldColor.Full);
 
         public static SaveData Load()
         {
@@ -116,9 +116,9 @@ namespace Aldemex
                     s.version = 3;
                 }
                 // Ensures six entries before the clamp loop indexes 0..5.
-                if (s.upgrades == null || s.upgrades.Length != 6) s.upgrades = new int[6];
+                if (s.upgrades == null || s.upgrades.Length != Upgrades.Count) s.upgrades = new int[Upgrades.Count];
                 // Clamp levels against the live tables.
-                for (int i = 0; i < 6; i++) s.upgrades[i] = Mathf.Clamp(s.upgrades[i], 0, Upgrades.Max(i));
+                for (int i = 0; i < Upgrades.Count; i++) s.upgrades[i] = Mathf.Clamp(s.upgrades[i], 0, Upgrades.Max(i));
                 // Lists are restored before the migrations below call Contains or Add on them.
                 if (s.items == null) s.items = Items.StartingUnlocks();
                 if (s.skills == null) s.skills = new List<int>();
@@ -165,7 +165,7 @@ namespace Aldemex
                 }
                 // Stage never drops below the saved value. Example: 3 lanterns with a stored 1
                 // gives 3.
-                s.worldStage = Mathf.Clamp(Mathf.Max(s.worldStage, StageFor(s.greatLanterns.Count)), 0, 5);
+                s.worldStage = Mathf.Clamp(Mathf.Max(s.worldStage, StageFor(s.greatLanterns.Count)), 0, WorldColor.Full);
                 if (s.treeVersion < 1)
                 {
                     // Refund the old 12-node tree in embers. One-shot conversion.

@@ -394,17 +394,17 @@ namespace Aldemex
             Label(slotRoot, "WEAPONS", 10, Muted, TextAnchor.UpperLeft, FontStyle.Bold, TL, new Vector2(x, 0), new Vector2(120, 14));
             // There are always four weapon slots; items past the fourth are not drawn. A slot
             // counts as open when its index is below weaponOpen.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Items.MaxWeaponSlots; i++)
                 Slot(i < weapons.Count ? weapons[i] : null, i < weaponOpen, new Vector2(x + i * 50, -14), 44f);
             // Four slots at a 50 pitch take 200, plus 12 of gap. The tools step below is 2 × 44 +
             // 12.
             x += 212f;
             Label(slotRoot, "TOOLS", 10, Muted, TextAnchor.UpperLeft, FontStyle.Bold, TL, new Vector2(x, 0), new Vector2(90, 14));
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < Items.ToolSlots; i++)
                 Slot(i < tools.Count ? tools[i] : null, i < toolOpen, new Vector2(x + i * 44, -14), 38f);
             x += 100f;
             Label(slotRoot, "SPELLS", 10, Muted, TextAnchor.UpperLeft, FontStyle.Bold, TL, new Vector2(x, 0), new Vector2(90, 14));
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < Items.MaxSpellSlots; i++)
                 Slot(i < spells.Count ? spells[i] : null, i < spellOpen, new Vector2(x + i * 40, -14), 34f);
         }
 
@@ -656,8 +656,8 @@ namespace Aldemex
         }
 
         // Play-state gauges.
-        public int GaugeFlame { get; private set; } = 5;
-        public int GaugeOil { get; private set; } = 7;
+        public int GaugeFlame { get; private set; } = Art.GaugeFlameMax;
+        public int GaugeOil { get; private set; } = Art.GaugeOilMax;
 
         // The heading's and the logo's textures as PNG files; false when nothing was drawn to write.
         public bool ExportHeading(string text, int px, bool rule, string pngPath) => WritePng(HeadingSprite(text, px, rule, out _), pngPath);

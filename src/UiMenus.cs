@@ -120,7 +120,7 @@ namespace Aldemex
             // units of top margin. The open drawer adds 94 (8 + 46 + 40). Closed, the total is
             // 564, so y = -78; open, it is 658, so y = -31.
             float y = -Mathf.Max(24f, (720f - (312f + (m.TrialOpen ? 94 : 0) + 26 + 18 + 10 + menuH)) / 2f);
-            Logo(side, new Vector2(38, y), 404f); y -= LogoHeight;
+            Logo(side, new Vector2(38, y), bw); y -= LogoHeight;
             Chip(side, "DEMO", Px.Hex("#8fd8ff"), TL, new Vector2(362, y), 80); y -= 26f;
             y -= 18f;
             var story = MenuButton(side, new Vector2(38, y), new Vector2(bw, 76), new Color(0.16f, 0.11f, 0.2f), m.Story, Gold, 1f, 3f);
@@ -161,9 +161,9 @@ namespace Aldemex
             ProgressPanel(side, new Vector2(38 + 2 * (pw + gap), y), pw, Art.JournalIcon, "Keeper's Journal", m.JournalBadge, false, m.Journal, 0.18f, false);
             y -= 136 + 16;
             // Settings and Quit split the column with a 12-unit gap: (404 - 12) / 2 = 196 each.
-            float hw = (bw - 12) / 2f;
+            float hw = (bw - gap) / 2f;
             var settings = MenuButton(side, new Vector2(38, y), new Vector2(hw, 46), MenuPanel, m.Settings, Gold, 0.4f, 2f); IconLabel(settings.transform, Art.Gear, "Settings");
-            var quit = MenuButton(side, new Vector2(38 + hw + 12, y), new Vector2(hw, 46), MenuPanel, m.Quit, Gold, 0.4f, 2f); IconLabel(quit.transform, Art.Power, "Quit");
+            var quit = MenuButton(side, new Vector2(38 + hw + gap, y), new Vector2(hw, 46), MenuPanel, m.Quit, Gold, 0.4f, 2f); IconLabel(quit.transform, Art.Power, "Quit");
             // KeeperCard reads m.Keeper without a check, so the card is skipped when there are no
             // stats.
             if (m.Keeper != null) KeeperCard(content, m);

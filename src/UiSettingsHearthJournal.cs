@@ -130,7 +130,7 @@ namespace Aldemex
                 // A guided walk pushes the rows down 20 to clear the banner, which reaches from
                 // -92 to -176.
                 float rowTop = guide != null ? -192 : -172;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < Upgrades.Count; i++)
                 {
                     int id = i;
                     int lv = s.upgrades[i];
@@ -166,11 +166,11 @@ namespace Aldemex
                     int lv = s.spellUps[i];
                     // Spell upgrades all cap at 3, and one cost table indexed by level serves
                     // every spell.
-                    bool maxed = lv >= 3;
+                    bool maxed = lv >= SpellUpgrades.Max;
                     int cost = maxed ? 0 : SpellUpgrades.Cost[lv];
                     // A row can only be bought while the spell tab is open. Locked rows are still
                     // drawn, dimmed and labelled LOCKED.
-                    var buy = UpgradeRow(panel, i, SpellUpgrades.Icon(i), SpellUpgrades.Name[i], SpellUpgrades.Per[i] + " per level  (" + Items.Get(SpellUpgrades.Spell[i]).Name + ")", lv, 3, cost, open && !maxed && s.embers >= cost, open, () => buySpell(id));
+                    var buy = UpgradeRow(panel, i, SpellUpgrades.Icon(i), SpellUpgrades.Name[i], SpellUpgrades.Per[i] + " per level  (" + Items.Get(SpellUpgrades.Spell[i]).Name + ")", lv, SpellUpgrades.Max, cost, open && !maxed && s.embers >= cost, open, () => buySpell(id));
                     if (buy.interactable && firstBtn == null) { firstBtn = buy; }
                     if (id == focus && buy.interactable) { suggestedBtn = buy; }
                 }
