@@ -305,7 +305,7 @@ namespace Aldemex
                     R.Game.DebugStandAtBarrier();
                     float wall0 = R.Game.P.y;
                     // (0, -1) walks towards the wall. 20 ticks of 16 ms may move the Keeper at
-                    // most 2 units past where it started.
+                    // most 2 px past where it started.
                     for (int i = 0; i < 20; i++) R.Game.Tick(0.016f, new Vector2(0, -1), false);
                     if (R.Game.P.y < wall0 - 2f) Fail("T5 the shadow wall let the Keeper walk through (y " + wall0 + " -> " + R.Game.P.y + ")");
                     // A tiny step with dash set starts the dash. The 12 ticks after it must carry
@@ -336,7 +336,7 @@ namespace Aldemex
                     Vector2 p0 = R.Game.P;
                     R.Game.Tick(0.001f, new Vector2(0, -1), true);
                     R.Game.Tick(0.05f, Vector2.zero, false);
-                    // Any unlock flag, a stamina drop over 0.01, or more than 8 units of movement
+                    // Any unlock flag, a stamina drop over 0.01, or more than 8 px of movement
                     // counts as a working dash.
                     if (R.Game.DashUnlocked || R.Save.dashUnlocked || R.Game.Stamina < stamina - 0.01f || Vector2.Distance(p0, R.Game.P) > 8f)
                         Fail("T4 dash worked in Stage 1");
@@ -909,7 +909,7 @@ namespace Aldemex
             // The dummy is 80 to the right, and the dash below goes right.
             dummy.P = R.Game.P + new Vector2(80f, 0f);
             int slamsBefore = R.Game.AnvilSlams;
-            R.Game.Tick(0.001f, new Vector2(1, 0), true);             // the swipe becomes an Anvil Dash
+            R.Game.Tick(0.001f, new Vector2(1, 0), true);             // the dash becomes an Anvil Dash
             for (int i = 0; i < 20; i++) R.Game.Tick(0.01f, Vector2.zero, false);
             // The shockwave must raise the slam count, damage the dummy and stun it.
             bool slam = R.Game.AnvilSlams > slamsBefore && dummy.Hp < dummy.MaxHp && dummy.Stun > 0f;
@@ -939,11 +939,11 @@ namespace Aldemex
             yield return WaitFor(() => R.Game.Stamina >= 0.999f, 5, "full stamina in the trial");
             if (finished) yield break;
             Vector2 p0 = R.Game.P;
-            R.Game.Tick(0.001f, new Vector2(1, 0), true);   // swipe release: Long Dash
+            R.Game.Tick(0.001f, new Vector2(1, 0), true);   // the dash: Long Dash
             for (int i = 0; i < 30; i++) R.Game.Tick(0.01f, Vector2.zero, false);
             float moved = R.Game.P.x - p0.x;
             // The Keeper's dash distance at 620 per second. Mira must move at least 1.4 times
-            // that: a DashTime of 0.2 gives 124, so she needs 173.6.
+            // that: a DashTime of 0.14 gives 86.8, so she needs 121.5.
             float standard = 620f * Characters.Keeper.DashTime;
             if (R.Game.Character != Characters.Mira || moved < standard * 1.4f) Fail("C5 trial dash as " + R.Game.Character.Id + " moved " + moved + " (Keeper " + standard + ")");
             else Pass(105, "C5 Trial plays as Mira; Long Dash moved " + moved.ToString("0") + " px (Keeper's dash " + standard.ToString("0") + " px)");

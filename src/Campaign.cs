@@ -2,12 +2,12 @@ using System.Collections.Generic;
 using UnityEngine;
 
 // Campaign data — hand-crafted rooms.
-// Every room is a 20x12 grid of 48px cells with one door on the north wall at
-// columns 9-10. (0,0) is the bottom-left of the playfield.
-//   #  wall            .  floor        D  north door    T  trial door
+// Every room is a 20x12 grid of 32px cells with one door on the north wall at
+// columns 9-10. (0,0) is the top-left of the playfield.
+//   #  wall            .  floor        D  north door    T  torch wall
 //   P  entry           S  shrine       s  shade         =  shadow wall
 //   w  wisp            d  drowned      l  lamprey       v  vent
-//   b  brute           z  ash beater   p  spit spewer   ~  shallow water
+//   b  brute           z  shade-smoke  p  spit spewer   ~  shallow water
 //   k  boss            c  Cinder Warden  B  Iron Bellows  W  Tide Warden
 //   M  Mira's cage     R  Toren        C  chest
 //
@@ -129,11 +129,11 @@ namespace Aldemex
 
         /// <summary>
         /// This north wall row is shared by every room. The D cells at columns 9 and 10 are the
-        /// door Validate requires, and the T cells at columns 2 and 17 are trial doors.
+        /// door Validate requires, and the T cells at columns 2 and 17 are torch walls.
         /// </summary>
         private const string NorthWall = "##T######DD######T##";
         /// <summary>
-        /// This is the last row of every room, the south wall. It has trial doors at columns 2 and
+        /// This is the last row of every room, the south wall. It has torch walls at columns 2 and
         /// 17 and solid wall where the north row has its door.
         /// </summary>
         private const string SouthWall = "##T##############T##";

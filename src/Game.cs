@@ -25,7 +25,7 @@ namespace Aldemex
         /// sprite scale of n / T draws n pixels.
         /// </summary>
         const float T = Px.Tile;
-        /// <summary>Outside the arena the king cannot drop below this; at it, he flees.</summary>
+        /// <summary>Outside the arena the king flees once his health reaches this.</summary>
         public const float BossFleeHp = 20f;
         /// <summary>
         /// BossCache is the chest item dropped where an arena boss dies.

@@ -12,8 +12,8 @@ namespace Aldemex
         public TreeStat Stat;
         public float Value;
         /// <summary>
-        /// Parent, Branch and Keystone each hold a node id or -1. Check for -1 before using one as
-        /// an index.
+        /// Parent holds a node id, Branch a branch index and Keystone the Skills id the node grants,
+        /// each -1 for none. Check for -1 before using one as an index.
         /// </summary>
         public int Parent = -1;        // -1 for none
         public int Branch = -1;         // -1 for none

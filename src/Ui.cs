@@ -39,8 +39,8 @@ namespace Aldemex
         float objectiveTime, objectiveWidth = 400f;
         RectTransform staminaFill;
         Image staminaTick;
-        Outline storyGlow;  // the Path's gold glow
-        ScrollRect treeScroll; RectTransform treeContent;  // the Path's window into a real map
+        Outline storyGlow;  // the Story Mode button's gold glow
+        ScrollRect treeScroll; RectTransform treeContent;  // the skill tree's scrolling view
         Vector2 treeTarget; bool treeAnimating;  // one animator, wanted only while something is still moving
         float treeZoom = 1f;
         int treeShown = -1;

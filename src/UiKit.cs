@@ -189,7 +189,7 @@ namespace Aldemex
                 "Once a Keeper of Emberfall, he let his own flame die and has hungered for light ever since. He crouches before he charges."),
         };
 
-        // Dark translucent fill, amber edge: the character name's home.
+        // Dark translucent fill, gold edge: the HUD plates (vitals, location).
         static readonly Color PlateFill = new Color(.045f, .03f, .075f, .86f);
         static readonly Color PlateEdge = new Color(1f, .83f, .28f, .42f);
 
@@ -239,8 +239,8 @@ namespace Aldemex
         public sealed class HearthGuide { public string Text; public Action Done; public bool HighlightBank; public string Step;
             public int Highlight = -1; public string DoneLabel = "Continue"; }
 
-        // Coaching footer for the skill tree. `Highlight` names a node id to feature;
-        // -1 means no node is featured.
+        // Coaching panel for the skill tree. `Highlight` 0, 1 or 2 frames the point box, the tree
+        // view or the detail card; -1 frames nothing.
         public sealed class SkillGuide { public string Text, Step; public Action Next;
             public string ButtonLabel = "Next"; public int Highlight = -1; }
 
@@ -437,7 +437,7 @@ namespace Aldemex
         }
     }
 
-    // Subtle title hover: eases in when created, pops a little when selected.
+    // Subtle control hover: eases in when created, pops a little when selected.
     public sealed class UiFx : MonoBehaviour, IPointerEnterHandler, ISelectHandler
     {
         public float Delay;
